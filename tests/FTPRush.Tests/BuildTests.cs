@@ -1,0 +1,13 @@
+using Xunit;
+
+namespace FTPRush.Tests
+{
+    public class BuildTests
+    {
+        [Fact]
+        public void CoreAssemblyIsNamedForTheScriptEvaluator()
+        {
+            Assert.Equal("FTPRushCore", typeof(FTPRushCore.Models.TaskState).Assembly.GetName().Name);
+        }
+    }
+}
