@@ -48,6 +48,46 @@ namespace FTPRushCore.Settings
         public TargetExistRule[] TransferRules { get; set; } = new TargetExistRule[3];
         public List<RushFileFilter> FileFilters { get; set; }
         public string BookMarkPrefix { get; set; } = "~";
+        /// <summary>
+        /// Seconds.
+        /// </summary>
+        public int DataConnectionTimeOut { get; set; } = 100;
+        public bool CheckUpdateStartup { get; set; }
+        public int DefaultTransferBuffer { get; set; } = 512;
+        public int MaxTransferBuffer { get; set; } = 4096;
+        public int MinimumTransferBuffer { get; set; } = 32;
+        public bool SSLOnData { get; set; } = true;
+        public bool SSLOnFXP { get; set; } = true;
+        public bool ProxyOnData { get; set; } = true;
+        public bool DirectFXP { get; set; } = true;
+        /// <summary>
+        /// 0 Auto, 1 LIST, 2 STAT, 3 NLST.
+        /// </summary>
+        public int FTPListCommand { get; set; }
+        /// <summary>
+        /// A FluentFTP FtpParser value; 0 is Auto.
+        /// </summary>
+        public int FTPListParser { get; set; }
+        /// <summary>
+        /// 0 Auto, 1 PASV, 2 PORT.
+        /// </summary>
+        public int FTPDataTransferMode { get; set; }
+        /// <summary>
+        /// A code page; 0 is automatic.
+        /// </summary>
+        public int FTPCharset { get; set; }
+        public List<SFTPKeyFile> SFTPKeyFiles { get; set; }
+        /// <summary>
+        /// The local bookmarks under the name the option pages use; stored as LocalBookMark.
+        /// </summary>
+        [JsonIgnore]
+        public List<BookMark> BookMarks => LocalBookMark;
+        /// <summary>
+        /// The file-exists rules under the name the option pages use, indexed by TargetType;
+        /// stored as TransferRules.
+        /// </summary>
+        [JsonIgnore]
+        public TargetExistRule[] TargetExistRules => TransferRules;
 
         /// <summary>
         /// Only fills what is missing, so running it again keeps loaded values and adds no
@@ -81,6 +121,10 @@ namespace FTPRushCore.Settings
             if (ProxyServers == null)
             {
                 ProxyServers = new List<Proxy>();
+            }
+            if (SFTPKeyFiles == null)
+            {
+                SFTPKeyFiles = new List<SFTPKeyFile>();
             }
             if (FileFilters == null)
             {

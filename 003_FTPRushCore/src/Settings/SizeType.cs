@@ -8,6 +8,9 @@ namespace FTPRushCore.Settings
     {
         Byte,
         Decimal,
-        Binary
+        Binary,
+        Bytes = Byte,
+        SpacedDecimal = Decimal,
+        SpacedBinary = Binary
     }
 }

@@ -11,6 +11,9 @@ namespace FTPRushCore.ViewModels
         ByName,
         BySize,
         ByDate,
-        ByType
+        ByType,
+        FileName = ByName,
+        FileSize = BySize,
+        FileDate = ByDate
     }
 }

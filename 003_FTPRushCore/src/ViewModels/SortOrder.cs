@@ -8,6 +8,8 @@ namespace FTPRushCore.ViewModels
     public enum SortOrder
     {
         Ascending,
-        Descending
+        Descending,
+        Asc = Ascending,
+        Desc = Descending
     }
 }

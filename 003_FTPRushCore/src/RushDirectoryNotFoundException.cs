@@ -1,0 +1,11 @@
+using System;
+
+namespace FTPRushCore
+{
+    /// <summary>
+    /// Thrown when a folder to list does not exist on the server.
+    /// </summary>
+    public class RushDirectoryNotFoundException : Exception
+    {
+    }
+}
