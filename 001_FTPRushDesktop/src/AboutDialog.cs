@@ -1,7 +1,7 @@
 using Eto.Drawing;
 using Eto.Forms;
 using FTPRushCore;
-using FTPRushCore.Rush;
+using static FTPRushCore.Rush;
 using FTPRushCore.Settings;
 using System;
 using System.Timers;
@@ -91,7 +91,6 @@ namespace FTPRushDesktop
                 Height = 32,
                 Width = 98,
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
 
             displayOkButton.Click += (s, e) =>

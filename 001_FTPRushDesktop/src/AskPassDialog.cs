@@ -81,7 +81,6 @@ namespace FTPRushDesktop
                 Width = 98,
                 Image = ImageManager.Yes,
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
 
             var CancelButton = new Button
@@ -92,7 +91,6 @@ namespace FTPRushDesktop
                 Width = 98,
                 Image = ImageManager.No,
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
 
             OKButton.Click += (sender, args) => OK();

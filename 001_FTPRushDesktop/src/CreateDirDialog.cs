@@ -37,11 +37,9 @@ namespace FTPRushDesktop
             Button btnOK = new Button { Text = Options.Lang[L.OK], Height = 30 };
             btnOK.Image = Bitmap.FromResource("FTPRushDesktop.Images.yes.png").WithSize(24, 24);
             btnOK.BackgroundColor = Colors.Transparent;
-            btnOK.Flat = false;
             Button btnCancel = new Button { Text = Options.Lang[L.Cancel], Height = 30 };
             btnCancel.Image = Bitmap.FromResource("FTPRushDesktop.Images.no.png").WithSize(24, 24);
             btnCancel.BackgroundColor = Colors.Transparent;
-            btnCancel.Flat = false;
             btnOK.Click += (b, e) =>
             {
                 ResultOK = true;

@@ -1,6 +1,6 @@
 using Eto.Drawing;
 using Eto.Forms;
-using FTPRushCore.Rush;
+using static FTPRushCore.Rush;
 using FTPRushCore.Settings;
 using FTPRushDesktop.Controls;
 using System.ComponentModel;
@@ -49,15 +49,15 @@ namespace FTPRushDesktop
 
 			dl.AddRow(gridView);
 
-			var addDirButton = new Button { Text = Options.Lang[L.BUTTON_ADD], Height = 30, BackgroundColor = Colors.Transparent, Flat = false };
-			var removeDirButton = new Button { Text = Options.Lang[L.BUTTON_REMOVE], Height = 30, BackgroundColor = Colors.Transparent, Flat = false };
+			var addDirButton = new Button { Text = Options.Lang[L.BUTTON_ADD], Height = 30, BackgroundColor = Colors.Transparent };
+			var removeDirButton = new Button { Text = Options.Lang[L.BUTTON_REMOVE], Height = 30, BackgroundColor = Colors.Transparent };
 			
 			addDirButton.Click += (sender, args) =>
 			{
 				var selectFolderDialog = new SelectFolderDialog();
 				if (selectFolderDialog.ShowDialog(this) == DialogResult.Ok)
 				{
-					bookMarks.Add(selectFolderDialog.Extra);
+					bookMarks.Add(selectFolderDialog.Directory);
 					// Reassigning DataStore makes the grid redraw from the edited list.
 					gridView.DataStore = bookMarks;
 				}
@@ -78,8 +78,8 @@ namespace FTPRushDesktop
 
 			dl.AddSeparateRow(new Line());
 
-			var okButton = new Button { Text = Options.Lang[L.OK], Image = ImageManager.Yes, Height = 30, BackgroundColor = Colors.Transparent, Flat = false };
-			var cancelButton = new Button { Text = Options.Lang[L.CANCEL], Image = ImageManager.No, Height = 30, BackgroundColor = Colors.Transparent, Flat = false };
+			var okButton = new Button { Text = Options.Lang[L.OK], Image = ImageManager.Yes, Height = 30, BackgroundColor = Colors.Transparent };
+			var cancelButton = new Button { Text = Options.Lang[L.CANCEL], Image = ImageManager.No, Height = 30, BackgroundColor = Colors.Transparent };
 			
 			okButton.Click += (sender, args) =>
 			{

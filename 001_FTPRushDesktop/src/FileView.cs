@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using FTPRushDesktop.Transfer;
 using FTPRushCore.Transfer;
 using FTPRushDesktop.Settings;
 using FTPRushDesktop.Settings.OptionDialog;
@@ -833,12 +832,12 @@ namespace FTPRushDesktop
 
 			//按钮区域
 			
-			this._connectButton = new Button { ToolTip = Options.Lang[L.L67_Connect], Image = Bitmap.FromResource("FTPRushDesktop.Images.reconnect.png").WithSize(_buttonSize,_buttonSize), Width = 32, Height = 32, BackgroundColor= Colors.Transparent,Flat=false};
-			this._cancelButton = new Button { ToolTip = Options.Lang[L.L69_Cancel], Image = Bitmap.FromResource("FTPRushDesktop.Images.cancel.png").WithSize(_buttonSize,_buttonSize), Width = 32, Height = 32, BackgroundColor= Colors.Transparent,Flat=false };
-			this._bookMarkButton = new Button { ToolTip = Options.Lang[L.L63_Bookmarks], Image = Bitmap.FromResource("FTPRushDesktop.Images.home.png").WithSize(_buttonSize,_buttonSize), Width = 32, Height = 32, BackgroundColor= Colors.Transparent,Flat=false };
-			_upButton = new Button { ToolTip = Options.Lang[L.L64_Updir], Image = Bitmap.FromResource("FTPRushDesktop.Images.up.png").WithSize(_buttonSize,_buttonSize), Width = 32, Height = 32, BackgroundColor= Colors.Transparent,Flat=false };
-			_refreshButton = new Button { ToolTip = Options.Lang[L.L65_Refresh], Image = Bitmap.FromResource("FTPRushDesktop.Images.refresh.png").WithSize(_buttonSize,_buttonSize), Width = 32, Height = 32, BackgroundColor= Colors.Transparent,Flat=false };
-			this._switchButton = new Button { ToolTip = Options.Lang[L.L61_Switch], Image = Bitmap.FromResource("FTPRushDesktop.Images.tolocal.png").WithSize(_buttonSize,_buttonSize), Width = 32, Height = 32, BackgroundColor = Colors.Transparent,Flat=false };
+			this._connectButton = new Button { ToolTip = Options.Lang[L.L67_Connect], Image = Bitmap.FromResource("FTPRushDesktop.Images.reconnect.png").WithSize(_buttonSize,_buttonSize), Width = 32, Height = 32, BackgroundColor= Colors.Transparent };
+			this._cancelButton = new Button { ToolTip = Options.Lang[L.L69_Cancel], Image = Bitmap.FromResource("FTPRushDesktop.Images.cancel.png").WithSize(_buttonSize,_buttonSize), Width = 32, Height = 32, BackgroundColor= Colors.Transparent };
+			this._bookMarkButton = new Button { ToolTip = Options.Lang[L.L63_Bookmarks], Image = Bitmap.FromResource("FTPRushDesktop.Images.home.png").WithSize(_buttonSize,_buttonSize), Width = 32, Height = 32, BackgroundColor= Colors.Transparent };
+			_upButton = new Button { ToolTip = Options.Lang[L.L64_Updir], Image = Bitmap.FromResource("FTPRushDesktop.Images.up.png").WithSize(_buttonSize,_buttonSize), Width = 32, Height = 32, BackgroundColor= Colors.Transparent };
+			_refreshButton = new Button { ToolTip = Options.Lang[L.L65_Refresh], Image = Bitmap.FromResource("FTPRushDesktop.Images.refresh.png").WithSize(_buttonSize,_buttonSize), Width = 32, Height = 32, BackgroundColor= Colors.Transparent };
+			this._switchButton = new Button { ToolTip = Options.Lang[L.L61_Switch], Image = Bitmap.FromResource("FTPRushDesktop.Images.tolocal.png").WithSize(_buttonSize,_buttonSize), Width = 32, Height = 32, BackgroundColor = Colors.Transparent };
 			this._switchButton.Click += delegate (object sender, EventArgs obj) {
 				Switch();
 			};

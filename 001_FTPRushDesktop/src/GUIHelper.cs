@@ -4,7 +4,6 @@ using FTPRushCore;
 using FTPRushCore.Models;
 using Eto.Drawing;
 using Eto.Forms;
-using Eto.Serialization.Xaml;
 
 namespace FTPRushDesktop
 {
@@ -61,6 +60,24 @@ namespace FTPRushDesktop
             ret.Always = dlg.AlwaysAction;
             ret.TaskExist = dlg.ExistAction;
             return ret;
+        }
+
+        /// <summary>
+        /// Shows AskPassDialog on the UI thread; a cancelled prompt gives null user and password.
+        /// </summary>
+        public Task<Tuple<string, string>> AskPassWord(Server server)
+        {
+            return Application.Instance.InvokeAsync(() =>
+            {
+                AskPassDialog dlg = new AskPassDialog(server);
+                dlg.ShowModal(Application.Instance.MainForm);
+                return Tuple.Create(dlg.UserName, dlg.PassWord);
+            });
+        }
+
+        public void ReportError(string msg)
+        {
+            Application.Instance.AsyncInvoke(() => MessageBox.Show(Application.Instance.MainForm, msg, MessageBoxType.Error));
         }
     }
 }

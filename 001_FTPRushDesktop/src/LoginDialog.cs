@@ -1,7 +1,6 @@
 using System;
 using Eto.Drawing;
 using Eto.Forms;
-using Eto.Serialization.Xaml;
 
 namespace FTPRushDesktop
 {

@@ -11,7 +11,6 @@ using System.Timers;
 using Eto.Drawing;
 using Eto.Forms;
 using FTPRushCore;
-using FTPRushCore.Actions;
 using FTPRushCore.Models;
 using FTPRushCore.Protocol;
 using FTPRushCore.Scripts;
@@ -55,7 +54,7 @@ namespace FTPRushDesktop
         private Drawable _toolbar;
         public DocumentControl tabControl;
         private System.Timers.Timer _updateTimer;
-        private DateTime _startTime;
+        internal static DateTime _startTime;
         private string _lastLogMsg;
 
         private ButtonMenuItem _closeTabCommand,
@@ -66,6 +65,8 @@ namespace FTPRushDesktop
 
         private ContextMenu _reconnectMenu;
 
+
+        public MainForm() : this(null) { }
 
         public MainForm(string args)
         {
@@ -346,30 +347,22 @@ namespace FTPRushDesktop
                     mView.GetSecondView().GetRemoteViewModel().IsConnected)
                 {
                     page.Image = ImageManager.GetImage(mView.GetFirstView().GetRemoteViewModel().Server);
-                    page.Image2 = ImageManager.GetImage(mView.GetSecondView().GetRemoteViewModel().Server);
-                    page.Text = mView.GetFirstView().GetRemoteViewModel().Server.DisplayText;
-                    page.Text2 = mView.GetSecondView().GetRemoteViewModel().Server.DisplayText;
+                    page.Text = mView.GetFirstView().GetRemoteViewModel().Server.DisplayText + " ⇄ " + mView.GetSecondView().GetRemoteViewModel().Server.DisplayText;
                 }
                 else if (mView.GetFirstView().GetRemoteViewModel().IsConnected)
                 {
                     page.Image = ImageManager.GetImage(mView.GetFirstView().GetRemoteViewModel().Server);
                     page.Text = mView.GetFirstView().GetRemoteViewModel().Server.DisplayText;
-                    page.Image2 = null;
-                    page.Text2 = string.Empty;
                 }
                 else if (mView.GetSecondView().GetRemoteViewModel().IsConnected)
                 {
                     page.Image = ImageManager.GetImage(mView.GetSecondView().GetRemoteViewModel().Server);
                     page.Text = mView.GetSecondView().GetRemoteViewModel().Server.DisplayText;
-                    page.Image2 = null;
-                    page.Text2 = string.Empty;
                 }
                 else
                 {
                     page.Text = Options.Lang[L.NotConnect];
                     page.Image = Eto.Drawing.Bitmap.FromResource("FTPRushDesktop.Images.not_connect.png");
-                    page.Image2 = null;
-                    page.Text2 = string.Empty;
                 }
             }
         }
@@ -502,9 +495,8 @@ namespace FTPRushDesktop
 
             tabControl = new DocumentControl();
             tabControl.PageClosed += TabControl_PageClosed;
-            tabControl.PageDoubleClicked += TabControl_PageDoubleClicked;
-            tabControl.AddPageClicked += OnNewTabClick;
-            tabControl.TabMenu = CreateTabMenu();
+            tabControl.MouseDoubleClick += TabControl_PageDoubleClicked;
+            tabControl.ContextMenu = CreateTabMenu();
             tabControl.SelectedIndexChanged += TabControl_SelectedIndexChanged;
 
             splitter1.Panel1 = tabControl;
@@ -631,7 +623,7 @@ namespace FTPRushDesktop
                 Width = 32,
                 Height = 32,
                 BackgroundColor = Colors.Transparent,
-                Flat = true,
+                Style = "flat",
             };
             _siteButton.Click += OnSiteManagerClick;
             _optionButton = new Button
@@ -641,7 +633,7 @@ namespace FTPRushDesktop
                 Width = 32,
                 Height = 32,
                 BackgroundColor = Colors.Transparent,
-                Flat = true,
+                Style = "flat",
             };
             _optionButton.Click += OnSettingClick;
             _refreshButton = new Button
@@ -651,7 +643,7 @@ namespace FTPRushDesktop
                 Width = 32,
                 Height = 32,
                 BackgroundColor = Colors.Transparent,
-                Flat = true,
+                Style = "flat",
             };
             _refreshButton.Click += OnRefreshClick;
 
@@ -662,7 +654,7 @@ namespace FTPRushDesktop
                 Width = 32,
                 Height = 32,
                 BackgroundColor = Colors.Transparent,
-                Flat = true,
+                Style = "flat",
             };
             _logButton.Click += OnLogViewClick;
             _logButton.Checked = DesktopOptions.DesktopSettings.ShowLogWindow;
@@ -674,7 +666,7 @@ namespace FTPRushDesktop
                 Width = 32,
                 Height = 32,
                 BackgroundColor = Colors.Transparent,
-                Flat = true,
+                Style = "flat",
             };
             _transferButton.Click += OnTransferViewClick;
             _transferButton.Checked = DesktopOptions.DesktopSettings.ShowTransferWindow;
@@ -686,7 +678,7 @@ namespace FTPRushDesktop
                 Width = 32,
                 Height = 32,
                 BackgroundColor = Colors.Transparent,
-                Flat = true,
+                Style = "flat",
             };
             _terminalButton.Click += OnTerminalClick;
             _connectButton = new Button
@@ -696,7 +688,7 @@ namespace FTPRushDesktop
                 Width = _controlHeight,
                 Height = _controlHeight,
                 BackgroundColor = Colors.Transparent,
-                Flat = true,
+                Style = "flat",
             };
 
             _triangleButton = new Button
@@ -706,7 +698,7 @@ namespace FTPRushDesktop
                 Width = 16,
                 Height = _controlHeight,
                 BackgroundColor = Colors.Transparent,
-                Flat = true,
+                Style = "flat",
             };
             _hostText.KeyDown += QuickConnect_KeyDown;
             _userText.KeyDown += QuickConnect_KeyDown;
@@ -1029,14 +1021,15 @@ namespace FTPRushDesktop
         /// Double-clicking a tab opens the site manager with the server of the clicked half
         /// preselected: index 0 is the first view and index 1 the second.
         /// </summary>
-        private async void TabControl_PageDoubleClicked(object sender, DocumentPageEventArgs e)
+        private async void TabControl_PageDoubleClicked(object sender, MouseEventArgs e)
         {
             SiteManagerDialog siteManagerDialog = new SiteManagerDialog();
-            if (e.Index == 1)
+            var index = GetActiveMiddleView().GetActiveView() == GetActiveMiddleView().GetFirstView() ? 0 : 1;
+            if (index == 1)
             {
                 siteManagerDialog.SelectServer(GetActiveMiddleView().GetSecondView().GetRemoteViewModel().Server);
             }
-            else if (e.Index == 0)
+            else if (index == 0)
             {
                 siteManagerDialog.SelectServer(GetActiveMiddleView().GetFirstView().GetRemoteViewModel().Server);
             }
@@ -1150,7 +1143,9 @@ namespace FTPRushDesktop
 
                 if (Rush.DeviceOS == DeviceOS.Windows)
                 {
-                    _textArea.Buffer.Add(logText, logColor);
+                    int s = _textArea.Text.Length;
+                    _textArea.Append(logText, true);
+                    _textArea.Buffer.SetForeground(new Eto.Forms.Range<int>(s, _textArea.Text.Length - 1), logColor);
                 }
                 else
                 {
@@ -1390,7 +1385,7 @@ namespace FTPRushDesktop
             mView.ConnectEvent += OnConnectEvent;
             tabControl.Pages.Add(new DocumentPage()
             {
-                Text = Options.Lang[L.NotConnect],Image= Eto.Drawing.Bitmap.FromResource("FTPRushDesktop.Images.not_connect.png"), Content = mView,ImageCenter=Eto.Drawing.Bitmap.FromResource("FTPRushDesktop.Images.transferfile.png")
+                Text = Options.Lang[L.NotConnect],Image= Eto.Drawing.Bitmap.FromResource("FTPRushDesktop.Images.not_connect.png"), Content = mView
             });
        
             if (tabControl.Pages.Count > 1)
@@ -1426,7 +1421,7 @@ namespace FTPRushDesktop
         private void ReConnect()
         {
             _reconnectMenu = new ContextMenu();
-            foreach (var siteNameFull in Options.Setting.LastConnectServerNameList.Reverse())
+            foreach (var siteNameFull in Options.Setting.LastConnectServerNameList.AsEnumerable().Reverse())
             {
                 var siteItem = SiteManager.SiteSetting.GetSiteByFullName(siteNameFull);
                 if (siteItem != null && siteItem.Server != null)
@@ -1458,7 +1453,9 @@ namespace FTPRushDesktop
                 return;
             }
 
-            tabControl.ClosePage(index);
+            var page = tabControl.Pages[index];
+            tabControl.Pages.RemoveAt(index);
+            TabControl_PageClosed(tabControl, new DocumentPageEventArgs(page));
             tabControl.Invalidate();
         }
 
@@ -1505,9 +1502,9 @@ namespace FTPRushDesktop
             _reconnectCommand.Click += (s, e) => { ReConnect(); };
             // Validation refreshes the command states whenever the menu is about to show.
             _reconnectCommand.Validate += Menu_Command_Validate;
-            var importSiteCommand = new Command() {MenuText = Options.Lang[L.ImportSite]};
+            var importSiteCommand = new Command() {MenuText = Options.Lang[L.Import]};
             importSiteCommand.Executed += (sender, e) => { _bottomView.GetQueuedFileView().ImportQueue(); };
-            var importCommand = new Command() {MenuText = Options.Lang[L.Import], Shortcut = Application.Instance.CommonModifier | Keys.I};
+            var importCommand = new Command() {MenuText = Options.Lang[L.ImportSite], Shortcut = Application.Instance.CommonModifier | Keys.I};
             importCommand.Executed += (sender, e) =>
             {
                 OpenFileDialog openFileDialog = new OpenFileDialog();
@@ -1546,9 +1543,9 @@ namespace FTPRushDesktop
             _deleteCommand.Click += (s, e) => { GetActiveView().DeleteSelected(); };
             _commandCommand.Text = Options.Lang[L.Command];
             _commandCommand.Click += (s, e) => { GetActiveView().EnterCommand(); };
-            var exportSiteCommand = new Command() {MenuText = Options.Lang[L.ExportSite]};
+            var exportSiteCommand = new Command() {MenuText = Options.Lang[L.Export]};
             exportSiteCommand.Executed += (sender, e) => { _bottomView.GetQueuedFileView().ExportQueue(); };
-            var exportQueueCommand = new Command() {MenuText = Options.Lang[L.Export], Shortcut = Application.Instance.CommonModifier | Keys.E};
+            var exportQueueCommand = new Command() {MenuText = Options.Lang[L.ExportSite], Shortcut = Application.Instance.CommonModifier | Keys.E};
             exportQueueCommand.Executed += (sender, e) =>
             {
                 SaveFileDialog openFileDialog = new SaveFileDialog();
@@ -1587,17 +1584,7 @@ namespace FTPRushDesktop
             var Command_About = new Command {MenuText = Options.Lang[L.AboutUs]};
             Command_About.Executed += (sender, e) =>
             {
-// create about dialog
-                var aboutDialog = new AboutDialog();
-                aboutDialog.Title = "FTP Rush";
-                aboutDialog.ProgramName = "FTP Rush";
-                aboutDialog.Version = Rush.GetFTPRushVersion();
-                aboutDialog.Copyright = "Copyright © 2003 - 2021 jalsabex.com All Rights Reserved";
-                aboutDialog.Developers = new[] {"Example Developer Team", "", "", "Translators:", "German - Jane Roe", "", "", "Bug reporters:", "reporter_one", "reporter_two", "reporter_three"};
-                aboutDialog.Logo = Eto.Drawing.Icon.FromResource("FTPRushDesktop.Images.logo.ico");
-                aboutDialog.WebsiteLabel = "Homepage";
-                aboutDialog.Website = new Uri("https://www.jalsabex.com");
-                aboutDialog.ShowDialog(Eto.Forms.Application.Instance.MainForm);
+                new AboutDialog().ShowModal(this);
             };
             var settingCommand = new Command()
                 {MenuText = Options.Lang[L.Option], Image = Bitmap.FromResource("FTPRushDesktop.Images.setting.png"), Shortcut = Application.Instance.CommonModifier | Keys.O};
@@ -2178,7 +2165,7 @@ namespace FTPRushDesktop
             if (Rush.DeviceOS == DeviceOS.Mac && _reconnectCommand.Enabled)
             {
                 _reconnectCommand.Items.Clear();
-                foreach (var siteNameFull in Options.Setting.LastConnectServerNameList.Reverse())
+                foreach (var siteNameFull in Options.Setting.LastConnectServerNameList.AsEnumerable().Reverse())
                 {
                     var siteItem = SiteManager.SiteSetting.GetSiteByFullName(siteNameFull);
                     if (siteItem != null && siteItem.Server != null)

@@ -142,7 +142,6 @@ namespace FTPRushDesktop
                 Width = 98,
                 Image = ImageManager.Yes,
                 BackgroundColor = Colors.Transparent,
-                Flat = false
 
             };
 
@@ -154,7 +153,6 @@ namespace FTPRushDesktop
                 Width = 98,
                 Image = ImageManager.No,
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
 
             ok.Click += (b, e) =>

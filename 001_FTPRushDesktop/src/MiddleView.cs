@@ -2,7 +2,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using FTPRushCore;
 using FTPRushCore.Models;
-using FTPRushDesktop.ViewModels;
 using System;
 using System.Threading.Tasks;
 

@@ -37,7 +37,6 @@ namespace FTPRushDesktop
                 Height = 30,
                 Image = Bitmap.FromResource("FTPRushDesktop.Images.yes.png").WithSize(24, 24),
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
             Button cancel = new Button
             {
@@ -45,7 +44,6 @@ namespace FTPRushDesktop
                 Height = 30,
                 Image = Bitmap.FromResource("FTPRushDesktop.Images.no.png").WithSize(24, 24),
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
             ok.Click += (object b, System.EventArgs e) =>
             {

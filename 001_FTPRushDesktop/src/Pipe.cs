@@ -4,7 +4,6 @@ using System.IO.Pipes;
 using System.Security.Principal;
 using System.Threading;
 using FTPRushCore;
-using FTPRushCore.Events;
 
 namespace FTPRushDesktop
 {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Eto.Forms;
 using Eto.Drawing;
+using FTPRushCore;
 using FTPRushCore.Settings;
 using Mono.CSharp;
 using System.Reflection;

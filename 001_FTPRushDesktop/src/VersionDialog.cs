@@ -1,5 +1,6 @@
 using Eto.Drawing;
 using Eto.Forms;
+using FTPRushCore;
 using FTPRushCore.Settings;
 
 namespace FTPRushDesktop

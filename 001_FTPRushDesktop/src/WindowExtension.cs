@@ -17,7 +17,7 @@ namespace FTPRushDesktop
                 {
                     var x = (window.Screen.Bounds.Width - width) / 2;
                     var y = (window.Screen.Bounds.Height - height) / 2;
-                    window.Location = new Point(x, y);
+                    window.Location = new Point((int)x, (int)y);
                 }
             }
         }

@@ -1,4 +1,3 @@
-using FTPRushCore.Decode;
 
 namespace FTPRushDesktop.Settings.OptionDialog
 {

@@ -2,11 +2,9 @@ using System;
 using Eto.Forms;
 using Eto.Drawing;
 using FTPRushCore;
-using FTPRushCore.Decode;
 using Newtonsoft.Json;
 using FTPRushDesktop.Settings;
 using FTPRushDesktop.Controls;
-using FTPRushCore.Controls;
 using FTPRushCore.Settings;
 
 namespace FTPRushDesktop.Settings.OptionDialog
@@ -131,7 +129,6 @@ namespace FTPRushDesktop.Settings.OptionDialog
                 Width = BUTTON_WIDTH,
                 Image = Bitmap.FromResource("FTPRushDesktop.Images.save.png").WithSize(24,24),
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
 
             var cancel = new Button
@@ -141,7 +138,6 @@ namespace FTPRushDesktop.Settings.OptionDialog
                 Width = BUTTON_WIDTH,
                 Image = Bitmap.FromResource("FTPRushDesktop.Images.no.png").WithSize(24,24),
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
             cancel.Click += (object b, EventArgs e) =>
             {

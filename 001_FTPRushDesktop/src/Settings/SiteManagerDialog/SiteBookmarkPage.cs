@@ -218,7 +218,7 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                 }
             };
 
-            Layout.BeginVertical(size: new Size(0, 0), yscale: true);
+            Layout.BeginVertical(spacing: new Size(0, 0), yscale: true);
             Layout.AddSeparateRow(labelBookMark, null, tb);
             Layout.Add(grid, yscale: true);
             Layout.EndBeginVertical();

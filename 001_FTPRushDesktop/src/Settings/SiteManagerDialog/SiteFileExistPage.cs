@@ -41,68 +41,68 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
             // cast straight to and from TargetExist when loading and saving.
             this.smallDrop_fromlocal = new DropDown() { Height = SiteManagerDialog.CONTROL_HEIGHT };
             this.smallDrop_fromlocal.Items.Add(Lang[L.VC_NoMatter]);
-            this.smallDrop_fromlocal.Items.Add(Lang[L.VC_SizeDismatch]);
-            this.smallDrop_fromlocal.Items.Add(Lang[L.VC_CoverAll]);
-            this.smallDrop_fromlocal.Items.Add(Lang[L.VC_AppendTail]);
             this.smallDrop_fromlocal.Items.Add(Lang[L.VC_ResumeTranfer]);
+            this.smallDrop_fromlocal.Items.Add(Lang[L.VC_CoverAll]);
+            this.smallDrop_fromlocal.Items.Add(Lang[L.RENAME]);
+            this.smallDrop_fromlocal.Items.Add(Lang[L.UNTIL_DATE_IS_SAME]);
 
             // Same item order as the other dropdowns; a changed or extra item shifts every stored
             // rule by index.
             this.sameDrop_fromlocal = new DropDown() { Height = SiteManagerDialog.CONTROL_HEIGHT };
             this.sameDrop_fromlocal.Items.Add(Lang[L.VC_NoMatter]);
-            this.sameDrop_fromlocal.Items.Add(Lang[L.VC_SizeDismatch]);
-            this.sameDrop_fromlocal.Items.Add(Lang[L.VC_CoverAll]);
-            this.sameDrop_fromlocal.Items.Add(Lang[L.VC_AppendTail]);
             this.sameDrop_fromlocal.Items.Add(Lang[L.VC_ResumeTranfer]);
+            this.sameDrop_fromlocal.Items.Add(Lang[L.VC_CoverAll]);
+            this.sameDrop_fromlocal.Items.Add(Lang[L.RENAME]);
+            this.sameDrop_fromlocal.Items.Add(Lang[L.UNTIL_DATE_IS_SAME]);
 
             this.largeDrop_fromlocal = new DropDown() { Height = SiteManagerDialog.CONTROL_HEIGHT };
             this.largeDrop_fromlocal.Items.Add(Lang[L.VC_NoMatter]);
-            this.largeDrop_fromlocal.Items.Add(Lang[L.VC_SizeDismatch]);
-            this.largeDrop_fromlocal.Items.Add(Lang[L.VC_CoverAll]);
-            this.largeDrop_fromlocal.Items.Add(Lang[L.VC_AppendTail]);
             this.largeDrop_fromlocal.Items.Add(Lang[L.VC_ResumeTranfer]);
+            this.largeDrop_fromlocal.Items.Add(Lang[L.VC_CoverAll]);
+            this.largeDrop_fromlocal.Items.Add(Lang[L.RENAME]);
+            this.largeDrop_fromlocal.Items.Add(Lang[L.UNTIL_DATE_IS_SAME]);
 
             this.smallDrop_tolocal = new DropDown() { Height = SiteManagerDialog.CONTROL_HEIGHT };
             this.smallDrop_tolocal.Items.Add(Lang[L.VC_NoMatter]);
-            this.smallDrop_tolocal.Items.Add(Lang[L.VC_SizeDismatch]);
-            this.smallDrop_tolocal.Items.Add(Lang[L.VC_CoverAll]);
-            this.smallDrop_tolocal.Items.Add(Lang[L.VC_AppendTail]);
             this.smallDrop_tolocal.Items.Add(Lang[L.VC_ResumeTranfer]);
+            this.smallDrop_tolocal.Items.Add(Lang[L.VC_CoverAll]);
+            this.smallDrop_tolocal.Items.Add(Lang[L.RENAME]);
+            this.smallDrop_tolocal.Items.Add(Lang[L.UNTIL_DATE_IS_SAME]);
 
             this.sameDrop_tolocal = new DropDown() { Height = SiteManagerDialog.CONTROL_HEIGHT };
             this.sameDrop_tolocal.Items.Add(Lang[L.VC_NoMatter]);
-            this.sameDrop_tolocal.Items.Add(Lang[L.VC_SizeDismatch]);
-            this.sameDrop_tolocal.Items.Add(Lang[L.VC_CoverAll]);
-            this.sameDrop_tolocal.Items.Add(Lang[L.VC_AppendTail]);
             this.sameDrop_tolocal.Items.Add(Lang[L.VC_ResumeTranfer]);
+            this.sameDrop_tolocal.Items.Add(Lang[L.VC_CoverAll]);
+            this.sameDrop_tolocal.Items.Add(Lang[L.RENAME]);
+            this.sameDrop_tolocal.Items.Add(Lang[L.UNTIL_DATE_IS_SAME]);
 
             this.largeDrop_tolocal = new DropDown() { Height = SiteManagerDialog.CONTROL_HEIGHT };
             this.largeDrop_tolocal.Items.Add(Lang[L.VC_NoMatter]);
-            this.largeDrop_tolocal.Items.Add(Lang[L.VC_SizeDismatch]);
-            this.largeDrop_tolocal.Items.Add(Lang[L.VC_CoverAll]);
-            this.largeDrop_tolocal.Items.Add(Lang[L.VC_AppendTail]);
             this.largeDrop_tolocal.Items.Add(Lang[L.VC_ResumeTranfer]);
+            this.largeDrop_tolocal.Items.Add(Lang[L.VC_CoverAll]);
+            this.largeDrop_tolocal.Items.Add(Lang[L.RENAME]);
+            this.largeDrop_tolocal.Items.Add(Lang[L.UNTIL_DATE_IS_SAME]);
 
             this.smallDrop_fromServer = new DropDown() { Height = SiteManagerDialog.CONTROL_HEIGHT };
             this.smallDrop_fromServer.Items.Add(Lang[L.VC_NoMatter]);
-            this.smallDrop_fromServer.Items.Add(Lang[L.VC_SizeDismatch]);
-            this.smallDrop_fromServer.Items.Add(Lang[L.VC_CoverAll]);
-            this.smallDrop_fromServer.Items.Add(Lang[L.VC_AppendTail]);
             this.smallDrop_fromServer.Items.Add(Lang[L.VC_ResumeTranfer]);
+            this.smallDrop_fromServer.Items.Add(Lang[L.VC_CoverAll]);
+            this.smallDrop_fromServer.Items.Add(Lang[L.RENAME]);
+            this.smallDrop_fromServer.Items.Add(Lang[L.UNTIL_DATE_IS_SAME]);
 
             this.sameDrop_fromServer = new DropDown() { Height = SiteManagerDialog.CONTROL_HEIGHT };
             this.sameDrop_fromServer.Items.Add(Lang[L.VC_NoMatter]);
-            this.sameDrop_fromServer.Items.Add(Lang[L.VC_SizeDismatch]);
-            this.sameDrop_fromServer.Items.Add(Lang[L.VC_CoverAll]);
-            this.sameDrop_fromServer.Items.Add(Lang[L.VC_AppendTail]);
             this.sameDrop_fromServer.Items.Add(Lang[L.VC_ResumeTranfer]);
+            this.sameDrop_fromServer.Items.Add(Lang[L.VC_CoverAll]);
+            this.sameDrop_fromServer.Items.Add(Lang[L.RENAME]);
+            this.sameDrop_fromServer.Items.Add(Lang[L.UNTIL_DATE_IS_SAME]);
 
             this.largeDrop_fromServer = new DropDown() { Height = SiteManagerDialog.CONTROL_HEIGHT };
             this.largeDrop_fromServer.Items.Add(Lang[L.VC_NoMatter]);
-            this.largeDrop_fromServer.Items.Add(Lang[L.VC_SizeDismatch]);
-            this.largeDrop_fromServer.Items.Add(Lang[L.VC_CoverAll]);
-            this.largeDrop_fromServer.Items.Add(Lang[L.VC_AppendTail]);
             this.largeDrop_fromServer.Items.Add(Lang[L.VC_ResumeTranfer]);
+            this.largeDrop_fromServer.Items.Add(Lang[L.VC_CoverAll]);
+            this.largeDrop_fromServer.Items.Add(Lang[L.RENAME]);
+            this.largeDrop_fromServer.Items.Add(Lang[L.UNTIL_DATE_IS_SAME]);
             #endregion
 
             // The checkbox comes first so it sits above the three groups it enables.

@@ -21,6 +21,56 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
         private GridView gridView;
         private List<RushFileFilter> _rushFileFilters { get; set; }
 
+        /// <summary>
+        /// The page edits a copy of the site's filters, which Save hands over.
+        /// </summary>
+        public SiteFileFilterPage(Server server) : base(server)
+        {
+            this.checkBox = new CheckBox() { Text = Lang[L.INCLUDE_GLOBAL_FILTER], Checked = server?.IncludeGlobalFileFilter ?? true };
+            this._rushFileFilters = new List<RushFileFilter>(server?.FileFilters ?? new List<RushFileFilter>());
+
+            this.gridView = new GridView();
+            this.gridView.Columns.Add(new GridColumn { HeaderText = Lang[L.FilterMask], DataCell = new TextBoxCell("Mask"), Width = 230 });
+            var paintCell = new DrawableCell();
+            paintCell.Paint += ColorCell_Paint;
+            this.gridView.Columns.Add(new GridColumn { HeaderText = Lang[L.Color], DataCell = paintCell, Width = 230 });
+            this.gridView.DataStore = this._rushFileFilters;
+            this.gridView.MouseDoubleClick += GridView_MouseDoubleClick;
+
+            var buttons = new StackLayout
+            {
+                Orientation = Orientation.Horizontal,
+                Items =
+                {
+                    NewButton("button_add.png", L.Add, AddButton_Click),
+                    NewButton("button_edit.png", L.Edit, EditButton_Click),
+                    NewButton("button_delete.png", L.Remove, RemoveButton_Click),
+                    NewButton("button_up.png", L.Move_Up, MoveUpButton_Click),
+                    NewButton("button_down.png", L.Move_Down, MoveDownButton_Click)
+                }
+            };
+
+            this.Layout.AddRow(this.checkBox);
+            this.Layout.BeginVertical(spacing: new Size(0, 0), yscale: true);
+            this.Layout.AddSeparateRow(new Label { Text = Lang[L.FileFilter] + ":", VerticalAlignment = VerticalAlignment.Center }, null, buttons);
+            this.Layout.Add(this.gridView, yscale: true);
+            this.Layout.EndVertical();
+        }
+
+        private static Button NewButton(string image, L toolTip, EventHandler<EventArgs> click)
+        {
+            var button = new Button
+            {
+                ToolTip = Lang[toolTip],
+                Image = Bitmap.FromResource("FTPRushDesktop.Images." + image).WithSize(24, 24),
+                Width = 30,
+                Height = 30,
+                BackgroundColor = Colors.Transparent
+            };
+            button.Click += click;
+            return button;
+        }
+
         public override void Save()
         {
             if (this.ServerItem != null)

@@ -98,8 +98,8 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
             var labels = new[] { labelHost, labelPort, labelUser, labelPass, labelProtocol, labelFTPEncrypt, labelLocalDir, labelRemoteDir, labelProxy, labelNotes };
             foreach (var label in labels)
             {
-                widestLabel = label.Font.MeasureString(label.Text).Ceiling().Width > widestLabel
-                    ? label.Font.MeasureString(label.Text).Ceiling().Width
+                widestLabel = Size.Ceiling(label.Font.MeasureString(label.Text)).Width > widestLabel
+                    ? Size.Ceiling(label.Font.MeasureString(label.Text)).Width
                     : widestLabel;
             }
 
@@ -273,8 +273,8 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                 comboFTPEncrypt.Visible = true;
                 comboFTPEncrypt.Items.Clear();
                 comboFTPEncrypt.Items.Add(new ListItem { Text = Options.Lang[L.PlainFTP] });
-                comboFTPEncrypt.Items.Add(new ListItem { Text = Options.Lang[L.ExplicitFtpOverTls] });
                 comboFTPEncrypt.Items.Add(new ListItem { Text = Options.Lang[L.ImplicitFtpOverTls] });
+                comboFTPEncrypt.Items.Add(new ListItem { Text = Options.Lang[L.ExplicitFtpOverTls] });
                 // Selection is set from the stored mode, not from the previous choice, so
                 // switching protocols away and back restores the saved mode.
                 comboFTPEncrypt.SelectedIndex = (int)ServerItem.FTPEnryptMode;

@@ -6,7 +6,6 @@ using FTPRushCore.Models;
 using FTPRushCore.Settings;
 
 using FTPRushDesktop.Controls;
-using FTPRushDesktop.ReworkSSH.ScpCommands;
 
 using System;
 using System.Collections.Generic;
@@ -142,7 +141,6 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                 Image = Bitmap.FromResource("FTPRushDesktop.Images.button_add.png").WithSize(24, 24),
                 ToolTip = Options.Lang[L.AddServer],
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
             buttonAdd.Click += (b, e) =>
             {
@@ -192,7 +190,6 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                 Image = Bitmap.FromResource("FTPRushDesktop.Images.button_add_folder.png").WithSize(24, 24),
                 ToolTip = Options.Lang[L.AddFolder],
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
             buttonAddFolder.Click += (b, e) =>
             {
@@ -237,7 +234,6 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                 ToolTip = Options.Lang[L.DeleteNode],
                 Image = Bitmap.FromResource("FTPRushDesktop.Images.button_delete.png").WithSize(24, 24),
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
             buttonDelete.Click += (b, e) =>
             {
@@ -267,7 +263,6 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                 ToolTip = Options.Lang[L.EditNode],
                 Image = Bitmap.FromResource("FTPRushDesktop.Images.button_edit.png").WithSize(24, 24),
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
             buttonEdit.Click += (b, e) =>
             {
@@ -292,7 +287,6 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                 ToolTip = Options.Lang[L.ImportSite],
                 Image = Bitmap.FromResource("FTPRushDesktop.Images.button_import.png").WithSize(24, 24),
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
             buttonImport.Click += (b, e) =>
             {
@@ -315,7 +309,6 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                 ToolTip = Options.Lang[L.ExportSite],
                 Image = Bitmap.FromResource("FTPRushDesktop.Images.button_export.png").WithSize(24, 24),
                 BackgroundColor = Colors.Transparent,
-                Flat = false
             };
             buttonExport.Click += (b, e) =>
             {
@@ -358,7 +351,6 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
 
             this.buttonConnect = new Button() { Text = Options.Lang[L.BtConnect], Height = SiteManagerDialog.BUTTON_HEIGHT, Width = SiteManagerDialog.BUTTON_WIDTH, Image = Bitmap.FromResource("FTPRushDesktop.Images.reconnect.png").WithSize(24, 24) };
             this.buttonConnect.BackgroundColor = Colors.Transparent;
-            buttonConnect.Flat = false;
             this.buttonConnect.Click += (sender, e) =>
             {
                 // Connect is allowed with no selection; ServerItemConnect then stays as it was.
@@ -383,7 +375,6 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
             };
             var ButtonSave = new Button() { Text = Options.Lang[L.BtSave], Height = SiteManagerDialog.BUTTON_HEIGHT, Width = SiteManagerDialog.BUTTON_WIDTH, Image = Bitmap.FromResource("FTPRushDesktop.Images.save.png").WithSize(24, 24) };
             ButtonSave.BackgroundColor = Colors.Transparent;
-            ButtonSave.Flat = false;
             ButtonSave.Click += (sender, e) =>
             {
                 if (leftview.SelectedRow != -1 && !CheckServer(leftview.SelectedItem))
@@ -402,7 +393,6 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
 
             var buttonCancel = new Button() { Text = Options.Lang[L.BtCancel], Height = SiteManagerDialog.BUTTON_HEIGHT, Width = SiteManagerDialog.BUTTON_WIDTH, Image = Bitmap.FromResource("FTPRushDesktop.Images.no.png").WithSize(24, 24) };
             buttonCancel.BackgroundColor = Colors.Transparent;
-            buttonCancel.Flat = false;
             buttonCancel.Click += (sender, e) =>
             {
                 Close();
