@@ -531,7 +531,7 @@ namespace FTPRushDesktop
 				RushFileInfo fileInfo = item as RushFileInfo;
 				if (fileInfo != null)
 				{
-					Rush.OpenFile(GetViewModel().FormatFilePath(fileInfo.Name));
+					Application.Instance.Open(GetViewModel().FormatFilePath(fileInfo.Name));
 				}
 			}
 		}
