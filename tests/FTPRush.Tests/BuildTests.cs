@@ -7,7 +7,7 @@ namespace FTPRush.Tests
         [Fact]
         public void CoreAssemblyIsNamedForTheScriptEvaluator()
         {
-            Assert.Equal("FTPRushCore", typeof(FTPRushCore.Models.TaskState).Assembly.GetName().Name);
+            Assert.Equal("FTPRushCore", typeof(FTPRushCore.Models.TransferState).Assembly.GetName().Name);
         }
     }
 }

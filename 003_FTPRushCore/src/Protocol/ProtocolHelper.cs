@@ -43,5 +43,19 @@ namespace FTPRushCore.Protocol
         {
             return _services.FirstOrDefault(service => service.Item1.Protocol == protocol)?.Item2;
         }
+
+        /// <summary>
+        /// A new, not yet logged in client for the server: LocalService for Server.Local (or a
+        /// server equal to it), else the protocol's service. Null when the protocol has none.
+        /// </summary>
+        public static AbstractClient CreateClient(Server server)
+        {
+            if (Server.Local.IsSameServer(server))
+            {
+                return new LocalService();
+            }
+            var type = GetClientType(server.Protocol);
+            return type == null ? null : (AbstractClient)Activator.CreateInstance(type);
+        }
     }
 }

@@ -562,7 +562,6 @@ namespace FTPRushCore.Protocol.FTP {
 
             _FTPCon.SslProtocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
             _FTPCon.ValidateCertificate += OnValidateCertificate;
-            _FTPCon.SslSuccessEvent += OnSslSuccess;
 
             _FTPCon.OnLogEvent = OnFTPLogEvent;
 
@@ -571,8 +570,6 @@ namespace FTPRushCore.Protocol.FTP {
             _FTPCon.DataConnectionReadTimeout = Options.Setting.DataConnectionTimeOut * 1000;
             _FTPCon.ReadTimeout = Options.Setting.ConnectionTimeOut * 1000;
             _FTPCon.DataConnectionEncryption = Options.Setting.SSLOnData;
-            _FTPCon.FXPConnectionEncryption = Options.Setting.SSLOnFXP;
-            _FTPCon.DataConnectionProxy = Options.Setting.ProxyOnData;
 
             _FTPCon.ListingParser = (FtpParser)Options.Setting.FTPListParser;
             _FTPCon.Host = Server.Host;
@@ -584,7 +581,7 @@ namespace FTPRushCore.Protocol.FTP {
             }else if (Options.Setting.FTPDataTransferMode == 1) {
                 _FTPCon.DataConnectionType = FtpDataConnectionType.AutoPassive;
             } else {
-                _FTPCon.DataConnectionType = FtpDataConnectionType.PassiveAllowUnroutable;
+                _FTPCon.DataConnectionType = FtpDataConnectionType.PASV;
             }
 
             string username, password;
@@ -836,9 +833,9 @@ namespace FTPRushCore.Protocol.FTP {
             var source = new CancellationTokenSource();
             try {
                 if (ShouldUseLongRemotePathWorkaround(filename)) {
-                    return await RunInRemoteParentDirectory(filename, source.Token, async name => await WaitTask(() => _FTPCon.SetModifiedTimeAsync(name, time, FtpDate.Original, source.Token)));
+                    return await RunInRemoteParentDirectory(filename, source.Token, async name => await WaitTask(async () => { await _FTPCon.SetModifiedTimeAsync(name, time, source.Token); return true; }));
                 }
-                return await WaitTask(() => _FTPCon.SetModifiedTimeAsync(filename, time, FtpDate.Original, source.Token));
+                return await WaitTask(async () => { await _FTPCon.SetModifiedTimeAsync(filename, time, source.Token); return true; });
             }
             catch (RushCancelException) {
                 source.Cancel();
@@ -855,9 +852,9 @@ namespace FTPRushCore.Protocol.FTP {
             var source = new CancellationTokenSource();
             try {
                 if (ShouldUseLongRemotePathWorkaround(filename)) {
-                    return await RunInRemoteParentDirectory(filename, source.Token, async name => await WaitTask(() => _FTPCon.GetModifiedTimeAsync(name, FtpDate.Original, source.Token)));
+                    return await RunInRemoteParentDirectory(filename, source.Token, async name => await WaitTask(() => _FTPCon.GetModifiedTimeAsync(name, source.Token)));
                 }
-                return await WaitTask(() => _FTPCon.GetModifiedTimeAsync(filename, FtpDate.Original, source.Token));
+                return await WaitTask(() => _FTPCon.GetModifiedTimeAsync(filename, source.Token));
             }
             catch (RushCancelException) {
                 source.Cancel();

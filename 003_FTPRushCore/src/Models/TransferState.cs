@@ -3,7 +3,7 @@ namespace FTPRushCore.Models
     /// <summary>
     /// Lifecycle states of a transfer task.
     /// </summary>
-    public enum TaskState
+    public enum TransferState
     {
         Queue,
         Running,
