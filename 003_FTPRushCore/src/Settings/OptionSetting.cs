@@ -78,6 +78,12 @@ namespace FTPRushCore.Settings
         public int FTPCharset { get; set; }
         public List<SFTPKeyFile> SFTPKeyFiles { get; set; }
         /// <summary>
+        /// Empty: DropBox and OneDrive sites call the services' own https addresses. Else an
+        /// address such as http://127.0.0.1:8080 that takes the place of their scheme, host and
+        /// port (the path is kept), to use a replacement server.
+        /// </summary>
+        public string WebApiAddress { get; set; } = "";
+        /// <summary>
         /// The local bookmarks under the name the option pages use; stored as LocalBookMark.
         /// </summary>
         [JsonIgnore]

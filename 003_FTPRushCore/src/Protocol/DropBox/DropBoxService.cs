@@ -646,14 +646,15 @@ namespace FTPRushCore.Protocol.DropBox
                             {
                                 // The server reports the offset it actually holds, so the transfer
                                 // is moved there before the exception is rethrown.
-                                if (errResp.error_summary.StartsWith("incorrect_offset"))
+                                string summary = errResp.error_summary.Replace("lookup_failed/", "");
+                                if (summary.StartsWith("incorrect_offset"))
                                 {
-                                    transferItem.Transfered = errResp.error.correct_offset;
+                                    transferItem.Transfered = (errResp.error.lookup_failed ?? errResp.error).correct_offset;
                                     DropBoxUploadSessionManager.SetTransfered(transferItem.TargetName, transferItem.Transfered);
                                 }
                                 // An expired or closed session cannot be resumed; the transfer
                                 // goes back to zero so the next attempt starts a new session.
-                                if (errResp.error_summary.StartsWith("not_found") || errResp.error_summary.StartsWith("closed "))
+                                if (summary.StartsWith("not_found") || summary.StartsWith("closed"))
                                 {
                                     transferItem.Transfered = 0;
                                     DropBoxUploadSessionManager.RemoveSession(transferItem.TargetName);

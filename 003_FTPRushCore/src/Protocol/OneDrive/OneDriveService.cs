@@ -160,7 +160,7 @@ namespace FTPRushCore.Protocol.OneDrive
 
                         if (!string.IsNullOrEmpty(strToken))
                         {
-                            newhttpWebRequest.Headers[HttpRequestHeader.Authorization] = "Bearer " + strToken;
+                            newhttpWebRequest.Headers[HttpRequestHeader.Authorization] = "Bearer " + Token;
                         }
 
                         if (range != 0)
@@ -232,7 +232,7 @@ namespace FTPRushCore.Protocol.OneDrive
                         httpWebRequest.Method = "PUT";
                         if (!string.IsNullOrEmpty(strToken))
                         {
-                            httpWebRequest.Headers[HttpRequestHeader.Authorization] = "Bearer " + strToken;
+                            httpWebRequest.Headers[HttpRequestHeader.Authorization] = "Bearer " + Token;
                         }
                         httpWebRequest.KeepAlive = true;
                         httpWebRequest.ContentLength = completeLength;

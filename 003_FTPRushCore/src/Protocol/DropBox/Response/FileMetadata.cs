@@ -6,7 +6,7 @@ namespace FTPRushCore.Protocol.DropBox.Response
     /// <summary>
     /// One file or folder entry from a Dropbox list response, named to match the JSON fields.
     /// </summary>
-    public class ListItems
+    public class FileMetadata
     {
         /// <summary>
         /// The JSON key ".tag" is not a valid C# name, so it is mapped explicitly.

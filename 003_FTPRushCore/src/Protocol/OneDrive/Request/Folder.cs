@@ -1,0 +1,9 @@
+namespace FTPRushCore.Protocol.OneDrive.Request
+{
+    /// <summary>
+    /// The folder facet: present (even empty) on folders only.
+    /// </summary>
+    public class Folder
+    {
+    }
+}
