@@ -5,6 +5,7 @@ using System.Net;
 using System.Threading.Tasks;
 using FTPRushCore.Models;
 using FTPRushCore.Protocol;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace FTPRush.Tests
@@ -33,6 +34,11 @@ namespace FTPRush.Tests
             return client;
         }
 
+        private static void AssertSameFile(string expected, string actual)
+        {
+            Assert.True(File.ReadAllBytes(expected).SequenceEqual(File.ReadAllBytes(actual)), actual);
+        }
+
         private string LocalFile(string name, int size)
         {
             var bytes = new byte[size];
@@ -54,8 +60,8 @@ namespace FTPRush.Tests
             await client.CreateDirectory("/docs/");
             await WebServers.Copy(_local, client, big, "/docs/big.bin");
             await WebServers.Copy(_local, client, small, "/small.txt");
-            Assert.Equal(File.ReadAllBytes(big), File.ReadAllBytes(_server.OnDisk("/docs/big.bin")));
-            Assert.Equal(File.ReadAllBytes(small), File.ReadAllBytes(_server.OnDisk("/small.txt")));
+            AssertSameFile(big, _server.OnDisk("/docs/big.bin"));
+            AssertSameFile(small, _server.OnDisk("/small.txt"));
             var listed = await client.ListDir("/docs/");
             Assert.Equal(bigSize, listed.Single(f => f.Name == "big.bin" && !f.Dir).Size);
 
@@ -64,7 +70,7 @@ namespace FTPRush.Tests
             _server.Expire();
             Assert.Equal("docs", (await client.ListDir("/")).Single().Name);
             await WebServers.Copy(client, _local, "/docs/big.bin", _folder.Folder + "back.bin");
-            Assert.Equal(File.ReadAllBytes(big), File.ReadAllBytes(_folder.Folder + "back.bin"));
+            AssertSameFile(big, _folder.Folder + "back.bin");
             Assert.False(await client.DirectoryExist("/missing/"));
 
             await client.DeleteFile("/docs/moved.txt");
@@ -96,8 +102,13 @@ namespace FTPRush.Tests
         [Fact]
         public async Task OneDriveSignsInWithTheRefreshTokenAndDoesEveryJob()
         {
-            var client = await SignIn(new Server { Protocol = ServerProtocol.OneDrive, RefreshToken = "stored" });
+            var server = new Server { Protocol = ServerProtocol.OneDrive, RefreshToken = "stored" };
+            var client = await SignIn(server);
             Assert.Equal("test@example.com", client.UserName);
+            // The token is kept in the sites file only when the site remembers it.
+            Assert.DoesNotContain("stored", JsonConvert.SerializeObject(server));
+            server.SaveToken = true;
+            Assert.Contains("stored", JsonConvert.SerializeObject(server));
             await DoEveryJob(client, 2 * 1048576);
         }
 
@@ -136,7 +147,7 @@ namespace FTPRush.Tests
             var info = await client.GetUploadFileInfo("/big.bin");
             Assert.Equal(-1, info.Size);
             await WebServers.Copy(_local, client, big, "/big.bin");
-            Assert.Equal(File.ReadAllBytes(big), File.ReadAllBytes(_server.OnDisk("/big.bin")));
+            AssertSameFile(big, _server.OnDisk("/big.bin"));
         }
     }
 }

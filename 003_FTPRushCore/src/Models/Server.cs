@@ -32,7 +32,11 @@ namespace FTPRushCore.Models
         public string DefaultLocalPath { get; set; }
         public string DefaultRemotePath { get; set; }
         public bool SaveToken { get; set; }
+        /// <summary>
+        /// An OAuth site's refresh token; written to the sites file only when SaveToken says so.
+        /// </summary>
         public string RefreshToken { get; set; }
+        public bool ShouldSerializeRefreshToken() => SaveToken;
         public bool RememberAskPass { get; set; }
         public bool FastUDPMode { get; set; }
         public List<BookMark> BookMarks { get; set; } = new List<BookMark>();
