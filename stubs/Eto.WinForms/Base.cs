@@ -31,10 +31,11 @@ namespace Eto.WinForms
             SetStyle(swf.ControlStyles.OptimizedDoubleBuffer | swf.ControlStyles.ResizeRedraw | swf.ControlStyles.SupportsTransparentBackColor, true);
         }
 
+        /// <summary>Children are placed once the window is up (<see cref="Input.LayoutTree"/> does the first pass).</summary>
         protected override void OnLayout(swf.LayoutEventArgs e)
         {
             base.OnLayout(e);
-            Arrange?.Invoke();
+            if (Input.IsUp(this)) Arrange?.Invoke();
         }
     }
 
@@ -79,6 +80,14 @@ namespace Eto.WinForms
             if (!Control.Visible) return;
             for (var p = Control.Parent; p != null; p = p.Parent)
                 p.PerformLayout();
+        }
+
+        /// <summary>Makes a change, and lays out again only if the preferred size changed with it.</summary>
+        protected void Resize(Action change)
+        {
+            var before = GetPreferredSize(SizeF.PositiveInfinity);
+            change();
+            if (GetPreferredSize(SizeF.PositiveInfinity) != before) Relayout();
         }
 
         public virtual Color BackgroundColor

@@ -25,11 +25,7 @@ namespace Eto.WinForms
         public virtual string Text
         {
             get => Control.Text;
-            set => OnUI(() =>
-            {
-                Control.Text = value;
-                Relayout();
-            });
+            set => OnUI(() => Resize(() => Control.Text = value));
         }
 
         public Color TextColor
@@ -103,12 +99,11 @@ namespace Eto.WinForms
         public Image Image
         {
             get => image;
-            set
+            set => Resize(() =>
             {
                 Control.Image = (image = value).ToSD();
                 ImagePosition = position;
-                Relayout();
-            }
+            });
         }
 
         public ButtonImagePosition ImagePosition
@@ -600,11 +595,12 @@ namespace Eto.WinForms
 
         void Changed(object sender, NotifyCollectionChangedEventArgs e)
         {
-            if (Control.InvokeRequired)
-            {
-                Control.BeginInvoke(new Action(() => Changed(null, null)));
-                return;
-            }
+            if (Control.InvokeRequired) Control.BeginInvoke(new Action(() => Changed(null, null)));
+            else Resize(() => Update(e));
+        }
+
+        void Update(NotifyCollectionChangedEventArgs e)
+        {
             if (e?.Action == NotifyCollectionChangedAction.Add && e.NewItems.Count == 1 && e.NewStartingIndex >= 0)
             {
                 items.Insert(e.NewStartingIndex, e.NewItems[0]);
@@ -621,7 +617,6 @@ namespace Eto.WinForms
                 Control.Items.Clear();
                 Control.Items.AddRange(items.Select(TextOf).ToArray<object>());
             }
-            Relayout();
         }
 
         public int SelectedIndex
@@ -703,11 +698,7 @@ namespace Eto.WinForms
         public Image Image
         {
             get => image;
-            set => OnUI(() =>
-            {
-                Control.Image = (image = value).ToSD();
-                Relayout();
-            });
+            set => OnUI(() => Resize(() => Control.Image = (image = value).ToSD()));
         }
 
         protected override SizeF NaturalSize(SizeF availableSize) => image?.Size ?? Size.Empty;

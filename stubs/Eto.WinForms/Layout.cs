@@ -188,7 +188,6 @@ namespace Eto.WinForms
         {
             var split = new swf.SplitContainer { Orientation = swf.Orientation.Vertical, SplitterWidth = 4 };
             split.SplitterMoved += (s, e) => Callback.OnPositionChanged(Widget, EventArgs.Empty);
-            split.SizeChanged += (s, e) => AfterLayout();
             return split;
         }
 
@@ -302,6 +301,13 @@ namespace Eto.WinForms
             pending = null;
             placed = true;
             Try(() => Control.SplitterDistance = Math.Max(Control.Panel1MinSize, Math.Min(at, Extent - Control.Panel2MinSize - Control.SplitterWidth)));
+        }
+
+        /// <summary>Put into a window that is already up (e.g. a new tab): the position is applied once laid out.</summary>
+        public override void OnLoadComplete(EventArgs e)
+        {
+            base.OnLoadComplete(e);
+            if (Control.IsHandleCreated) Control.BeginInvoke(new Action(AfterLayout));
         }
 
         public override void OnLoad(EventArgs e)

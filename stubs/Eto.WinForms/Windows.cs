@@ -19,7 +19,6 @@ namespace Eto.WinForms
     class ApplicationHandler : WidgetHandler<object, Application, Application.ICallback>, Application.IHandler
     {
         readonly swf.Control marshal = new swf.Control();
-        bool quitting;
 
         public ApplicationHandler()
         {
@@ -41,18 +40,15 @@ namespace Eto.WinForms
             var main = Widget.MainForm?.ToNative() as swf.Form;
             if (main != null) swf.Application.Run(main);
             else swf.Application.Run();
-            if (!quitting) Callback.OnTerminating(Widget, new CancelEventArgs());
+            Callback.OnTerminating(Widget, new CancelEventArgs());
         }
 
-        /// <summary>Asks Terminating first; unless it is cancelled, closes the main form, which ends Run.</summary>
+        /// <summary>Closes the main form (which may refuse) and the others; Run then raises Terminating.</summary>
         public void Quit()
         {
-            var e = new CancelEventArgs();
-            Callback.OnTerminating(Widget, e);
-            if (e.Cancel) return;
-            quitting = true;
+            var main = Widget.MainForm?.ToNative();
             Widget.MainForm?.Close();
-            swf.Application.Exit();
+            if (main == null || !main.Visible) swf.Application.Exit();
         }
 
         /// <summary>Hands a URL or file to the desktop's opener.</summary>
@@ -318,7 +314,7 @@ namespace Eto.WinForms
         public Task ShowModalAsync()
         {
             var done = new TaskCompletionSource<bool>();
-            Control.BeginInvoke(new Action(() =>
+            Application.Instance.AsyncInvoke(() =>
             {
                 try
                 {
@@ -328,7 +324,7 @@ namespace Eto.WinForms
                 {
                     done.SetResult(true);
                 }
-            }));
+            });
             return done.Task;
         }
 
