@@ -67,12 +67,7 @@ namespace Eto.WinForms
             if (IsEventHandled(Eto.Forms.Control.ShownEvent)) CheckShown();
         }
 
-        /// <summary>Runs a change on the UI thread; bindings may set properties from worker threads.</summary>
-        protected void OnUI(Action action)
-        {
-            if (Control.InvokeRequired) Control.BeginInvoke(action);
-            else action();
-        }
+        protected static void OnUI(Action action) => Input.OnUI(action);
 
         /// <summary>Lays out the containers above this control again, e.g. after its preferred size changed.</summary>
         protected void Relayout()
@@ -423,6 +418,16 @@ namespace Eto.WinForms
         static readonly ConditionalWeakTable<swf.Control, IEtoControl> map = new ConditionalWeakTable<swf.Control, IEtoControl>();
         public static readonly swf.ToolTip Tips = new swf.ToolTip();
         public static Control DragSource;
+
+        /// <summary>A control made on the UI thread, through which other threads post their work.</summary>
+        public static readonly swf.Control Marshal = new swf.Control();
+
+        /// <summary>Runs a change on the UI thread; bindings may set properties from worker threads.</summary>
+        public static void OnUI(Action action)
+        {
+            if (Marshal.InvokeRequired) Marshal.BeginInvoke(action);
+            else action();
+        }
 
         /// <summary>Windows that are up and laid out at their final size.</summary>
         public static readonly HashSet<swf.Form> Up = new HashSet<swf.Form>();

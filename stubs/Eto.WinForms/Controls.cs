@@ -647,12 +647,31 @@ namespace Eto.WinForms
         {
             var combo = base.CreateControl();
             combo.DropDownStyle = swf.ComboBoxStyle.DropDownList;
+            combo.DrawMode = swf.DrawMode.OwnerDrawFixed;
+            combo.DrawItem += DrawItem;
             combo.DropDown += (s, e) => Callback.OnDropDownOpening(Widget, EventArgs.Empty);
             combo.DropDownClosed += (s, e) => Callback.OnDropDownClosed(Widget, EventArgs.Empty);
             return combo;
         }
 
         public bool ShowBorder { get; set; } = true;
+
+        /// <summary>Items with an image (ImageListItem) show it before their text.</summary>
+        void DrawItem(object sender, swf.DrawItemEventArgs e)
+        {
+            e.DrawBackground();
+            var item = Widget.DataStore?.ElementAtOrDefault(e.Index);
+            if (e.Index < 0 || item == null) return;
+            var image = (item as IImageListItem)?.Image.ToSD();
+            int x = e.Bounds.X + 2;
+            if (image != null)
+            {
+                e.Graphics.DrawImage(image, x, e.Bounds.Y + (e.Bounds.Height - 16) / 2, 16, 16);
+                x += 20;
+            }
+            swf.TextRenderer.DrawText(e.Graphics, Control.Items[e.Index] as string, e.Font, new sd.Rectangle(x, e.Bounds.Y, e.Bounds.Right - x, e.Bounds.Height),
+                e.ForeColor, swf.TextFormatFlags.VerticalCenter | swf.TextFormatFlags.NoPrefix);
+        }
     }
 
     class ComboBoxHandler : ListBase<ComboBox, ComboBox.ICallback>, ComboBox.IHandler

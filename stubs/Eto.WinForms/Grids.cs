@@ -226,6 +226,7 @@ namespace Eto.WinForms
                 Control.Columns.Clear();
                 foreach (var column in Widget.Columns)
                     Control.Columns.Add((swf.DataGridViewColumn)column.ControlObject);
+                Control.RowCount = Control.Columns.Count > 0 ? items.Count : 0;
             };
         }
 

@@ -86,7 +86,7 @@ namespace Eto.WinForms
         public bool Enabled
         {
             get => Control.Enabled;
-            set => Control.Enabled = value;
+            set => Input.OnUI(() => Control.Enabled = value);
         }
 
         public bool Visible
@@ -128,7 +128,7 @@ namespace Eto.WinForms
         public bool Checked
         {
             get => Control.Checked;
-            set => Control.Checked = value;
+            set => Input.OnUI(() => Control.Checked = value);
         }
     }
 
@@ -161,13 +161,13 @@ namespace Eto.WinForms
         public bool Checked
         {
             get => Control.Checked;
-            set
+            set => Input.OnUI(() =>
             {
                 if (value)
                     foreach (var other in Group)
                         if (other != this) other.Control.Checked = false;
                 Control.Checked = value;
-            }
+            });
         }
     }
 

@@ -18,12 +18,11 @@ namespace Eto.WinForms
     /// </summary>
     class ApplicationHandler : WidgetHandler<object, Application, Application.ICallback>, Application.IHandler
     {
-        readonly swf.Control marshal = new swf.Control();
+        readonly swf.Control marshal = Input.Marshal;
 
         public ApplicationHandler()
         {
-            marshal.CreateControl();
-            var handle = marshal.Handle;
+            _ = marshal.Handle;
             swf.Application.AddMessageFilter(new Input());
             swf.Application.ThreadException += (s, e) =>
             {
@@ -78,7 +77,7 @@ namespace Eto.WinForms
     {
         MenuBar menu;
         Icon icon;
-        bool sized;
+        bool prepared;
         WindowStyle style;
 
         protected override swf.Form CreateControl()
@@ -91,13 +90,14 @@ namespace Eto.WinForms
                 Callback.OnClosing(Widget, args);
                 e.Cancel = args.Cancel;
             };
-            form.FormClosed += (s, e) =>
+            form.FormClosed += (s, e) => Callback.OnClosed(Widget, EventArgs.Empty);
+            form.VisibleChanged += (s, e) =>
             {
-                Input.Up.Remove(form);
-                Callback.OnClosed(Widget, EventArgs.Empty);
-            };
-            form.Shown += (s, e) =>
-            {
+                if (!form.Visible)
+                {
+                    Input.Up.Remove(form);
+                    return;
+                }
                 Input.Up.Add(form);
                 Input.LayoutTree(form);
                 Callback.OnLoadComplete(Widget, EventArgs.Empty);
@@ -106,12 +106,15 @@ namespace Eto.WinForms
             return form;
         }
 
-        /// <summary>Before the first show, a window whose size was never set takes its content's preferred size.</summary>
+        /// <summary>Before the first show, a width or height that was never set comes from the content's preferred size.</summary>
         protected void Prepare()
         {
-            if (sized || Control.Visible) return;
-            var size = Widget.GetPreferredSize(SizeF.PositiveInfinity);
-            Control.ClientSize = new sd.Size((int)size.Width, (int)size.Height + (Control.MainMenuStrip?.PreferredSize.Height ?? 0));
+            if (prepared) return;
+            prepared = true;
+            var size = NaturalSize(SizeF.PositiveInfinity);
+            var frame = Control.Size - Control.ClientSize;
+            Control.Size = new sd.Size(UserSize.Width >= 0 ? Control.Width : (int)size.Width + frame.Width,
+                UserSize.Height >= 0 ? Control.Height : (int)size.Height + frame.Height + (Control.MainMenuStrip?.PreferredSize.Height ?? 0));
         }
 
         public override bool Visible
@@ -120,24 +123,10 @@ namespace Eto.WinForms
             set => Control.Visible = value;
         }
 
-        public override Size Size
-        {
-            get => Control.Size.ToEto();
-            set
-            {
-                sized = true;
-                Control.Size = value.ToSD();
-            }
-        }
-
         public override Size ClientSize
         {
             get => Host.ClientSize.ToEto();
-            set
-            {
-                sized = true;
-                Control.ClientSize = new sd.Size(value.Width, value.Height + (Control.MainMenuStrip?.Height ?? 0));
-            }
+            set => Size = value + (Control.Size - Host.ClientSize).ToEto();
         }
 
         public void Close() => Control.Close();
@@ -161,9 +150,8 @@ namespace Eto.WinForms
             get => Control.Bounds.ToEto();
             set
             {
-                sized = true;
-                Control.StartPosition = swf.FormStartPosition.Manual;
-                Control.Bounds = value.ToSD();
+                Location = value.Location;
+                Size = value.Size;
             }
         }
 
@@ -360,7 +348,7 @@ namespace Eto.WinForms
             var buttons = Buttons == MessageBoxButtons.OKCancel ? swf.MessageBoxButtons.OKCancel : Buttons == MessageBoxButtons.YesNo ? swf.MessageBoxButtons.YesNo
                 : Buttons == MessageBoxButtons.YesNoCancel ? swf.MessageBoxButtons.YesNoCancel : swf.MessageBoxButtons.OK;
             var first = DefaultButton == MessageBoxDefaultButton.No && Buttons != MessageBoxButtons.OK ? swf.MessageBoxDefaultButton.Button2 : swf.MessageBoxDefaultButton.Button1;
-            var owner = (parent?.ParentWindow ?? Application.Instance?.MainForm).ToNative() as swf.IWin32Window;
+            var owner = (parent as Window ?? parent?.ParentWindow ?? Application.Instance?.MainForm).ToNative() as swf.IWin32Window;
             var result = owner != null ? swf.MessageBox.Show(owner, Text, Caption ?? "", buttons, icon, first) : swf.MessageBox.Show(Text, Caption ?? "", buttons, icon, first);
             DialogHandler.Refocus(owner as swf.Form);
             switch (result)
