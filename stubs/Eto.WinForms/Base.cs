@@ -1,7 +1,6 @@
 // Stand-in Eto platform (see Platform.cs): the control and container base handlers, and the routing of keys and mouse to Eto.
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Eto.Drawing;
@@ -95,7 +94,7 @@ namespace Eto.WinForms
             }
         }
 
-        public virtual Size Size
+        public Size Size
         {
             get => Control.Size.ToEto();
             set
@@ -186,7 +185,7 @@ namespace Eto.WinForms
             }
         }
 
-        public virtual ContextMenu ContextMenu
+        public ContextMenu ContextMenu
         {
             get => contextMenu;
             set => Control.ContextMenuStrip = (swf.ContextMenuStrip)(contextMenu = value)?.ControlObject;
@@ -197,14 +196,14 @@ namespace Eto.WinForms
         public void SuspendLayout() => Control.SuspendLayout();
         public void ResumeLayout() => Control.ResumeLayout();
 
-        public virtual void Focus()
+        public void Focus()
         {
             var form = Control.FindForm();
             if (form != null && !form.Visible) form.ActiveControl = Control;
             else Control.Focus();
         }
 
-        public virtual void OnPreLoad(EventArgs e) { }
+        public void OnPreLoad(EventArgs e) { }
         public virtual void OnLoad(EventArgs e) { }
 
         public virtual void OnLoadComplete(EventArgs e)
@@ -214,12 +213,12 @@ namespace Eto.WinForms
                 Control.BeginInvoke(new Action(CheckShown));
         }
 
-        public virtual void OnUnLoad(EventArgs e)
+        public void OnUnLoad(EventArgs e)
         {
             if (IsEventHandled(Eto.Forms.Control.ShownEvent) && Control.IsHandleCreated)
                 Control.BeginInvoke(new Action(CheckShown));
         }
-        public virtual void SetParent(Eto.Forms.Container oldParent, Eto.Forms.Container newParent) { }
+        public void SetParent(Eto.Forms.Container oldParent, Eto.Forms.Container newParent) { }
         public void MapPlatformCommand(string systemCommand, Command command) { }
         public PointF PointFromScreen(PointF point) => Control.PointToClient(Point.Round(point).ToSD()).ToEto();
         public PointF PointToScreen(PointF point) => Control.PointToScreen(Point.Round(point).ToSD()).ToEto();

@@ -427,73 +427,29 @@ namespace Eto.WinForms
             Control.Select(start, length);
         }
 
-        sd.FontStyle Style(sd.FontStyle style, bool on) => on ? Control.SelectionFont.Style | style : Control.SelectionFont.Style & ~style;
-        void SetStyle(sd.FontStyle style, bool on) => Control.SelectionFont = new sd.Font(Control.SelectionFont, Style(style, on));
-
-        public bool SelectionBold
-        {
-            get => Control.SelectionFont?.Bold ?? false;
-            set => SetStyle(sd.FontStyle.Bold, value);
-        }
-
-        public bool SelectionItalic
-        {
-            get => Control.SelectionFont?.Italic ?? false;
-            set => SetStyle(sd.FontStyle.Italic, value);
-        }
-
-        public bool SelectionUnderline
-        {
-            get => Control.SelectionFont?.Underline ?? false;
-            set => SetStyle(sd.FontStyle.Underline, value);
-        }
-
-        public bool SelectionStrikethrough
-        {
-            get => Control.SelectionFont?.Strikeout ?? false;
-            set => SetStyle(sd.FontStyle.Strikeout, value);
-        }
-
-        public Font SelectionFont
-        {
-            get => new Font(new FontHandler(Control.SelectionFont));
-            set => Control.SelectionFont = value.ToSD();
-        }
-
-        public Color SelectionForeground
-        {
-            get => Control.SelectionColor.ToEto();
-            set => Control.SelectionColor = value.ToSD();
-        }
-
-        public Color SelectionBackground
-        {
-            get => Control.SelectionBackColor.ToEto();
-            set => Control.SelectionBackColor = value.ToSD();
-        }
-
+        public bool SelectionBold { get; set; }
+        public bool SelectionItalic { get; set; }
+        public bool SelectionUnderline { get; set; }
+        public bool SelectionStrikethrough { get; set; }
+        public Font SelectionFont { get; set; }
+        public Color SelectionForeground { get; set; }
+        public Color SelectionBackground { get; set; }
         public FontFamily SelectionFamily { get; set; }
         public FontTypeface SelectionTypeface { get; set; }
 
-        public void SetBold(Range<int> range, bool bold) => OnRange(range, () => SelectionBold = bold);
-        public void SetItalic(Range<int> range, bool italic) => OnRange(range, () => SelectionItalic = italic);
-        public void SetUnderline(Range<int> range, bool underline) => OnRange(range, () => SelectionUnderline = underline);
-        public void SetStrikethrough(Range<int> range, bool strikethrough) => OnRange(range, () => SelectionStrikethrough = strikethrough);
-        public void SetFont(Range<int> range, Font font) => OnRange(range, () => SelectionFont = font);
+        public void SetBold(Range<int> range, bool bold) { }
+        public void SetItalic(Range<int> range, bool italic) { }
+        public void SetUnderline(Range<int> range, bool underline) { }
+        public void SetStrikethrough(Range<int> range, bool strikethrough) { }
+        public void SetFont(Range<int> range, Font font) { }
         public void SetForeground(Range<int> range, Color color) => OnRange(range, () => Control.SelectionColor = color.ToSD());
-        public void SetBackground(Range<int> range, Color color) => OnRange(range, () => Control.SelectionBackColor = color.ToSD());
+        public void SetBackground(Range<int> range, Color color) { }
         public void SetFamily(Range<int> range, FontFamily family) { }
         public void Load(System.IO.Stream stream, RichTextAreaFormat format) { }
         public void Save(System.IO.Stream stream, RichTextAreaFormat format) { }
         public void Clear() => Control.Clear();
-        public void Delete(Range<int> range) => OnRange(range, () => Control.SelectedText = "");
-
-        public void Insert(int position, string text)
-        {
-            Control.Select(position, 0);
-            Control.SelectedText = text;
-        }
-
+        public void Delete(Range<int> range) { }
+        public void Insert(int position, string text) { }
         public IEnumerable<RichTextAreaFormat> SupportedFormats => Enumerable.Empty<RichTextAreaFormat>();
     }
 

@@ -202,8 +202,18 @@ namespace Eto.WinForms
         PixelOffsetMode offsetMode;
         ImageInterpolation interpolation;
 
+        bool owned = true;
+
         public GraphicsHandler() { }
-        public GraphicsHandler(sd.Graphics graphics) => Control = graphics;
+
+        /// <summary>Wraps a paint event's graphics, which stays Windows Forms' to dispose.</summary>
+        public GraphicsHandler(sd.Graphics graphics)
+        {
+            Control = graphics;
+            owned = false;
+        }
+
+        protected override bool DisposeControl => owned;
 
         static sd.Pen P(Pen pen) => (sd.Pen)pen.ControlObject;
         static sd.PointF[] Points(IEnumerable<PointF> points) => points.Select(p => p.ToSD()).ToArray();

@@ -1,6 +1,5 @@
 // Stand-in Eto platform (see Platform.cs): panels, Drawable, TableLayout, Splitter, GroupBox, tabs and the document tabs.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
@@ -27,7 +26,7 @@ namespace Eto.WinForms
         public void Create() { }
         public void Create(bool largeCanvas) { }
         public void Update(Rectangle region) => Control.Invalidate(region.ToSD());
-        public Graphics CreateGraphics() => new Graphics(new GraphicsHandler(Control.CreateGraphics()));
+        public Graphics CreateGraphics() => null;
         public void CancelTextComposition() { }
         public void CommitTextComposition() { }
         public bool SupportsCreateGraphics => false;

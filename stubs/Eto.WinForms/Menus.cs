@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
-using sd = System.Drawing;
 using swf = System.Windows.Forms;
 
 namespace Eto.WinForms
