@@ -1,0 +1,46 @@
+using Eto.Forms;
+using FTPRushCore.Models;
+using FTPRushCore.Settings;
+using FTPRushDesktop;
+using Xunit;
+
+namespace FTPRush.Tests
+{
+    public class DialogTests
+    {
+        [Fact]
+        public void ProxyDialogReturnsTheEditedProxyOnOkAndKeepsTheOldOneOnCancel()
+        {
+            new TestFolder();
+            var old = new Proxy { Name = "office", Host = "127.0.0.1", Port = 3128, Type = ProxyType.HTTP };
+            var edited = UI.Run(() =>
+            {
+                var dialog = new AddProxyDialog(old);
+                UI.After(() =>
+                {
+                    UI.Find<TextBox>(dialog, t => t.Text == "127.0.0.1").Text = "localhost";
+                    UI.Find<NumericStepper>(dialog).Value = 1080;
+                    UI.Find<DropDown>(dialog).SelectedIndex = (int)ProxyType.SOCKS5;
+                    UI.Click(dialog, Options.Lang[L.OK]);
+                });
+                dialog.ShowModal();
+                return dialog;
+            });
+            Assert.True(edited.ResultOK);
+            Assert.Equal("office", edited.Proxy.Name);
+            Assert.Equal("localhost", edited.Proxy.Host);
+            Assert.Equal(1080, edited.Proxy.Port);
+            Assert.Equal(ProxyType.SOCKS5, edited.Proxy.Type);
+
+            var cancelled = UI.Run(() =>
+            {
+                var dialog = new AddProxyDialog(old);
+                UI.After(() => UI.Click(dialog, Options.Lang[L.CANCEL]));
+                dialog.ShowModal();
+                return dialog;
+            });
+            Assert.False(cancelled.ResultOK);
+            Assert.Same(old, cancelled.Proxy);
+        }
+    }
+}
