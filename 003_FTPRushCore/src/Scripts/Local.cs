@@ -90,7 +90,7 @@ namespace FTPRushCore.Scripts
         /// <param name="dirname">the path to new local dir</param>
         public async static Task CreateDir(string dirname)
         {
-            await Rush.MainWindowHelperImplementation.GetActiveLocalFileViewModel().CreateDir(dirname);
+            await Rush.MainWindowHelperImplementation.GetActiveLocalFileViewModel().CreateDirectory(dirname);
         }
 
         /// <summary>

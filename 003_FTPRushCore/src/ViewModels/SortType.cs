@@ -1,0 +1,12 @@
+namespace FTPRushCore.ViewModels
+{
+    /// <summary>
+    /// The column a file list is sorted on and its direction (the field name is spelt as the panes
+    /// use it).
+    /// </summary>
+    public class SortType
+    {
+        public SortBy sortBy = SortBy.FileName;
+        public SortOrder sortOder = SortOrder.Asc;
+    }
+}
