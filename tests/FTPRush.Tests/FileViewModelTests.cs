@@ -1,0 +1,147 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using FTPRushCore;
+using FTPRushCore.Models;
+using FTPRushCore.Settings;
+using FTPRushCore.ViewModels;
+using Xunit;
+
+namespace FTPRush.Tests
+{
+    public class FileViewModelTests
+    {
+        /// <summary>
+        /// A local pane logged in as the program does, shown a fresh folder on disk.
+        /// </summary>
+        private static async Task<FileViewModel> LocalPane(TestFolder folder, string dir)
+        {
+            Rush.Initialize(DeviceOS.Linux, ProgramType.FreeMobile);
+            Directory.CreateDirectory(folder.Folder + dir);
+            var pane = new FileViewModel(true, true);
+            await pane.Login(Server.Local);
+            await pane.ChangeDir(folder.Folder + dir);
+            return pane;
+        }
+
+        private static string[] Names(FileViewModel pane)
+        {
+            return pane.Items.Select(item => item.Name).ToArray();
+        }
+
+        [Fact]
+        public async Task LocalPaneBrowsesTheDisk()
+        {
+            var folder = new TestFolder();
+            Directory.CreateDirectory(folder.Folder + "disk/sub");
+            File.WriteAllText(folder.Folder + "disk/sub/a.txt", "a");
+            var pane = await LocalPane(folder, "disk");
+
+            Assert.True(pane.IsConnected);
+            Assert.Equal(Rush.FormatDir(folder.Folder + "disk"), pane.CurrentDir);
+            Assert.Equal(new[] { "..", "sub" }, Names(pane));
+
+            await pane.ChangeDir("sub");
+            Assert.Equal(folder.Folder + "disk/sub/", pane.CurrentDir);
+            Assert.Equal(new[] { "..", "a.txt" }, Names(pane));
+
+            await pane.ChangeDir("..");
+            Assert.Equal(folder.Folder + "disk/", pane.CurrentDir);
+            Assert.False(await pane.ChangeDir_CheckFirst("missing"));
+            Assert.Equal(folder.Folder + "disk/", pane.CurrentDir);
+            Assert.Equal(new[] { folder.Folder + "disk/", folder.Folder + "disk/sub/" }, pane.RecentDirs.Skip(1));
+
+            await pane.ChangeDir("/");
+            Assert.Equal("/", pane.CurrentDir);
+            Assert.DoesNotContain("..", Names(pane));
+        }
+
+        [Fact]
+        public async Task LocalPaneCreatesRenamesMovesAndDeletes()
+        {
+            var folder = new TestFolder();
+            var pane = await LocalPane(folder, "ops");
+            var dir = folder.Folder + "ops/";
+            File.WriteAllText(dir + "f.txt", "f");
+
+            await pane.CreateDirectory("d/");
+            Assert.True(Directory.Exists(dir + "d"));
+            await pane.RenameDir("d", "e");
+            await pane.RenameFile("f.txt", "g.txt");
+            Assert.Equal(new[] { "..", "e", "g.txt" }, Names(pane));
+
+            await pane.RenameFile("g.txt", "e/g.txt");
+            Assert.True(File.Exists(dir + "e/g.txt"));
+            await pane.DeleteDir("e");
+            Assert.False(Directory.Exists(dir + "e"));
+            Assert.Equal(new[] { ".." }, Names(pane));
+
+            File.WriteAllText(dir + "h.txt", "h");
+            await pane.Refresh();
+            await pane.DeleteFile(dir + "h.txt");
+            Assert.False(File.Exists(dir + "h.txt"));
+
+            // A failing action is logged and leaves the pane usable.
+            var log = new List<string>();
+            System.EventHandler<LogEventArgs> handler = (s, e) => log.Add(e.LogMsg);
+            Rush.logevent += handler;
+            await pane.DeleteFile("missing.txt");
+            Rush.logevent -= handler;
+            Assert.Contains(log, line => line.Contains("missing.txt"));
+            Assert.False(pane.IsActioning);
+            Assert.True(pane.IsConnected);
+        }
+
+        [Fact]
+        public async Task SortFlipsOnTheSameColumnAndKeepsParentAndFoldersFirst()
+        {
+            var folder = new TestFolder();
+            var pane = await LocalPane(folder, "sort");
+            var dir = folder.Folder + "sort/";
+            Directory.CreateDirectory(dir + "b");
+            Directory.CreateDirectory(dir + "y");
+            File.WriteAllText(dir + "a.txt", "12345");
+            File.WriteAllText(dir + "z.txt", "1");
+            await pane.Refresh();
+            Assert.Equal(new[] { "..", "b", "y", "a.txt", "z.txt" }, Names(pane));
+
+            pane.ReSortFileList(SortBy.FileSize);
+            Assert.Equal(SortOrder.Asc, pane.SortType.sortOder);
+            Assert.Equal(new[] { "..", "b", "y", "z.txt", "a.txt" }, Names(pane));
+
+            pane.ReSortFileList(SortBy.FileSize);
+            Assert.Equal(SortOrder.Desc, pane.SortType.sortOder);
+            Assert.Equal(new[] { "..", "y", "b", "a.txt", "z.txt" }, Names(pane));
+
+            // Another column keeps the order; a new listing keeps the sort.
+            pane.ReSortFileList(SortBy.FileName);
+            await pane.Refresh();
+            Assert.Equal(new[] { "..", "y", "b", "z.txt", "a.txt" }, Names(pane));
+        }
+
+        [Fact]
+        public async Task FileFiltersTakeTheSiteFirstThenTheGlobalOnes()
+        {
+            var folder = new TestFolder();
+            var pane = await LocalPane(folder, "filters");
+            var site = new RushFileFilter { Mask = "*.log", Color = 1 };
+            var global = new RushFileFilter { Mask = "*.LOG", Color = 2 };
+            var regex = new RushFileFilter { Mask = @"^report-\d+\.csv$", Color = 3 };
+            Options.Setting.FileFilters.AddRange(new[] { global, regex });
+            Server.Local.FileFilters.Add(site);
+            try
+            {
+                Assert.Same(site, pane.GetFileFilter("app.log", false));
+                Assert.Same(regex, pane.GetFileFilter("REPORT-12.csv", false));
+                Assert.Null(pane.GetFileFilter("report-x.csv", false));
+                Assert.Null(pane.GetFileFilter("app.log", true));
+            }
+            finally
+            {
+                Server.Local.FileFilters.Clear();
+            }
+            Assert.Same(global, pane.GetFileFilter("app.log", false));
+        }
+    }
+}
