@@ -33,6 +33,18 @@ namespace FTPRushDesktop
             return (Application.Instance.MainForm as MainForm).GetActiveMiddleView().GetSecondView().GetRemoteViewModel();
         }
 
+        public FileViewModel GetActiveLocalFileViewModel()
+        {
+            FileView view = (Application.Instance.MainForm as MainForm).GetActiveMiddleView().GetActiveView();
+            return (view.IsLocalMode() || !view.GetOtherView().IsLocalMode() ? view : view.GetOtherView()).GetLocalViewModel();
+        }
+
+        public FileViewModel GetActiveRemoteFileViewModel()
+        {
+            FileView view = (Application.Instance.MainForm as MainForm).GetActiveMiddleView().GetActiveView();
+            return (!view.IsLocalMode() || view.GetOtherView().IsLocalMode() ? view : view.GetOtherView()).GetRemoteViewModel();
+        }
+
         public void SetSelectedRow()
         {
             (Application.Instance.MainForm as MainForm).GetActiveMiddleView().GetActiveView().SetSelectedRow();
