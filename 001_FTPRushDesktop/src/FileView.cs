@@ -1824,6 +1824,7 @@ namespace FTPRushDesktop
 		{
 			gridview.DataStore = GetViewModel().Items;
             comboBox.DataStore = GetViewModel().RecentDirs;
+            comboBox.Unbind(); label.Unbind(); hostLabel.Unbind();
             comboBox.Bind(c => c.SelectedKey, GetViewModel(), viewModel => viewModel.CurrentDir);
             label.Bind(c => c.Text, GetViewModel(), viewModel => viewModel.StatusText);
             hostLabel.Bind(c => c.Text, GetViewModel(), viewModel => viewModel.Title);

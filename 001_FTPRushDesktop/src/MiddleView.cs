@@ -167,8 +167,8 @@ namespace FTPRushDesktop
         /// </summary>
         public async Task Close()
         {
-            await _firstView.GetViewModel().Close();
-            await _secondView.GetViewModel().Close();
+            await _firstView.GetRemoteViewModel().Close();
+            await _secondView.GetRemoteViewModel().Close();
         }
 
         /// <summary>
