@@ -18,8 +18,8 @@ namespace FTPRushCore.Models
         public string MD5 { get; set; }
 
         /// <summary>
-        /// The modification time as shown in the lists.
+        /// The modification time as shown in the lists; empty when unknown, as for "..".
         /// </summary>
-        public string Date => LastWriteTime.ToString("yyyy-MM-dd HH:mm");
+        public string Date => LastWriteTime == DateTime.MinValue ? string.Empty : LastWriteTime.ToString("yyyy-MM-dd HH:mm");
     }
 }
