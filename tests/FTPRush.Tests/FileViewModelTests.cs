@@ -146,7 +146,7 @@ namespace FTPRush.Tests
             Assert.Same(global, pane.GetFileFilter("app.log", false));
         }
         [Fact]
-        public async Task RemotePaneBrowsesAnFtpServerAndQueuesTransfersBothWays()
+        public async Task RemotePaneBrowsesAnFtpServerQueuesTransfersBothWaysAndLosesItsConnection()
         {
             var folder = new TestFolder();
             Directory.CreateDirectory(folder.Folder + "server/pub");
@@ -163,7 +163,7 @@ namespace FTPRush.Tests
             var queue = TransferManager.Instance().GetQueueItems();
             queue.Clear();
 
-            using (new FtpServer(12200, folder.Folder + "server"))
+            using (var ftp = new FtpServer(12200, folder.Folder + "server"))
             {
                 var remote = new FileViewModel(false, false);
                 var connected = new List<bool>();
@@ -193,7 +193,14 @@ namespace FTPRush.Tests
                 await remote.Close();
                 Assert.False(remote.IsConnected);
                 Assert.Null(remote.Server);
-                Assert.Equal(new[] { true, false }, connected);
+
+                // A connection lost under an action is reported like a close.
+                await remote.Login(server);
+                ftp.Dispose();
+                await remote.Refresh();
+                Assert.False(remote.IsConnected);
+                Assert.False(remote.IsActioning);
+                Assert.Equal(new[] { true, false, true, false }, connected);
             }
         }
     }

@@ -11,7 +11,7 @@ namespace FTPRush.Tests
     /// </summary>
     public sealed class FtpServer : IDisposable
     {
-        private readonly Process _process;
+        private Process _process;
 
         public FtpServer(int port, string folder)
         {
@@ -43,9 +43,13 @@ namespace FTPRush.Tests
 
         public void Dispose()
         {
-            _process.Kill();
-            _process.WaitForExit();
-            _process.Dispose();
+            if (_process != null)
+            {
+                _process.Kill();
+                _process.WaitForExit();
+                _process.Dispose();
+                _process = null;
+            }
         }
     }
 }
