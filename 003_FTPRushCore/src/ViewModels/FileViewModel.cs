@@ -152,7 +152,7 @@ namespace FTPRushCore.ViewModels
                     names.Add(SiteManager.SiteSetting.GetFullName(site));
                 }
                 var dir = string.IsNullOrEmpty(server.DefaultRemotePath) ? Client.WorkingDir : server.DefaultRemotePath;
-                if (!await Go(ToDir(dir), false) && dir != Client.WorkingDir)
+                if (!await Go(ToDir(dir), false) && IsConnected && dir != Client.WorkingDir)
                 {
                     await Go(ToDir(Client.WorkingDir), false);
                 }
