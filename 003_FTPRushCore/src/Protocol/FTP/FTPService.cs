@@ -7,11 +7,13 @@ using FTPRushCore.Transfer;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -976,6 +978,49 @@ namespace FTPRushCore.Protocol.FTP {
         }
 
         /// <summary>
+        /// The server-to-server copy that FluentFTP 33.0.3's TransferFileAsync makes with the
+        /// passive side on the target and RETR sent before STOR, so a target that takes the data
+        /// connection at once (pyftpdlib) drops the data that comes first. Here the source listens,
+        /// the target connects and is told to store before the source is told to send. Without SSL
+        /// on FXP both sides send in clear (PROT C) for the copy. Progress is reported at the end.
+        /// </summary>
+        private async Task<FtpStatus> TransferFileAsync(TransferItem transferItem, FtpClient target, FtpRemoteExists existRule, IProgress<FtpProgress> progress, CancellationToken token) {
+            var clients = new[] { _FTPCon, target };
+            var clear = clients.Where(c => !Options.Setting.SSLOnFXP && c.IsEncrypted && c.DataConnectionEncryption).ToList();
+            try {
+                foreach (var client in clients) {
+                    CheckReply(await client.ExecuteAsync("TYPE I", token));
+                }
+                foreach (var client in clear) {
+                    CheckReply(await client.ExecuteAsync("PROT C", token));
+                }
+                var passive = CheckReply(await _FTPCon.ExecuteAsync("PASV", token));
+                CheckReply(await target.ExecuteAsync("PORT " + Regex.Match(passive.Message, @"\d+,\d+,\d+,\d+,\d+,\d+").Value, token));
+                if (existRule == FtpRemoteExists.Append) {
+                    CheckReply(await _FTPCon.ExecuteAsync("REST " + transferItem.Transfered, token));
+                }
+                CheckReply(await target.ExecuteAsync((existRule == FtpRemoteExists.Append ? "APPE " : "STOR ") + transferItem.TargetName.GetFtpPath(), token));
+                CheckReply(await _FTPCon.ExecuteAsync("RETR " + transferItem.SourceName.GetFtpPath(), token));
+                CheckReply(await _FTPCon.GetReplyAsync(token));
+                CheckReply(await target.GetReplyAsync(token));
+            }
+            finally {
+                foreach (var client in clear) {
+                    await client.ExecuteAsync("PROT P", token);
+                }
+            }
+            progress.Report(new FtpProgress(100, transferItem.Size, 0, TimeSpan.Zero, transferItem.SourceName, transferItem.TargetName, null));
+            return FtpStatus.Success;
+        }
+
+        private static FtpReply CheckReply(FtpReply reply) {
+            if (!reply.Success) {
+                throw new FtpCommandException(reply);
+            }
+            return reply;
+        }
+
+        /// <summary>
         /// Copies a file straight from this server to the target server. The target is connected
         /// first, and this side's connection is used as the source. A partly done item is appended
         /// to and any other is overwritten.
@@ -1006,8 +1051,8 @@ namespace FTPRushCore.Protocol.FTP {
                 } else {
                     existRule = FtpRemoteExists.Overwrite;
                 }
-                var status = await WaitTask(() => _FTPCon.TransferFileAsync(
-                        transferItem.SourceName, targetServer._FTPCon, transferItem.TargetName, false, existRule, FtpVerify.None, progress, null, source.Token), -1);
+                var status = await WaitTask(() => TransferFileAsync(
+                        transferItem, targetServer._FTPCon, existRule, progress, source.Token), -1);
                 // On success the item is marked complete with its full size, because the last
                 // progress report may come before the final bytes.
                 if (status == FtpStatus.Success) {
