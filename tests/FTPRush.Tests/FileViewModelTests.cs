@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -6,7 +5,6 @@ using System.Threading.Tasks;
 using FTPRushCore;
 using FTPRushCore.Models;
 using FTPRushCore.Settings;
-using FTPRushCore.Transfer;
 using FTPRushCore.ViewModels;
 using Xunit;
 
@@ -146,28 +144,28 @@ namespace FTPRush.Tests
             Assert.Same(global, pane.GetFileFilter("app.log", false));
         }
         [Fact]
-        public async Task RemotePaneBrowsesAnFtpServerQueuesTransfersBothWaysAndLosesItsConnection()
+        public async Task RemotePaneBrowsesAnFtpServerTransfersBothWaysAndLosesItsConnection()
         {
             var folder = new TestFolder();
-            Directory.CreateDirectory(folder.Folder + "server/pub");
-            File.WriteAllText(folder.Folder + "server/pub/remote.txt", "from server");
+            var manager = TransferManagerTests.Reset();
             var local = await LocalPane(folder, "local");
             Directory.CreateDirectory(folder.Folder + "local/up/deep");
             Directory.CreateDirectory(folder.Folder + "local/up/empty");
             File.WriteAllText(folder.Folder + "local/up/deep/local.txt", "from local");
             await local.Refresh();
-            var server = new Server { Protocol = ServerProtocol.FTP, Host = "127.0.0.1", Port = 12200, Username = "user", Password = "pass", DefaultRemotePath = "/pub", IncludeGlobalFileFilter = false };
-            server.FileFilters.Add(new RushFileFilter { Mask = "*.txt", Color = 5 });
-            Options.Setting.FileFilters.Add(new RushFileFilter { Mask = "*.log", Color = 6 });
-            SiteManager.SiteSetting.SitesItem.Children.Add(new SiteItem { Name = "test", Server = server });
-            var queue = TransferManager.Instance().GetQueueItems();
-            queue.Clear();
 
-            using (var ftp = new FtpServer(12200, folder.Folder + "server"))
+            using (var ftp = LocalServer.Ftp(12200))
             {
+                Directory.CreateDirectory(ftp.Root + "pub");
+                File.WriteAllText(ftp.Root + "pub/remote.txt", "from server");
+                var server = new Server { Protocol = ServerProtocol.FTP, Host = "127.0.0.1", Port = ftp.Port, Username = "user", Password = "pass", DefaultRemotePath = "/pub", IncludeGlobalFileFilter = false };
+                server.FileFilters.Add(new RushFileFilter { Mask = "*.txt", Color = 5 });
+                Options.Setting.FileFilters.Add(new RushFileFilter { Mask = "*.log", Color = 6 });
+                SiteManager.SiteSetting.SitesItem.Children.Add(new SiteItem { Name = "test", Server = server });
                 var remote = new FileViewModel(false, false);
                 var connected = new List<bool>();
                 remote.ConnectEvent += (s, e) => connected.Add(e);
+
                 await remote.Login(server);
                 Assert.Equal("/pub/", remote.CurrentDir);
                 Assert.Equal(new[] { "..", "remote.txt" }, Names(remote));
@@ -175,17 +173,12 @@ namespace FTPRush.Tests
                 Assert.Equal(5, remote.GetFileFilter("a.txt", false).Color);
                 Assert.Null(remote.GetFileFilter("a.log", false));
 
-                remote.TransferFile("remote.txt", local, null, true);
-                await local.TraverseDir(new List<string> { "up/" }, remote, null, true);
-                Assert.Equal(new[]
-                {
-                    Tuple.Create(TransferType.SendFile, "/pub/remote.txt", local.CurrentDir + "remote.txt"),
-                    Tuple.Create(TransferType.SendFile, local.CurrentDir + "up/deep/local.txt", "/pub/up/deep/local.txt"),
-                    Tuple.Create(TransferType.TransferEmptyDir, local.CurrentDir + "up/empty/", "/pub/up/empty/")
-                }, queue.OrderBy(item => item.SourceName).Select(item => Tuple.Create(item.TransferType, item.SourceName, item.TargetName)));
-                Assert.Same(server, queue[0].SourceServer);
-                Assert.Same(Server.Local, queue[0].TargetServer);
-                queue.Clear();
+                remote.TransferFile("remote.txt", local, null, false);
+                await local.TraverseDir(new List<string> { "up/" }, remote, null, false);
+                TransferManagerTests.WaitUntil(() => manager.GetSuccessfulItems().Count == 3);
+                Assert.Equal("from server", File.ReadAllText(local.CurrentDir + "remote.txt"));
+                Assert.Equal("from local", File.ReadAllText(ftp.Root + "pub/up/deep/local.txt"));
+                Assert.True(Directory.Exists(ftp.Root + "pub/up/empty"));
 
                 await remote.ChangeDir("..");
                 Assert.Equal("/", remote.CurrentDir);

@@ -71,12 +71,12 @@ namespace FTPRushDesktop
         }
 
         /// <summary>
-        /// Removes the items that are not running from the queue.
+        /// Removes the items that wait in the queue; those being sent or retried stay.
         /// </summary>
         private void Delete(IEnumerable<TransferItem> items)
         {
             var queue = TransferManager.Instance().GetQueueItems();
-            foreach (var item in items.Where(item => item.TransferState != TransferState.Running).ToList())
+            foreach (var item in items.Where(item => item.TransferState == TransferState.Queue).ToList())
             {
                 queue.Remove(item);
             }
@@ -84,13 +84,12 @@ namespace FTPRushDesktop
         }
 
         /// <summary>
-        /// Puts the items that are not running back to the start, to be sent again in full.
+        /// Puts the items that wait in the queue back to the start, to be sent again in full.
         /// </summary>
         private void Reset(IEnumerable<TransferItem> items)
         {
-            foreach (var item in items.Where(item => item.TransferState != TransferState.Running))
+            foreach (var item in items.Where(item => item.TransferState == TransferState.Queue))
             {
-                item.TransferState = TransferState.Queue;
                 item.Transfered = 0;
                 item.Percent = 0;
                 item.Message = null;
