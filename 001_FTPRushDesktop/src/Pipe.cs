@@ -134,12 +134,14 @@ namespace FTPRushDesktop
         {
             try
             {
-                NamedPipeClientStream test = new NamedPipeClientStream(".", "FTPRushPipe",
+                using NamedPipeClientStream test = new NamedPipeClientStream(".", "FTPRushPipe",
                                PipeDirection.InOut, PipeOptions.None,
                                TokenImpersonationLevel.Impersonation);
                 // A successful connect within 10 ms means another instance is listening; this
                 // connection also occupies the server's single slot until it is closed.
                 test.Connect(10);
+                // An empty command line, which the server skips, ends that connection at once.
+                new StreamString(test).WriteString("FTPRushPipeMessage");
 
                 return true;
             }

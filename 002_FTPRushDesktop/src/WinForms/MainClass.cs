@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using FTPRushCore;
 
 namespace FTPRushDesktop.WinForms
@@ -8,7 +10,14 @@ namespace FTPRushDesktop.WinForms
         {
             Rush.FileHelper = new FileHelper();
             Rush.Initialize(DeviceOS.Linux, ProgramType.FreeMobile);
-            // One instance runs: a later start hands its arguments to it and ends.
+            // One instance runs: a later start hands its arguments to it and ends. The script file
+            // (the first argument but -hide) is made absolute here, as that instance's working
+            // folder may be another.
+            int file = Array.FindIndex(args, arg => arg != "-hide");
+            if (file >= 0)
+            {
+                args[file] = Path.GetFullPath(args[file]);
+            }
             string message = args.Length > 0 ? "FTPRushPipeMessage\r\n" + string.Join("\r\n", args) : null;
             if (Pipe.PipeExist())
             {

@@ -94,41 +94,43 @@ namespace FTPRushCore.Scripts
         }
 
         /// <summary>
-        /// Has an empty body; calling it does nothing.
+        /// Opens a local file with the program the system assigns to it.
         /// </summary>
         public static void Open(string filename)
         {
-            
+            Rush.OpenFile(Rush.MainWindowHelperImplementation.GetActiveLocalFileViewModel().FormatFilePath(filename));
         }
         /// <summary>
-        /// Has an empty body; nothing is uploaded.
+        /// Uploads a local file to the remote pane's folder, or to remote (a full folder on the server).
         /// </summary>
         public static void UploadFile(string local, string remote = null)
         {
-            
+            Rush.MainWindowHelperImplementation.GetActiveLocalFileViewModel().TransferFile(local, Rush.MainWindowHelperImplementation.GetActiveRemoteFileViewModel(), remote == null ? null : Rush.FormatDir(remote), false);
         }
         /// <summary>
-        /// Has an empty body; nothing is queued.
+        /// Queues a local file for the remote pane's folder, or for remote (a full folder on the server).
         /// </summary>
         public static void QueueUploadFile(string local, string remote = null)
         {
-
+            Rush.MainWindowHelperImplementation.GetActiveLocalFileViewModel().TransferFile(local, Rush.MainWindowHelperImplementation.GetActiveRemoteFileViewModel(), remote == null ? null : Rush.FormatDir(remote), true);
         }
         /// <summary>
-        /// Builds a one-item list and returns; no upload starts.
+        /// Uploads a local folder with everything in it, as UploadFile does.
         /// </summary>
         public async static Task UploadDir(string local, string remote = null)
         {
             List<string> ls = new List<string>();
             ls.Add(local);
+            await Rush.MainWindowHelperImplementation.GetActiveLocalFileViewModel().TraverseDir(ls, Rush.MainWindowHelperImplementation.GetActiveRemoteFileViewModel(), remote == null ? null : Rush.FormatDir(remote), false);
         }
         /// <summary>
-        /// Builds a one-item list and returns; nothing is queued.
+        /// Queues a local folder with everything in it, as QueueUploadFile does.
         /// </summary>
         public async static Task QueueUploadDir(string local, string remote = null)
         {
             List<string> ls = new List<string>();
             ls.Add(local);
+            await Rush.MainWindowHelperImplementation.GetActiveLocalFileViewModel().TraverseDir(ls, Rush.MainWindowHelperImplementation.GetActiveRemoteFileViewModel(), remote == null ? null : Rush.FormatDir(remote), true);
         }
     }
 }

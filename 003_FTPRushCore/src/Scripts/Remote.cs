@@ -103,35 +103,37 @@ namespace FTPRushCore.Scripts
         }
 
         /// <summary>
-        /// Has an empty body; nothing is downloaded.
+        /// Downloads a server file to the local pane's folder, or to local (a full local folder).
         /// </summary>
         public static void DownloadFile(string remote, string local = null)
         {
-            
+            Rush.MainWindowHelperImplementation.GetActiveRemoteFileViewModel().TransferFile(remote, Rush.MainWindowHelperImplementation.GetActiveLocalFileViewModel(), local == null ? null : Rush.FormatDir(local), false);
         }
         /// <summary>
-        /// Has an empty body; nothing is queued.
+        /// Queues a server file for the local pane's folder, or for local (a full local folder).
         /// </summary>
         public static void QueueDownloadFile(string remote, string local = null)
         {
-            
+            Rush.MainWindowHelperImplementation.GetActiveRemoteFileViewModel().TransferFile(remote, Rush.MainWindowHelperImplementation.GetActiveLocalFileViewModel(), local == null ? null : Rush.FormatDir(local), true);
         }
         /// <summary>
-        /// Builds a one-item list and returns; no download starts.
+        /// Downloads a server folder with everything in it, as DownloadFile does.
         /// </summary>
-        public static void DownloadDir(string remote, string local = null)
+        public async static Task DownloadDir(string remote, string local = null)
         {
             List<string> ls = new List<string>();
             ls.Add(remote);
+            await Rush.MainWindowHelperImplementation.GetActiveRemoteFileViewModel().TraverseDir(ls, Rush.MainWindowHelperImplementation.GetActiveLocalFileViewModel(), local == null ? null : Rush.FormatDir(local), false);
         }
 
         /// <summary>
-        /// Builds a one-item list and returns; nothing is queued.
+        /// Queues a server folder with everything in it, as QueueDownloadFile does.
         /// </summary>
         public async static Task QueueDownloadDir(string remote, string local = null)
         {
             List<string> ls = new List<string>();
             ls.Add(remote);
+            await Rush.MainWindowHelperImplementation.GetActiveRemoteFileViewModel().TraverseDir(ls, Rush.MainWindowHelperImplementation.GetActiveLocalFileViewModel(), local == null ? null : Rush.FormatDir(local), true);
         }
     }
 }
