@@ -82,7 +82,7 @@ namespace FTPRushDesktop
                         {
                             if(arg is string)
                             {
-                                paramList.Add(""\"""" + arg.ToString() + ""\"""");
+                                paramList.Add(""@\"""" + arg.ToString().Replace(""\"""", ""\""\"""") + ""\"""");
                             }
                             else
                                 paramList.Add(arg.ToString());
