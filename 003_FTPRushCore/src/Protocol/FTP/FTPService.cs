@@ -984,7 +984,7 @@ namespace FTPRushCore.Protocol.FTP {
         /// the target connects and is told to store before the source is told to send. Without SSL
         /// on FXP both sides send in clear (PROT C) for the copy. Progress is reported at the end.
         /// </summary>
-        private async Task<FtpStatus> TransferFileAsync(TransferItem transferItem, FtpClient target, FtpRemoteExists existRule, IProgress<FtpProgress> progress, CancellationToken token) {
+        private async Task<FtpStatus> FXPCopyAsync(TransferItem transferItem, FtpClient target, FtpRemoteExists existRule, IProgress<FtpProgress> progress, CancellationToken token) {
             var clients = new[] { _FTPCon, target };
             var clear = clients.Where(c => !Options.Setting.SSLOnFXP && c.IsEncrypted && c.DataConnectionEncryption).ToList();
             try {
@@ -1051,7 +1051,7 @@ namespace FTPRushCore.Protocol.FTP {
                 } else {
                     existRule = FtpRemoteExists.Overwrite;
                 }
-                var status = await WaitTask(() => TransferFileAsync(
+                var status = await WaitTask(() => FXPCopyAsync(
                         transferItem, targetServer._FTPCon, existRule, progress, source.Token), -1);
                 // On success the item is marked complete with its full size, because the last
                 // progress report may come before the final bytes.
