@@ -19,6 +19,11 @@ namespace FTPRushDesktop
 
         public bool ResultOK { get; set; }
 
+        public EntryDialog()
+        {
+            _layout.BeginVertical();
+        }
+
         protected void AddRow(L text, Control control)
         {
             _layout.AddRow(new Label { Text = Options.Lang[text] + ":", TextAlignment = TextAlignment.Right, VerticalAlignment = VerticalAlignment.Center }, control);
@@ -55,6 +60,7 @@ namespace FTPRushDesktop
             var cancel = new Button { Text = Options.Lang[L.CANCEL], Height = 30, Image = ImageManager.No, BackgroundColor = Colors.Transparent };
             ok.Click += (sender, e) => OK();
             cancel.Click += (sender, e) => Close();
+            _layout.EndVertical();
             _layout.AddSeparateRow(null, ok, cancel, null);
             Content = _layout;
         }

@@ -103,6 +103,8 @@ namespace Eto.WinForms
                 Callback.OnLoadComplete(Widget, EventArgs.Empty);
             };
             form.LocationChanged += (s, e) => Callback.OnLocationChanged(Widget, EventArgs.Empty);
+            // a size given by hand stays when the program later sets only the width or the height
+            form.SizeChanged += (s, e) => { if (UserSize.Width >= 0 && UserSize.Height >= 0) UserSize = form.Size.ToEto(); };
             return form;
         }
 

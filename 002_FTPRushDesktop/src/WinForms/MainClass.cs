@@ -8,11 +8,11 @@ namespace FTPRushDesktop.WinForms
         {
             Rush.FileHelper = new FileHelper();
             Rush.Initialize(DeviceOS.Linux, ProgramType.FreeMobile);
-            // One instance runs: a later start hands its arguments to it and ends.
+            // One instance runs: a later start hands its arguments to it and ends. A message, unlike
+            // the probe of PipeExist, leaves the listener nothing unread to report.
             string message = args.Length > 0 ? "FTPRushPipeMessage\r\n" + string.Join("\r\n", args) : null;
-            if (Pipe.PipeExist())
+            if (Pipe.SendMessage(message ?? "FTPRushPipeMessage"))
             {
-                Pipe.SendMessage(message ?? "FTPRushPipeMessage");
                 return;
             }
             Pipe.StartServer();
