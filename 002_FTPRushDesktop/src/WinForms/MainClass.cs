@@ -10,7 +10,8 @@ namespace FTPRushDesktop.WinForms
         {
             Rush.FileHelper = new FileHelper();
             Rush.Initialize(DeviceOS.Linux, ProgramType.FreeMobile);
-            // One instance runs: a later start hands its arguments to it and ends. The script file
+            // One instance runs: a later start hands its arguments to it and ends. A message, unlike
+            // the probe of PipeExist, leaves the listener nothing unread to report. The script file
             // (the first argument but -hide) is made absolute here, as that instance's working
             // folder may be another.
             int file = Array.FindIndex(args, arg => arg != "-hide");
@@ -19,9 +20,8 @@ namespace FTPRushDesktop.WinForms
                 args[file] = Path.GetFullPath(args[file]);
             }
             string message = args.Length > 0 ? "FTPRushPipeMessage\r\n" + string.Join("\r\n", args) : null;
-            if (Pipe.PipeExist())
+            if (Pipe.SendMessage(message ?? "FTPRushPipeMessage"))
             {
-                Pipe.SendMessage(message ?? "FTPRushPipeMessage");
                 return;
             }
             Pipe.StartServer();
