@@ -6,6 +6,7 @@ using Eto.Forms;
 using FTPRushCore;
 using FTPRushCore.Models;
 using FTPRushCore.Settings;
+using FTPRushCore.ViewModels;
 using FTPRushDesktop;
 using Xunit;
 
@@ -98,51 +99,71 @@ Println(""waited "" + ((System.DateTime.Now - start).TotalMilliseconds >= 250));
             UI.Run(() => terminal.Close());
         }
 
+        /// <summary>
+        /// The two panes a script reaches, as the main window hands them on.
+        /// </summary>
+        private class Panes : IMainWindowHelper
+        {
+            public FileViewModel Local { get; } = new FileViewModel(true, false);
+            public FileViewModel Remote { get; } = new FileViewModel(false, true);
+            public FileViewModel GetActiveLocalFileViewModel() => Local;
+            public FileViewModel GetActiveRemoteFileViewModel() => Remote;
+            public FileViewModel GetActiveFirstViewModel() => Remote;
+            public FileViewModel GetActiveFirstRemoteViewModel() => Remote;
+            public FileViewModel GetActiveSecondViewModel() => Local;
+            public FileViewModel GetActiveSecondRemoteViewModel() => null;
+            public void SetSelectedRow() { }
+            public void FirstSwitchToLocal() { }
+            public void FirstSwitchToServer() { }
+            public void SecondSwitchToLocal() { }
+            public void SecondSwitchToServer() { }
+            public void ResetQueueState() { }
+            public void CloseTab(int index) { }
+            public void NewTab() { }
+            public void SwitchTab(int index) { }
+            public void UpdateOption() { }
+            public int GetTabCount() => 1;
+            public int GetActiveTabIndex() => 0;
+        }
+
         [Fact]
-        public async Task ScriptChangesDirsCreatesAFolderAndTransfersThroughTheActivePanes()
+        public async Task HiddenScriptChangesDirsCreatesAFolderAndTransfersThroughThePanes()
         {
             var folder = new TestFolder();
             var manager = TransferManagerTests.Reset();
+            Rush.Initialize(DeviceOS.Linux, ProgramType.FreeMobile);
             Directory.CreateDirectory(folder.Folder + "local");
             File.WriteAllText(folder.Folder + "local/up.txt", "from local");
             var helper = Rush.MainWindowHelperImplementation;
-            Rush.MainWindowHelperImplementation = new MainWindowHelper();
-            var form = UI.Run(() => Application.Instance.MainForm = new MainForm(null));
-            UI.Run(() => form.Show());
+            var panes = new Panes();
+            Rush.MainWindowHelperImplementation = panes;
             try
             {
                 using (var ftp = LocalServer.Ftp(12350))
                 {
                     Directory.CreateDirectory(ftp.Root + "pub");
                     File.WriteAllText(ftp.Root + "pub/down.txt", "from server");
-                    var server = new Server { Protocol = ServerProtocol.FTP, Host = "127.0.0.1", Port = ftp.Port, Username = "user", Password = "pass" };
-                    await UI.Run(() => Rush.MainWindowHelperImplementation.GetActiveRemoteFileViewModel().Login(server));
-                    File.WriteAllText(folder.Folder + "job.cs", @"await Local.ChangeDir(@""" + folder.Folder + @"local"");
+                    await panes.Remote.Login(new Server { Protocol = ServerProtocol.FTP, Host = "127.0.0.1", Port = ftp.Port, Username = "user", Password = "pass" });
+                    File.WriteAllText(folder.Folder + "job.cs", @"await Local.ChangeDir((string)args[0]);
 await Remote.ChangeDir(""pub"");
 await Remote.CreateDir(""made"");
 await Remote.ChangeDir(""made"");
 Local.UploadFile(""up.txt"");
 await Remote.ChangeDir(""/pub"");
 Remote.DownloadFile(""down.txt"");
-Println(""at "" + Remote.CurrentDir() + "" "" + Remote.FileList().Count + "" "" + Local.CurrentDir());
+Println(""at "" + Remote.CurrentDir() + "" "" + Remote.FileList().Count);
 ");
-                    var terminal = UI.Run(() => new TerminalForm());
-                    UI.Run(() => terminal.LoadRunFile(new[] { folder.Folder + "job.cs" }.ToList()));
+                    TerminalForm.RunFileWithParam(new[] { folder.Folder + "job.cs", folder.Folder + "local" }.ToList());
 
-                    WaitForOutput(() => terminal, "at /pub/ 3 " + folder.Folder + "local/");
                     TransferManagerTests.WaitUntil(() => manager.GetSuccessfulItems().Count == 2);
                     Assert.Equal("from local", File.ReadAllText(ftp.Root + "pub/made/up.txt"));
                     Assert.Equal("from server", File.ReadAllText(folder.Folder + "local/down.txt"));
-                    UI.Run(() => terminal.Close());
+                    Assert.Equal("/pub/", panes.Remote.CurrentDir);
+                    Assert.Equal(folder.Folder + "local/", panes.Local.CurrentDir);
                 }
             }
             finally
             {
-                UI.Run(() =>
-                {
-                    Application.Instance.MainForm = null;
-                    form.Close();
-                });
                 Rush.MainWindowHelperImplementation = helper;
             }
         }
