@@ -1,0 +1,185 @@
+using System;
+using System.IO;
+using System.Linq;
+using Eto.Drawing;
+using Eto.Forms;
+using FTPRushCore;
+using FTPRushCore.Settings;
+using FTPRushDesktop;
+using FTPRushDesktop.Settings;
+using Xunit;
+
+namespace FTPRush.Tests
+{
+    public class MainFormTests : IDisposable
+    {
+        public void Dispose()
+        {
+            UI.CloseMainForm();
+        }
+
+        [Fact]
+        public void QuickConnectRefusesAnEmptyHost()
+        {
+            new TestFolder();
+            UI.Run(() =>
+            {
+                var main = UI.MainForm();
+                UI.LastMessage = null;
+                UI.Find<Button>(main, b => b.ToolTip == Options.Lang[L.Quickconnect]).PerformClick();
+            });
+            Assert.Equal(Options.Lang[L.HostEmpty], UI.LastMessage);
+            Assert.Empty(SiteManager.SiteSetting.QuickConnectItem.Children);
+        }
+
+        [Fact]
+        public void TabsOpenFromTheMenuAndCloseByIndexLeavingOneThatCannotClose()
+        {
+            new TestFolder();
+            var pages = UI.Run(() =>
+            {
+                var main = UI.MainForm();
+                UI.Menu(main, Options.Lang[L.File], Options.Lang[L.NewTab]);
+                UI.Menu(main, Options.Lang[L.File], Options.Lang[L.NewTab]);
+                var opened = main.tabControl.Pages.Count;
+                main.CloseTab(0);
+                Rush.MainWindowHelperImplementation.CloseTab(1);
+                return new[] { opened, main.tabControl.Pages.Count, main.tabControl.Pages[0].Closable ? 1 : 0 };
+            });
+            Assert.Equal(new[] { 3, 1, 0 }, pages);
+        }
+
+        [Fact]
+        public void LogPaneShowsLinesAndItsMenuClearsAndTogglesTheDetailLog()
+        {
+            new TestFolder();
+            var main = UI.Run(() => UI.MainForm());
+            Rush.Log(LogFrom.App, LogLevel.Error, "disk full");
+            var log = UI.Run(() => UI.Find<RichTextArea>(main));
+            Assert.Contains("disk full", UI.Run(() => log.Text));
+
+            UI.Run(() =>
+            {
+                var menu = (ContextMenu)log.ContextMenu;
+                menu.Items.First(i => i.Text == Options.Lang[L.Clear]).PerformClick();
+                menu.Items.First(i => i.Text == Options.Lang[L.ShowDetailLog]).PerformClick();
+            });
+            Assert.DoesNotContain("disk full", UI.Run(() => log.Text));
+            Assert.True(Options.Setting.ShowDetailLog);
+        }
+
+        [Fact]
+        public void ViewMenuHidesAndShowsTheLogAndTransferPanes()
+        {
+            new TestFolder();
+            var shown = UI.Run(() =>
+            {
+                var main = UI.MainForm();
+                var log = UI.Find<RichTextArea>(main);
+                var transfers = UI.Find<BottomView>(main);
+                UI.Menu(main, Options.Lang[L.View], Options.Lang[L.ShowLog]);
+                UI.Menu(main, Options.Lang[L.View], Options.Lang[L.ShowTransfer]);
+                var hidden = new[] { log.Visible, transfers.Visible };
+                UI.Menu(main, Options.Lang[L.View], Options.Lang[L.ShowLog]);
+                UI.Menu(main, Options.Lang[L.View], Options.Lang[L.ShowTransfer]);
+                return hidden.Concat(new[] { log.Visible, transfers.Visible });
+            });
+            Assert.Equal(new[] { false, false, true, true }, shown);
+        }
+
+        [Fact]
+        public void WindowSizeAndLogHeightAreSavedOnCloseAndRestored()
+        {
+            var folder = new TestFolder();
+            var first = UI.Run(() => new MainForm(null));
+            UI.Run(() =>
+            {
+                first.Show();
+                first.Size = new Size(900, 700);
+            });
+            UI.Close(first);
+            var saved = DesktopOptions.DesktopSettings.MainFormSize;
+            DesktopOptions.Load();
+            var second = UI.Run(() => new MainForm(null));
+            UI.Close(second);
+            Assert.Equal(900, saved.Width);
+            Assert.Equal(saved, UI.Run(() => second.Size));
+            Assert.Contains("\"MainFormSize\": \"900,", File.ReadAllText(folder.Folder + "desktop_setting.json"));
+        }
+
+        [Fact]
+        public void LanguageMenuRelabelsTheWindow()
+        {
+            new TestFolder();
+            var file = Rush.ProgramLocation + "Lang" + Path.DirectorySeparatorChar + "Test.json";
+            File.WriteAllText(file, "{ \"File\": \"Datei\" }");
+            try
+            {
+                var menus = UI.Run(() =>
+                {
+                    var main = UI.MainForm();
+                    // The menu lists the languages found when it was last built.
+                    UI.Menu(main, Options.Lang[L.Option], Options.Lang[L.Language], "English");
+                    UI.Menu(main, Options.Lang[L.Option], Options.Lang[L.Language], "Test");
+                    var relabelled = main.Menu.Items[0].Text;
+                    UI.Menu(main, "Option", "Language", "English");
+                    return new[] { relabelled, main.Menu.Items[0].Text };
+                });
+                Assert.Equal(new[] { "Datei", "File" }, menus);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void HelpOpensTheAddressThroughTheSystemOpenerAndAboutShowsTheStatistics()
+        {
+            var folder = new TestFolder();
+            var opener = folder.Folder + "xdg-open";
+            File.WriteAllText(opener, "#!/bin/sh\necho \"$1\" > \"$0.txt\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + opener).WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", folder.Folder + ":" + path);
+            string statistics = null;
+            try
+            {
+                UI.Run(() =>
+                {
+                    var main = UI.MainForm();
+                    UI.Menu(main, Options.Lang[L.Help], Options.Lang[L.Feedback]);
+                    UI.After(() =>
+                    {
+                        var about = UI.Dialog(Options.Lang[L.ABOUT] + " FTP Rush");
+                        statistics = string.Join("\n", about.Children.OfType<Label>().Select(l => l.Text));
+                        about.Close();
+                    });
+                    UI.Menu(main, Options.Lang[L.Help], Options.Lang[L.AboutUs]);
+                });
+                for (int i = 0; i < 50 && !File.Exists(opener + ".txt"); i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+            Assert.Contains("contacts", File.ReadAllText(opener + ".txt"));
+            Assert.Contains(Options.Lang[L.RUNNING_TIME], statistics);
+        }
+
+        [Fact]
+        public void ASecondStartsMessageRunsItsScriptWithItsParameters()
+        {
+            var folder = new TestFolder();
+            var script = folder.Folder + "greet.csx";
+            var output = folder.Folder + "greeting.txt";
+            File.WriteAllText(script, "System.IO.File.WriteAllText(@\"" + output + "\", \"hello \" + args[0]);");
+            UI.Run(() => MainForm.ProcessArgs("FTPRushPipeMessage\r\n-hide\r\n" + script + "\r\nworld"));
+            UI.Run(() => { });
+            Assert.Equal("hello world", File.ReadAllText(output));
+        }
+    }
+}

@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Linq;
+using Eto.Drawing;
+using Eto.Forms;
+using FTPRushCore.Models;
+using FTPRushCore.Settings;
+using FTPRushDesktop.Settings;
+using Xunit;
+
+namespace FTPRush.Tests
+{
+    public class ScreenTests : IDisposable
+    {
+        public void Dispose()
+        {
+            UI.CloseMainForm();
+        }
+
+        [Fact]
+        public void OptionsOkSavesThePagesAndAppliesThemToTheMainWindow()
+        {
+            var folder = new TestFolder();
+            var log = UI.Run(() =>
+            {
+                var main = UI.MainForm();
+                UI.After(() =>
+                {
+                    var dialog = UI.Dialog(Options.Lang[L.LE_PREFERENCES]);
+                    UI.Find<NumericStepper>(dialog).Value = 42;
+                    var tree = UI.Find<TreeGridView>(dialog);
+                    tree.SelectedRow = 6;
+                    UI.Find<ColorPicker>(dialog, p => p.Value == DesktopOptions.DesktopSettings.BackgroundColor).Value = Colors.Yellow;
+                    tree.SelectedRow = 7;
+                    UI.Find<CheckBox>(dialog, c => c.Text == Options.Lang[L.ShowTimeInLog]).Checked = true;
+                    UI.Click(dialog, Options.Lang[L.LE_OK]);
+                });
+                UI.Menu(main, Options.Lang[L.Option], Options.Lang[L.Option]);
+                return UI.Find<RichTextArea>(main);
+            });
+
+            Assert.Equal(42, Options.Setting.ConnectionTimeOut);
+            Assert.True(Options.Setting.ShowTimeLog);
+            Assert.Contains("\"ConnectionTimeOut\": 42", File.ReadAllText(folder.Folder + "setting.json"));
+            Assert.Equal(Colors.Yellow, UI.Run(() => log.BackgroundColor));
+        }
+
+        [Fact]
+        public void SiteManagerAddsRenamesAndDeletesSitesAndSavesTheTree()
+        {
+            var folder = new TestFolder();
+            UI.Run(() =>
+            {
+                var main = UI.MainForm();
+                UI.After(() =>
+                {
+                    var dialog = UI.Dialog(Options.Lang[L.SiteManagerTitle]);
+                    var tree = UI.Find<TreeGridView>(dialog);
+                    var addServer = UI.Find<Button>(dialog, b => b.ToolTip == Options.Lang[L.AddServer]);
+                    addServer.PerformClick();
+                    UI.LastMessage = null;
+                    addServer.PerformClick();
+                    Assert.Equal(Options.Lang[L.PleaseInputHost], UI.LastMessage);
+                    UI.Find<TextBox>(dialog).Text = "127.0.0.1";
+                    addServer.PerformClick();
+                    tree.SelectedItem.GetType().GetProperty("Text").SetValue(tree.SelectedItem, "Backup");
+                    UI.Find<TextBox>(dialog).Text = "127.0.0.2";
+                    tree.SelectedRow = 1;
+                    UI.Find<Button>(dialog, b => b.ToolTip == Options.Lang[L.DeleteNode]).PerformClick();
+                    UI.Click(dialog, Options.Lang[L.BtSave]);
+                });
+                UI.Menu(main, Options.Lang[L.File], Options.Lang[L.SiteManager]);
+            });
+
+            var sites = SiteManager.SiteSetting.SitesItem.Children;
+            Assert.Equal(new[] { "Backup" }, sites.Select(s => s.Name));
+            Assert.Equal("127.0.0.2", sites[0].Server.Host);
+            Assert.Contains("\"Backup\"", File.ReadAllText(folder.Folder + "site.json"));
+        }
+    }
+}
