@@ -1,4 +1,6 @@
+using System;
 using Eto.Forms;
+using FTPRushCore;
 using FTPRushCore.Models;
 using FTPRushCore.Settings;
 using FTPRushDesktop;
@@ -8,6 +10,30 @@ namespace FTPRush.Tests
 {
     public class DialogTests
     {
+        [Fact]
+        public void PasswordPromptAnswersWithTheTypedLoginOrNullsWhenCancelledAndErrorsShowAMessage()
+        {
+            new TestFolder();
+            UI.Run(() => Rush.GuiHelperImplementation = new GUIHelper());
+            var server = new Server { Host = "127.0.0.1", Username = "alice" };
+            var asked = Rush.AskPassWord(server);
+            UI.After(() =>
+            {
+                var dialog = UI.Dialog(Options.Lang[L.LOGIN_NEED_PASS]);
+                UI.Find<PasswordBox>(dialog).Text = "secret";
+                UI.Click(dialog, Options.Lang[L.OK]);
+            });
+            Assert.Equal(Tuple.Create("alice", "secret"), asked.Result);
+
+            var cancelled = Rush.AskPassWord(server);
+            UI.After(() => UI.Click(UI.Dialog(Options.Lang[L.LOGIN_NEED_PASS]), Options.Lang[L.CANCEL]));
+            Assert.Equal(Tuple.Create<string, string>(null, null), cancelled.Result);
+
+            Rush.ReportError("login failed");
+            UI.Run(() => { });
+            Assert.Equal("login failed", UI.LastMessage);
+        }
+
         [Fact]
         public void ProxyDialogReturnsTheEditedProxyOnOkAndKeepsTheOldOneOnCancel()
         {
