@@ -152,6 +152,7 @@ namespace FTPRush.Tests
             if (_mainForm != null)
             {
                 Close(_mainForm);
+                Run(() => _app.MainForm = null);
                 _mainForm = null;
             }
         }
