@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Threading;
 using Eto.Forms;
 using FTPRushCore;
+using FTPRushCore.Transfer;
 using FTPRushDesktop;
 
 namespace FTPRush.Tests
@@ -19,6 +20,10 @@ namespace FTPRush.Tests
 
         private static Application Start()
         {
+            // The transfer tests drive the transfer manager from their own thread, so it is made
+            // here, off the UI thread, before a main window asks for it there.
+            SynchronizationContext.SetSynchronizationContext(null);
+            TransferManager.Instance();
             Application app = null;
             var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
