@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using FTPRushCore;
@@ -59,6 +60,9 @@ namespace FTPRush.Tests
             var manager = TransferManager.Instance();
             manager.StopProcess();
             WaitUntil(() => manager.GetActiveTransfer() == 0);
+            // A screen test that drove the queue from the UI thread left the manager on that
+            // thread's context; these tests drive it from their own.
+            typeof(TransferManager).GetField("_context", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, null);
             foreach (var list in new[] { manager.GetQueueItems(), manager.GetSuccessfulItems(), manager.GetFailedItems(), manager.GetSkippedItems() })
             {
                 list.Clear();
@@ -116,8 +120,8 @@ namespace FTPRush.Tests
                 File.WriteAllBytes(a.Root + "up/up.bin", data.Take(120000).ToArray());
                 Directory.CreateDirectory(folder + "tree/sub");
                 File.WriteAllText(folder + "tree/sub/t.txt", "tree");
-                long downloaded = manager.Server_Local_Size;
-                int uploads = manager.Local_Server_File;
+                long downloaded = manager.Local_Server_Size;
+                int uploads = manager.Server_Local_File;
 
                 RunQueue(Item(siteA, "/big.bin", Server.Local, folder + "big.bin"),
                     Item(Server.Local, folder + "up.bin", siteA, "/up/up.bin"),
@@ -131,8 +135,8 @@ namespace FTPRush.Tests
                 Assert.Equal(180000, manager.GetSuccessfulItems().Single(i => i.TargetName == "/up/up.bin").RealTransfered);
                 Assert.Equal(data, File.ReadAllBytes(b.Root + "fxp/big.bin"));
                 Assert.Equal("tree", File.ReadAllText(a.Root + "tree/sub/t.txt"));
-                Assert.Equal(200000, manager.Server_Local_Size - downloaded);
-                Assert.Equal(2, manager.Local_Server_File - uploads);
+                Assert.Equal(200000, manager.Local_Server_Size - downloaded);
+                Assert.Equal(2, manager.Server_Local_File - uploads);
                 Assert.Contains(log.Lines, l => l.LogLevel == LogLevel.Command && l.LogMsg.StartsWith("PORT"));
                 Assert.Contains(folder, gui.Relisted);
                 Assert.Contains("/up/", gui.Relisted);
@@ -223,14 +227,16 @@ namespace FTPRush.Tests
             manager.RefreshSpeed();
             Thread.Sleep(1500);
             manager.RefreshSpeed();
-            Assert.InRange(manager.Server_Local_Speed, 100 * 1024, 300 * 1024);
+            Assert.InRange(manager.Local_Server_Speed, 100 * 1024, 300 * 1024);
 
             manager.StopProcess();
             WaitUntil(() => manager.GetActiveTransfer() == 0);
             Assert.False(manager.IsActive);
             Assert.Equal(TransferState.Queue, manager.GetQueueItems().Single().TransferState);
 
+            // Even where the choice is to overwrite, a stopped item goes on from where it was.
             Options.Setting.ServerToLocalSpeedLimit = 0;
+            manager.ServerToLocalAction = TargetExist.Overwrite;
             RunQueue();
             Assert.Equal(2000000, new FileInfo(folder + "dst").Length);
             Assert.InRange(manager.GetSuccessfulItems().Single().RealTransfered, 1, 1999999);

@@ -20,9 +20,9 @@ namespace FTPRushCore.Transfer
     /// The transfer queue and its four lists: queued (running items stay in it), successful, failed
     /// and skipped. The lists, the state properties and the GUI helpers are changed and called on
     /// the synchronization context of the thread that first asked for Instance() (the UI thread in
-    /// the program), or directly where there is none. Server_Local_* counts downloads (server to
-    /// local), Local_Server_* uploads and Server_Server_* server to server; the speeds are bytes
-    /// per second.
+    /// the program), or directly where there is none. Server_Local_* counts uploads and
+    /// Local_Server_* downloads, as the status bar and About label them, and Server_Server_* server
+    /// to server; the speeds are bytes per second.
     /// </summary>
     public class TransferManager : INotifyPropertyChanged
     {
@@ -261,7 +261,8 @@ namespace FTPRushCore.Transfer
         /// </summary>
         private async void Run(TransferItem item, CancellationToken stop)
         {
-            bool decided = false;
+            // An item stopped after it had begun goes on from where it was, as after a failed try.
+            bool decided = item.Transfered > 0;
             for (int attempt = 0; ; attempt++)
             {
                 AbstractClient src = null, dst = null;
@@ -448,11 +449,11 @@ namespace FTPRushCore.Transfer
             {
                 if (direction == TargetType.ANOTHER_TO_THIS)
                 {
-                    Server_Local_File++;
+                    Local_Server_File++;
                 }
                 else if (direction == TargetType.THIS_TO_ANOTHER)
                 {
-                    Local_Server_File++;
+                    Server_Local_File++;
                 }
                 else
                 {
@@ -562,11 +563,11 @@ namespace FTPRushCore.Transfer
                     {
                         if (direction == TargetType.ANOTHER_TO_THIS)
                         {
-                            Server_Local_Size += read;
+                            Local_Server_Size += read;
                         }
                         else if (direction == TargetType.THIS_TO_ANOTHER)
                         {
-                            Local_Server_Size += read;
+                            Server_Local_Size += read;
                         }
                         else
                         {
