@@ -35,6 +35,30 @@ namespace FTPRush.Tests
         }
 
         [Fact]
+        public void AskDialogAnswersTheChosenActionAndAlwaysAndCancelSkips()
+        {
+            new TestFolder();
+            var gui = UI.Run(() => new GUIHelper());
+            var source = new RushFileInfo { Name = "a.bin", Size = 10 };
+            var target = new RushFileInfo { Name = "a.bin", Size = 4 };
+            var answer = UI.Run(() => gui.AskFileExistAction(source, target));
+            UI.After(() =>
+            {
+                var dialog = UI.Dialog(Options.Lang[L.Action]);
+                UI.Find<RadioButton>(dialog, r => r.Text == Options.Lang[L.Resume]).Checked = true;
+                UI.Find<CheckBox>(dialog).Checked = true;
+                UI.Click(dialog, Options.Lang[L.OK]);
+            });
+            Assert.Equal(TargetExist.Resume, answer.Result.TaskExist);
+            Assert.True(answer.Result.Always);
+
+            var cancelled = UI.Run(() => gui.AskFileExistAction(source, target));
+            UI.After(() => UI.Click(UI.Dialog(Options.Lang[L.Action]), Options.Lang[L.Cancel]));
+            Assert.Equal(TargetExist.Skip, cancelled.Result.TaskExist);
+            Assert.False(cancelled.Result.Always);
+        }
+
+        [Fact]
         public void ProxyDialogReturnsTheEditedProxyOnOkAndKeepsTheOldOneOnCancel()
         {
             new TestFolder();

@@ -4,6 +4,7 @@ using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
 using FTPRushCore;
+using FTPRushCore.Models;
 using FTPRushCore.Settings;
 using FTPRushDesktop;
 using FTPRushDesktop.Settings;
@@ -180,6 +181,36 @@ namespace FTPRush.Tests
             UI.Run(() => MainForm.ProcessArgs("FTPRushPipeMessage\r\n-hide\r\n" + script + "\r\nworld"));
             UI.Run(() => { });
             Assert.Equal("hello world", File.ReadAllText(output));
+        }
+
+        [Fact]
+        public void QueueMenuStopsAndTheQueueListsMenuProcessesAgainAndTheStatusBarCountsTheDownload()
+        {
+            var folder = new TestFolder().Folder;
+            var manager = TransferManagerTests.Reset();
+            Options.Setting.ServerToLocalSpeedLimit = 100;
+            File.WriteAllBytes(folder + "src", new byte[1000000]);
+            var item = new TransferItem { SourceServer = Server.Local, SourceName = folder + "src", TargetServer = Server.Local, TargetName = folder + "dst", TransferType = TransferType.SendFile };
+            manager.AddItem(item);
+            long downloaded = manager.Local_Server_Size;
+            var main = UI.Run(() => UI.MainForm());
+            var queueMenu = UI.Run(() => (ContextMenu)UI.Find<GridView>(UI.Find<BottomView>(main).GetQueuedFileView()).ContextMenu);
+
+            UI.Run(() => UI.Menu(main, Options.Lang[L.Queue], Options.Lang[L.ProcessQueue]));
+            TransferManagerTests.WaitUntil(() => item.Transfered > 0);
+            UI.Run(() => UI.Menu(main, Options.Lang[L.Queue], Options.Lang[L.ProcessQueue]));
+            TransferManagerTests.WaitUntil(() => manager.GetActiveTransfer() == 0);
+            Assert.Equal(TransferState.Queue, item.TransferState);
+            Assert.Equal(Options.Lang[L.TRANSFER_CANCELED], item.Message);
+
+            Options.Setting.ServerToLocalSpeedLimit = 0;
+            UI.Run(() => queueMenu.Items.First(i => i.Text == Options.Lang[L.MENU_PROCESS_QUEUE]).PerformClick());
+            TransferManagerTests.WaitUntil(() => !manager.IsActive && !manager.HasQueueItem);
+            Assert.Same(item, manager.GetSuccessfulItems().Single());
+            Assert.Equal(1000000, manager.Local_Server_Size - downloaded);
+            // A copy to this machine is a download, and the status bar shows it as one.
+            var size = Options.Lang[L.Size] + ": " + manager.Local_Server_Size.FormatBytes() + " ";
+            TransferManagerTests.WaitUntil(() => UI.Run(() => main.Children.OfType<Label>().Any(l => l.Text.StartsWith(Options.Lang[L.Download] + " :") && l.Text.Contains(size))));
         }
     }
 }

@@ -138,8 +138,8 @@ namespace FTPRush.Tests
 
         /// <summary>
         /// Closes the main window of a test. A closed main window would end the program; here
-        /// its status timer and its log handler are stopped instead, so they leave later tests
-        /// alone.
+        /// its status timer, its log handler and its grids are stopped instead, so they leave
+        /// later tests alone.
         /// </summary>
         public static void Close(MainForm form)
         {
@@ -149,6 +149,11 @@ namespace FTPRush.Tests
                 var flags = BindingFlags.NonPublic | BindingFlags.Instance;
                 ((System.Timers.Timer)typeof(MainForm).GetField("_updateTimer", flags).GetValue(form)).Stop();
                 Rush.logevent -= (EventHandler<LogEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<LogEventArgs>), form, "OnLog");
+                // Its transfer lists let go of the transfer manager's lists, which outlive it.
+                foreach (var grid in form.Children.OfType<GridView>())
+                {
+                    grid.DataStore = null;
+                }
             });
         }
 
