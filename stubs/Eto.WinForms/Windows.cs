@@ -125,6 +125,13 @@ namespace Eto.WinForms
             set => Control.Visible = value;
         }
 
+        /// <summary>As on the Linux desktops the program was written for, a window measures its title bar (28 px) above the size it was given.</summary>
+        public new Size Size
+        {
+            get => base.Size + new Size(0, 28);
+            set => base.Size = value;
+        }
+
         public override Size ClientSize
         {
             get => Host.ClientSize.ToEto();

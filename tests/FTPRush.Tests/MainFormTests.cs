@@ -91,19 +91,22 @@ namespace FTPRush.Tests
         public void WindowSizeAndLogHeightAreSavedOnCloseAndRestored()
         {
             var folder = new TestFolder();
+            Rush.Initialize(DeviceOS.Linux, ProgramType.FreeMobile);
             var first = UI.Run(() => new MainForm(null));
-            UI.Run(() =>
+            var measured = UI.Run(() =>
             {
                 first.Show();
                 first.Size = new Size(900, 700);
+                return first.Size;
             });
             UI.Close(first);
             var saved = DesktopOptions.DesktopSettings.MainFormSize;
             DesktopOptions.Load();
             var second = UI.Run(() => new MainForm(null));
             UI.Close(second);
-            Assert.Equal(900, saved.Width);
-            Assert.Equal(saved, UI.Run(() => second.Size));
+            // The size given comes back at the next start, not 28 px (the title bar) less.
+            Assert.Equal(new Size(900, 700), saved);
+            Assert.Equal(measured, UI.Run(() => second.Size));
             Assert.Contains("\"MainFormSize\": \"900,", File.ReadAllText(folder.Folder + "desktop_setting.json"));
         }
 
