@@ -427,6 +427,8 @@ namespace Eto.WinForms
                 Callback.OnSelectedItemChanged(Widget, EventArgs.Empty);
                 Callback.OnSelectionChanged(Widget, EventArgs.Empty);
             };
+            // a press selects the row under it, as elsewhere (Mono's tree selects on release), so a drag starts from that row
+            tree.MouseDown += (s, e) => tree.SelectedNode = tree.GetNodeAt(e.Location) ?? tree.SelectedNode;
             tree.BeforeLabelEdit += (s, e) => e.CancelEdit = !StartEditing(Row(e.Node), 0, e.Node.Tag);
             tree.AfterLabelEdit += (s, e) =>
             {
