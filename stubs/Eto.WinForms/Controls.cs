@@ -447,7 +447,13 @@ namespace Eto.WinForms
         public void SetFamily(Range<int> range, FontFamily family) { }
         public void Load(System.IO.Stream stream, RichTextAreaFormat format) { }
         public void Save(System.IO.Stream stream, RichTextAreaFormat format) { }
-        public void Clear() => Control.Clear();
+        /// <summary>Mono's box, cleared under a selection of several lines, shows no later text, so the selection goes first.</summary>
+        public void Clear()
+        {
+            Control.Select(0, 0);
+            Control.Clear();
+        }
+
         public void Delete(Range<int> range) { }
         public void Insert(int position, string text) { }
         public IEnumerable<RichTextAreaFormat> SupportedFormats => Enumerable.Empty<RichTextAreaFormat>();

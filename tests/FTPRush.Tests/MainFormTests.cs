@@ -50,7 +50,7 @@ namespace FTPRush.Tests
         }
 
         [Fact]
-        public void LogPaneShowsLinesAndItsMenuClearsAndTogglesTheDetailLog()
+        public void LogPaneShowsLinesAndItsMenuCopiesClearsAndTogglesTheDetailLog()
         {
             new TestFolder();
             var main = UI.Run(() => UI.MainForm());
@@ -61,6 +61,9 @@ namespace FTPRush.Tests
             UI.Run(() =>
             {
                 var menu = (ContextMenu)log.ContextMenu;
+                log.Selection = new Range<int>(0, log.Text.Length - 1);
+                menu.Items.First(i => i.Text == Options.Lang[L.CopyToClipboard]).PerformClick();
+                Assert.Contains("disk full", Clipboard.Instance.Text);
                 menu.Items.First(i => i.Text == Options.Lang[L.Clear]).PerformClick();
                 menu.Items.First(i => i.Text == Options.Lang[L.ShowDetailLog]).PerformClick();
             });
