@@ -47,8 +47,9 @@ namespace Eto.WinForms
         TextAlignment align;
         VerticalAlignment valign = VerticalAlignment.Top;
 
+        // as Eto's labels do, "&&" shows one "&"
         protected override swf.Label CreateControl() =>
-            new swf.Label { AutoSize = false, UseMnemonic = false, BackColor = sd.Color.Transparent, Padding = swf.Padding.Empty };
+            new swf.Label { AutoSize = false, UseMnemonic = true, BackColor = sd.Color.Transparent, Padding = swf.Padding.Empty };
 
         public override Color BackgroundColor
         {
