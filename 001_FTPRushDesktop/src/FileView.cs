@@ -442,7 +442,7 @@ namespace FTPRushDesktop
 		{
 			if (!GetViewModel().IsConnected)
 				return false;
-			if (GetViewModel().Client.Server.Protocol == ServerProtocol.SFTP)
+			if (GetViewModel().Client is FTPService)
 				return true;
 			return false;
 		}

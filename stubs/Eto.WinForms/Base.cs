@@ -353,12 +353,15 @@ namespace Eto.WinForms
             set
             {
                 var old = content.ToNative();
+                // Mono leaves the keyboard with a removed control, so the host takes it back
+                bool focused = old != null && old.ContainsFocus;
                 if (old != null) old.Parent?.Controls.Remove(old);
                 content = value;
                 var native = value.ToNative();
                 if (native != null) Host.Controls.Add(native);
                 Host.PerformLayout();
                 Relayout();
+                if (focused) Host.Focus();
             }
         }
 

@@ -191,7 +191,13 @@ namespace Eto.WinForms
             grid.CellValuePushed += (s, e) => Cells.SetText(Column(e.ColumnIndex)?.DataCell, Item(e.RowIndex), e.Value as string);
             // only BeginEdit starts an edit (Mono's grid would also start one on a typed key)
             grid.CellBeginEdit += (s, e) => e.Cancel = !editRequested || !StartEditing(e.RowIndex, e.ColumnIndex, Item(e.RowIndex));
-            grid.CellEndEdit += (s, e) => EndEditing(e.RowIndex, e.ColumnIndex, Item(e.RowIndex));
+            // Mono's grid still uses its current cell once this returns, so a handler that relists the rows runs after it
+            grid.CellEndEdit += (s, e) =>
+            {
+                var item = Item(e.RowIndex);
+                Editing = false;
+                grid.BeginInvoke(new Action(() => EndEditing(e.RowIndex, e.ColumnIndex, item)));
+            };
             grid.SelectionChanged += (s, e) =>
             {
                 if (!quiet) Callback.OnSelectionChanged(Widget, EventArgs.Empty);
