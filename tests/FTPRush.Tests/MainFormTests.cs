@@ -1,9 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Eto.Drawing;
 using Eto.Forms;
 using FTPRushCore;
+using FTPRushCore.Models;
 using FTPRushCore.Settings;
 using FTPRushDesktop;
 using FTPRushDesktop.Settings;
@@ -30,6 +32,101 @@ namespace FTPRush.Tests
             });
             Assert.Equal(Options.Lang[L.HostEmpty], UI.LastMessage);
             Assert.Empty(SiteManager.SiteSetting.QuickConnectItem.Children);
+        }
+
+        /// <summary>
+        /// A site of the site manager on that FTP server.
+        /// </summary>
+        internal static Server Site(string name, LocalServer ftp)
+        {
+            var server = new Server { Protocol = ServerProtocol.FTP, Host = "127.0.0.1", Port = ftp.Port, Username = "user", Password = "pass" };
+            SiteManager.SiteSetting.SitesItem.Children.Add(new SiteItem { Name = name, Server = server });
+            return server;
+        }
+
+        [Fact]
+        public void QuickConnectLogsInTheFreePanesAndTheTabNamesBothServers()
+        {
+            new TestFolder();
+            using (var ftp = LocalServer.Ftp(13010))
+            {
+                var main = UI.Run(() => UI.MainForm());
+                var view = UI.Run(() =>
+                {
+                    UI.Find<TextBox>(main).Text = "127.0.0.1";
+                    UI.Find<TextBox>(main, t => t.Text == "").Text = "user";
+                    UI.Find<PasswordBox>(main).Text = "pass";
+                    UI.Find<NumericStepper>(main).Value = ftp.Port;
+                    UI.Find<Button>(main, b => b.ToolTip == Options.Lang[L.Quickconnect]).PerformClick();
+                    return main.GetActiveMiddleView();
+                });
+                TransferManagerTests.WaitUntil(() => UI.Run(() => view.GetFirstView().GetRemoteViewModel().IsConnected));
+                UI.Run(() => UI.Find<Button>(main, b => b.ToolTip == Options.Lang[L.Quickconnect]).PerformClick());
+                TransferManagerTests.WaitUntil(() => UI.Run(() => view.GetSecondView().GetRemoteViewModel().IsConnected));
+
+                var name = "user@127.0.0.1:" + ftp.Port;
+                Assert.Equal(name + " ⇄ " + name, UI.Run(() => main.tabControl.Pages.Single().Text));
+                Assert.Equal(name, SiteManager.SiteSetting.QuickConnectItem.Children.Single().Name);
+            }
+        }
+
+        [Fact]
+        public void ReconnectOffersTheRecentSitesAndConnectsTheChosenOne()
+        {
+            new TestFolder();
+            using (var ftp = LocalServer.Ftp(13020))
+            {
+                var server = Site("recent", ftp);
+                Options.Setting.LastConnectServerNameList.Add("Sites/recent");
+                var pane = UI.Run(() =>
+                {
+                    var main = UI.MainForm();
+                    UI.Menu(main, Options.Lang[L.Action], Options.Lang[L.Reconnect]);
+                    var popup = (ContextMenu)typeof(MainForm).GetField("_reconnectMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main);
+                    popup.Items.Single(i => i.Text == "recent").PerformClick();
+                    ((System.Windows.Forms.ContextMenuStrip)popup.ControlObject).Close();
+                    return main.GetActiveView().GetRemoteViewModel();
+                });
+                TransferManagerTests.WaitUntil(() => UI.Run(() => pane.IsConnected));
+                Assert.Same(server, pane.Server);
+            }
+        }
+
+        [Fact]
+        public void TabMenuClosesOthersAndToTheRightAndADoubleClickOpensTheSiteManagerOnThePanesServer()
+        {
+            new TestFolder();
+            using (var ftp = LocalServer.Ftp(13030))
+            {
+                var server = Site("tab site", ftp);
+                var main = UI.Run(() => UI.MainForm());
+                UI.Run(() => main.GetActiveView().GetRemoteViewModel().Login(server)).Wait();
+                object selected = null;
+                var counts = UI.Run(() =>
+                {
+                    var menu = (ContextMenu)main.tabControl.ContextMenu;
+                    Action<L> click = text => menu.Items.First(i => i.Text == Options.Lang[text]).PerformClick();
+                    click(L.NewTab);
+                    click(L.NewTab);
+                    click(L.NewTab);
+                    main.tabControl.SelectedIndex = 1;
+                    click(L.CloseRight);
+                    var afterRight = main.tabControl.Pages.Count;
+                    main.tabControl.SelectedIndex = 0;
+                    click(L.CloseOhters);
+                    UI.After(() =>
+                    {
+                        var dialog = UI.Dialog(Options.Lang[L.SiteManagerTitle]);
+                        selected = UI.Find<TreeGridView>(dialog).SelectedItem;
+                        dialog.Close();
+                    });
+                    typeof(Control).GetMethod("OnMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(main.tabControl, new object[] { new MouseEventArgs(MouseButtons.Primary, Keys.None, PointF.Empty) });
+                    return new[] { afterRight, main.tabControl.Pages.Count };
+                });
+                Assert.Equal(new[] { 2, 1 }, counts);
+                Assert.Equal("tab site", selected.GetType().GetProperty("Text").GetValue(selected));
+            }
         }
 
         [Fact]
