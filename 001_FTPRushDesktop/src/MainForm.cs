@@ -990,7 +990,8 @@ namespace FTPRushDesktop
                 _userLabel.Text = "   " + Options.Lang[L.Email] + ":";
                 _passLabel.Text = "   " + Options.Lang[L.ApiToken] + ":";
             }
-            else if (protocol == ServerProtocol.USB || protocol == ServerProtocol.AWSS3 || protocol == ServerProtocol.WebDav)
+            else if (protocol == ServerProtocol.USB || protocol == ServerProtocol.AWSS3 || protocol == ServerProtocol.WebDav ||
+                protocol == ServerProtocol.DropBox || protocol == ServerProtocol.OneDrive)
             {
                 _hostLabel.Visible = false;
                 _hostText.Visible = false;

@@ -185,7 +185,8 @@ namespace FTPRushCore
         {
             try
             {
-                Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
+                // Mono cannot open a file through the shell here, so the desktop's opener is called.
+                Process.Start("xdg-open", "\"" + file + "\"")?.Dispose();
             }
             catch (Exception e)
             {

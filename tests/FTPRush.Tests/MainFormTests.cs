@@ -4,6 +4,8 @@ using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
 using FTPRushCore;
+using FTPRushCore.Models;
+using FTPRushCore.Protocol;
 using FTPRushCore.Settings;
 using FTPRushDesktop;
 using FTPRushDesktop.Settings;
@@ -30,6 +32,35 @@ namespace FTPRush.Tests
             });
             Assert.Equal(Options.Lang[L.HostEmpty], UI.LastMessage);
             Assert.Empty(SiteManager.SiteSetting.QuickConnectItem.Children);
+        }
+
+        [Fact]
+        public void QuickConnectSignsInToDropBoxWhoseHostIsHidden()
+        {
+            new TestFolder();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", WebServers.Stubs + "webservers/browser:" + path);
+            try
+            {
+                using (new WebServers())
+                {
+                    var main = UI.Run(() =>
+                    {
+                        var form = UI.MainForm();
+                        UI.LastMessage = null;
+                        var dropBox = ProtocolHelper.GetProtocolDescription(ServerProtocol.DropBox);
+                        UI.Find<DropDown>(form, d => d.Items.Any(i => i.Text == dropBox)).SelectedKey = dropBox;
+                        UI.Find<Button>(form, b => b.ToolTip == Options.Lang[L.Quickconnect]).PerformClick();
+                        return form;
+                    });
+                    Assert.Null(UI.LastMessage);
+                    TransferManagerTests.WaitUntil(() => UI.Run(() => main.GetActiveView().GetRemoteViewModel().IsConnected));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
 
         [Fact]

@@ -137,6 +137,10 @@ Println(""waited "" + ((System.DateTime.Now - start).TotalMilliseconds >= 250));
             var helper = Rush.MainWindowHelperImplementation;
             var panes = new Panes();
             Rush.MainWindowHelperImplementation = panes;
+            // Local.Open hands the file to the desktop's opener: the stand-in on PATH logs it.
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", WebServers.Stubs + "webservers/browser:" + path);
+            Environment.SetEnvironmentVariable("XDG_OPEN_LOG", folder.Folder + "opened.txt");
             try
             {
                 using (var ftp = LocalServer.Ftp(12350))
@@ -151,6 +155,7 @@ await Remote.ChangeDir(""made"");
 Local.UploadFile(""up.txt"");
 await Remote.ChangeDir(""/pub"");
 Remote.DownloadFile(""down.txt"");
+Local.Open(""up.txt"");
 Println(""at "" + Remote.CurrentDir() + "" "" + Remote.FileList().Count);
 ");
                     TerminalForm.RunFileWithParam(new[] { folder.Folder + "job.cs", folder.Folder + "local" }.ToList());
@@ -160,11 +165,15 @@ Println(""at "" + Remote.CurrentDir() + "" "" + Remote.FileList().Count);
                     Assert.Equal("from server", File.ReadAllText(folder.Folder + "local/down.txt"));
                     Assert.Equal("/pub/", panes.Remote.CurrentDir);
                     Assert.Equal(folder.Folder + "local/", panes.Local.CurrentDir);
+                    TransferManagerTests.WaitUntil(() => File.Exists(folder.Folder + "opened.txt"));
+                    Assert.Equal(folder.Folder + "local/up.txt\n", File.ReadAllText(folder.Folder + "opened.txt"));
                 }
             }
             finally
             {
                 Rush.MainWindowHelperImplementation = helper;
+                Environment.SetEnvironmentVariable("PATH", path);
+                Environment.SetEnvironmentVariable("XDG_OPEN_LOG", null);
             }
         }
     }
