@@ -6,6 +6,7 @@ using Eto.Drawing;
 using Eto.Forms;
 using FTPRushCore;
 using FTPRushCore.Models;
+using FTPRushCore.Protocol;
 using FTPRushCore.Settings;
 using FTPRushDesktop;
 using FTPRushDesktop.Settings;
@@ -126,6 +127,35 @@ namespace FTPRush.Tests
                 });
                 Assert.Equal(new[] { 2, 1 }, counts);
                 Assert.Equal("tab site", selected.GetType().GetProperty("Text").GetValue(selected));
+            }
+        }
+
+        [Fact]
+        public void QuickConnectSignsInToDropBoxWhoseHostIsHidden()
+        {
+            new TestFolder();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", WebServers.Stubs + "webservers/browser:" + path);
+            try
+            {
+                using (new WebServers())
+                {
+                    var main = UI.Run(() =>
+                    {
+                        var form = UI.MainForm();
+                        UI.LastMessage = null;
+                        var dropBox = ProtocolHelper.GetProtocolDescription(ServerProtocol.DropBox);
+                        UI.Find<DropDown>(form, d => d.Items.Any(i => i.Text == dropBox)).SelectedKey = dropBox;
+                        UI.Find<Button>(form, b => b.ToolTip == Options.Lang[L.Quickconnect]).PerformClick();
+                        return form;
+                    });
+                    Assert.Null(UI.LastMessage);
+                    TransferManagerTests.WaitUntil(() => UI.Run(() => main.GetActiveView().GetRemoteViewModel().IsConnected));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
             }
         }
 
