@@ -47,8 +47,9 @@ namespace Eto.WinForms
         TextAlignment align;
         VerticalAlignment valign = VerticalAlignment.Top;
 
+        // as Eto's labels do, "&&" shows one "&"
         protected override swf.Label CreateControl() =>
-            new swf.Label { AutoSize = false, UseMnemonic = false, BackColor = sd.Color.Transparent, Padding = swf.Padding.Empty };
+            new swf.Label { AutoSize = false, UseMnemonic = true, BackColor = sd.Color.Transparent, Padding = swf.Padding.Empty };
 
         public override Color BackgroundColor
         {
@@ -447,7 +448,13 @@ namespace Eto.WinForms
         public void SetFamily(Range<int> range, FontFamily family) { }
         public void Load(System.IO.Stream stream, RichTextAreaFormat format) { }
         public void Save(System.IO.Stream stream, RichTextAreaFormat format) { }
-        public void Clear() => Control.Clear();
+        /// <summary>Mono's box, cleared under a selection of several lines, shows no later text, so the selection goes first.</summary>
+        public void Clear()
+        {
+            Control.Select(0, 0);
+            Control.Clear();
+        }
+
         public void Delete(Range<int> range) { }
         public void Insert(int position, string text) { }
         public IEnumerable<RichTextAreaFormat> SupportedFormats => Enumerable.Empty<RichTextAreaFormat>();
