@@ -14,6 +14,12 @@ namespace FluentFTP.Proxy
             ConnectionType = "SOCKS5 Proxy";
         }
 
+        /// <summary>
+        /// Whether the passive data connections go through the proxy too; without it they go
+        /// straight to the server, and only the control connection (to the server's port) does.
+        /// </summary>
+        public bool DataConnectionProxy { get; set; } = true;
+
         protected override FtpClient Create()
         {
             return new FtpClientSocks5Proxy(Proxy);
@@ -32,12 +38,22 @@ namespace FluentFTP.Proxy
         // FluentFTP opens its passive data connections through these two.
         protected override void Connect(FtpSocketStream stream, string host, int port, FtpIpVersion ipVersions)
         {
+            if (!DataConnectionProxy && port != Port)
+            {
+                base.Connect(stream, host, port, ipVersions);
+                return;
+            }
             stream.Connect(Proxy.Host, Proxy.Port, InternetProtocolVersions);
             Socks5Client.Connect(stream, host, port, Proxy.Credentials);
         }
 
         protected override async Task ConnectAsync(FtpSocketStream stream, string host, int port, FtpIpVersion ipVersions, CancellationToken token)
         {
+            if (!DataConnectionProxy && port != Port)
+            {
+                await base.ConnectAsync(stream, host, port, ipVersions, token);
+                return;
+            }
             await stream.ConnectAsync(Proxy.Host, Proxy.Port, InternetProtocolVersions, token);
             await Socks5Client.ConnectAsync(stream, host, port, Proxy.Credentials, token);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Eto.Forms;
 using FTPRushCore;
 using FTPRushCore.Models;
@@ -11,23 +12,32 @@ namespace FTPRush.Tests
     public class DialogTests
     {
         [Fact]
-        public void PasswordPromptAnswersWithTheTypedLoginOrNullsWhenCancelledAndErrorsShowAMessage()
+        public async Task PasswordPromptAnswersWithTheTypedLoginOrNullsWhenCancelledAndErrorsShowAMessage()
         {
             new TestFolder();
             UI.Run(() => Rush.GuiHelperImplementation = new GUIHelper());
             var server = new Server { Host = "127.0.0.1", Username = "alice" };
             var asked = Rush.AskPassWord(server);
+            int[] grown = null;
             UI.After(() =>
             {
                 var dialog = UI.Dialog(Options.Lang[L.LOGIN_NEED_PASS]);
-                UI.Find<PasswordBox>(dialog).Text = "secret";
+                var password = UI.Find<PasswordBox>(dialog);
+                var ok = UI.Find<Button>(dialog, b => b.Text == Options.Lang[L.OK]);
+                var before = new[] { password.Width, password.Bounds.X, ok.Bounds.X };
+                dialog.Width += 100;
+                grown = new[] { password.Width - before[0], password.Bounds.X - before[1], ok.Bounds.X - before[2] };
+                password.Text = "secret";
                 UI.Click(dialog, Options.Lang[L.OK]);
             });
-            Assert.Equal(Tuple.Create("alice", "secret"), asked.Result);
+            Assert.Equal(Tuple.Create("alice", "secret"), await asked);
+            // The grown dialog's room goes to the last column, the text fields, and to the empty
+            // cells on both sides of the buttons in equal parts.
+            Assert.Equal(new[] { 100, 0, 50 }, grown);
 
             var cancelled = Rush.AskPassWord(server);
             UI.After(() => UI.Click(UI.Dialog(Options.Lang[L.LOGIN_NEED_PASS]), Options.Lang[L.CANCEL]));
-            Assert.Equal(Tuple.Create<string, string>(null, null), cancelled.Result);
+            Assert.Equal(Tuple.Create<string, string>(null, null), await cancelled);
 
             Rush.ReportError("login failed");
             UI.Run(() => { });
@@ -35,7 +45,7 @@ namespace FTPRush.Tests
         }
 
         [Fact]
-        public void AskDialogAnswersTheChosenActionAndAlwaysAndCancelSkips()
+        public async Task AskDialogAnswersTheChosenActionAndAlwaysAndCancelSkips()
         {
             new TestFolder();
             var gui = UI.Run(() => new GUIHelper());
@@ -49,13 +59,15 @@ namespace FTPRush.Tests
                 UI.Find<CheckBox>(dialog).Checked = true;
                 UI.Click(dialog, Options.Lang[L.OK]);
             });
-            Assert.Equal(TargetExist.Resume, answer.Result.TaskExist);
-            Assert.True(answer.Result.Always);
+            var chosen = await answer;
+            Assert.Equal(TargetExist.Resume, chosen.TaskExist);
+            Assert.True(chosen.Always);
 
             var cancelled = UI.Run(() => gui.AskFileExistAction(source, target));
             UI.After(() => UI.Click(UI.Dialog(Options.Lang[L.Action]), Options.Lang[L.Cancel]));
-            Assert.Equal(TargetExist.Skip, cancelled.Result.TaskExist);
-            Assert.False(cancelled.Result.Always);
+            var skipped = await cancelled;
+            Assert.Equal(TargetExist.Skip, skipped.TaskExist);
+            Assert.False(skipped.Always);
         }
 
         [Fact]

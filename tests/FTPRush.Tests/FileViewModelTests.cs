@@ -154,7 +154,7 @@ namespace FTPRush.Tests
             File.WriteAllText(folder.Folder + "local/up/deep/local.txt", "from local");
             await local.Refresh();
 
-            using (var ftp = LocalServer.Ftp(12200))
+            using (var ftp = LocalServer.Ftp())
             {
                 Directory.CreateDirectory(ftp.Root + "pub");
                 File.WriteAllText(ftp.Root + "pub/remote.txt", "from server");

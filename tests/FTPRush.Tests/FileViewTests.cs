@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Eto.Forms;
 using FTPRushCore;
 using FTPRushCore.Models;
@@ -70,18 +71,18 @@ namespace FTPRush.Tests
         }
 
         [Fact]
-        public void PaneRenamesInPlaceAndSendsARawCommandToItsFtpServer()
+        public async Task PaneRenamesInPlaceAndSendsARawCommandToItsFtpServer()
         {
             var folder = new TestFolder();
             var dir = folder.Folder + "ops/";
             Directory.CreateDirectory(dir);
             File.WriteAllText(dir + "old.txt", "x");
-            using (var ftp = LocalServer.Ftp(13000))
+            using (var ftp = LocalServer.Ftp())
             {
                 var server = MainFormTests.Site("ops", ftp);
                 var view = UI.Run(() => UI.MainForm().GetActiveMiddleView());
-                UI.Run(() => view.GetSecondView().GetViewModel().ChangeDir(dir)).Wait();
-                UI.Run(() => view.GetFirstView().GetRemoteViewModel().Login(server)).Wait();
+                await UI.Run(() => view.GetSecondView().GetViewModel().ChangeDir(dir));
+                await UI.Run(() => view.GetFirstView().GetRemoteViewModel().Login(server));
 
                 // The name cell is edited and committed as Enter does; the pane renames on disk.
                 UI.Run(() =>

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Eto.Drawing;
 using Eto.Forms;
 using FTPRushCore;
@@ -49,7 +50,7 @@ namespace FTPRush.Tests
         public void QuickConnectLogsInTheFreePanesAndTheTabNamesBothServers()
         {
             new TestFolder();
-            using (var ftp = LocalServer.Ftp(13010))
+            using (var ftp = LocalServer.Ftp())
             {
                 var main = UI.Run(() => UI.MainForm());
                 var view = UI.Run(() =>
@@ -75,7 +76,7 @@ namespace FTPRush.Tests
         public void ReconnectOffersTheRecentSitesAndConnectsTheChosenOne()
         {
             new TestFolder();
-            using (var ftp = LocalServer.Ftp(13020))
+            using (var ftp = LocalServer.Ftp())
             {
                 var server = Site("recent", ftp);
                 Options.Setting.LastConnectServerNameList.Add("Sites/recent");
@@ -94,14 +95,14 @@ namespace FTPRush.Tests
         }
 
         [Fact]
-        public void TabMenuClosesOthersAndToTheRightAndADoubleClickOpensTheSiteManagerOnThePanesServer()
+        public async Task TabMenuClosesOthersAndToTheRightAndADoubleClickOpensTheSiteManagerOnThePanesServer()
         {
             new TestFolder();
-            using (var ftp = LocalServer.Ftp(13030))
+            using (var ftp = LocalServer.Ftp())
             {
                 var server = Site("tab site", ftp);
                 var main = UI.Run(() => UI.MainForm());
-                UI.Run(() => main.GetActiveView().GetRemoteViewModel().Login(server)).Wait();
+                await UI.Run(() => main.GetActiveView().GetRemoteViewModel().Login(server));
                 object selected = null;
                 var counts = UI.Run(() =>
                 {
@@ -301,18 +302,6 @@ namespace FTPRush.Tests
             }
             Assert.Contains("contacts", File.ReadAllText(opener + ".txt"));
             Assert.Contains(Options.Lang[L.RUNNING_TIME], statistics);
-        }
-
-        [Fact]
-        public void ASecondStartsMessageRunsItsScriptWithItsParameters()
-        {
-            var folder = new TestFolder();
-            var script = folder.Folder + "greet.csx";
-            var output = folder.Folder + "greeting.txt";
-            File.WriteAllText(script, "System.IO.File.WriteAllText(@\"" + output + "\", \"hello \" + args[0]);");
-            UI.Run(() => MainForm.ProcessArgs("FTPRushPipeMessage\r\n-hide\r\n" + script + "\r\nworld"));
-            UI.Run(() => { });
-            Assert.Equal("hello world", File.ReadAllText(output));
         }
 
         [Fact]

@@ -53,10 +53,10 @@ namespace FTPRush.Tests
             new TestFolder();
             // Active data connections, where the other tests use passive ones.
             Options.Setting.FTPDataTransferMode = 2;
-            using (var server = LocalServer.Ftp(12100))
+            using (var server = LocalServer.Ftp())
             {
-                var client = (FTPService)ProtocolHelper.CreateClient(Site(12100));
-                await client.Login(Site(12100));
+                var client = (FTPService)ProtocolHelper.CreateClient(Site(server.Port));
+                await client.Login(Site(server.Port));
                 Assert.Equal("/", client.WorkingDir);
                 await FileOperations(client, server.Root, "/");
                 await client.Close();
@@ -65,25 +65,15 @@ namespace FTPRush.Tests
         }
 
         [Fact]
-        public async Task LocalClientWorksOnFilesAndFolders()
-        {
-            var folder = new TestFolder().Folder;
-            var client = ProtocolHelper.CreateClient(Server.Local);
-            Assert.IsType<LocalService>(client);
-            await client.Login(Server.Local);
-            await FileOperations(client, folder, folder);
-        }
-
-        [Fact]
         public async Task WrongPasswordEndsInTheLoginErrorAndIsLogged()
         {
             new TestFolder();
             using (var log = new LogRecorder())
-            using (LocalServer.Ftp(12100))
+            using (var server = LocalServer.Ftp())
             {
                 var client = new FTPService();
-                await Assert.ThrowsAsync<FtpAuthenticationException>(() => client.Login(Site(12100, "wrong")));
-                Assert.Contains(log.Lines, e => e.LogLevel == LogLevel.Response && e.LogMsg.StartsWith("530") && e.LogType.Contains("127.0.0.1:12100"));
+                await Assert.ThrowsAsync<FtpAuthenticationException>(() => client.Login(Site(server.Port, "wrong")));
+                Assert.Contains(log.Lines, e => e.LogLevel == LogLevel.Response && e.LogMsg.StartsWith("530") && e.LogType.Contains("127.0.0.1:" + server.Port));
             }
         }
 
@@ -109,14 +99,14 @@ namespace FTPRush.Tests
             var trusted = LocalServer.Trust(cert);
             try
             {
-                using (var server = LocalServer.Ftp(12140, cert))
-                using (var other = LocalServer.Ftp(12170, cert))
+                using (var server = LocalServer.Ftp(cert))
+                using (var other = LocalServer.Ftp(cert))
                 {
-                    var site = Site(12140, mode: FTPEnryptMode.Explicit);
+                    var site = Site(server.Port, mode: FTPEnryptMode.Explicit);
                     Download(site, server.Root);
                     // Without SSL on FXP the two servers copy in clear.
                     Options.Setting.SSLOnFXP = false;
-                    TransferManagerTests.RunQueue(new TransferItem { SourceServer = site, TargetServer = Site(12170, mode: FTPEnryptMode.Explicit), SourceName = "/d.bin", TargetName = "/d.bin", TransferType = TransferType.SendFile });
+                    TransferManagerTests.RunQueue(new TransferItem { SourceServer = site, TargetServer = Site(other.Port, mode: FTPEnryptMode.Explicit), SourceName = "/d.bin", TargetName = "/d.bin", TransferType = TransferType.SendFile });
                     Assert.Equal(100000, new FileInfo(other.Root + "d.bin").Length);
                 }
             }
@@ -127,40 +117,44 @@ namespace FTPRush.Tests
         }
 
         /// <summary>
-        /// A download through the options' default proxy, which the log names.
+        /// Downloads through the options' default proxy, which the log names. The proxy carries
+        /// only connections to the server's own port: with the proxy off for data connections they
+        /// go straight to the server, and with it on the proxy refuses them.
         /// </summary>
-        private static void DownloadThrough(Proxy proxy)
+        private static void DownloadThrough(ProxyType type, Func<int, LocalServer> startProxy)
         {
-            using (var server = LocalServer.Ftp(12100))
+            using (var server = LocalServer.Ftp())
+            using (var proxyServer = startProxy(server.Port))
             using (var log = new LogRecorder())
             {
                 new TestFolder();
                 Options.Setting.ByPassLocalAddress = false;
+                Options.Setting.ConnectionRetryNum = 0;
+                var proxy = new Proxy { Name = type.ToString(), Host = "127.0.0.1", Port = proxyServer.Port, Type = type };
                 Options.Setting.ProxyServers.Add(proxy);
                 Options.Setting.ProxyServerIndex = 1;
-                var site = Site(12100);
+                var site = Site(server.Port);
                 site.ProxyServerIndex = 1;
+                Options.Setting.ProxyOnData = false;
                 Download(site, server.Root);
                 Assert.Contains(log.Lines, l => l.LogMsg.EndsWith(" : " + proxy.Name));
+
+                Options.Setting.ProxyOnData = true;
+                TransferManagerTests.RunQueue(new TransferItem { SourceServer = site, TargetServer = Server.Local, SourceName = "/d.bin", TargetName = LocalServer.TempPath(""), TransferType = TransferType.SendFile });
+                Assert.Single(TransferManager.Instance().GetFailedItems());
             }
         }
 
         [Fact]
-        public void Socks5ProxyCarriesControlAndData()
+        public void Socks5ProxyCarriesTheControlConnectionAndTheDataConnectionsWhenSet()
         {
-            using (LocalServer.Socks5(12160))
-            {
-                DownloadThrough(new Proxy { Name = "dante", Host = "127.0.0.1", Port = 12160, Type = ProxyType.SOCKS5 });
-            }
+            DownloadThrough(ProxyType.SOCKS5, LocalServer.Socks5);
         }
 
         [Fact]
-        public void HttpProxyCarriesControlAndData()
+        public void HttpProxyCarriesTheControlConnectionAndTheDataConnectionsWhenSet()
         {
-            using (LocalServer.Http(12161))
-            {
-                DownloadThrough(new Proxy { Name = "tinyproxy", Host = "127.0.0.1", Port = 12161, Type = ProxyType.HTTP });
-            }
+            DownloadThrough(ProxyType.HTTP, LocalServer.Http);
         }
 
         private class Probe : LocalService

@@ -1,13 +1,14 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
 namespace FTPRush.Tests
 {
     /// <summary>
-    /// A Debian server program run on 127.0.0.1 for a test (ports 12100-12199), stopped on Dispose.
+    /// A Debian server program run on 127.0.0.1 for a test on a free port, stopped on Dispose.
     /// </summary>
     public class LocalServer : IDisposable
     {
@@ -42,11 +43,12 @@ namespace FTPRush.Tests
         }
 
         /// <summary>
-        /// pyftpdlib with user "user", password "pass" over a fresh folder, passive ports from
-        /// port + 10; with a certificate file it is an explicit-TLS server.
+        /// pyftpdlib with user "user", password "pass" over a fresh folder; with a certificate file
+        /// it is an explicit-TLS server.
         /// </summary>
-        public static LocalServer Ftp(int port, string certFile = null)
+        public static LocalServer Ftp(string certFile = null)
         {
+            var port = FreePort();
             var root = TempPath("/");
             Directory.CreateDirectory(root);
             var script = Write("ftp.py", @"import sys, logging
@@ -61,17 +63,18 @@ handler = TLS_FTPHandler if cert else FTPHandler
 if cert:
     handler.certfile = cert
 handler.authorizer = auth
-handler.passive_ports = range(port + 10, port + 20)
 FTPServer(('127.0.0.1', port), handler).serve_forever()
 ");
             return new LocalServer(port, root, "/usr/bin/python3", $"\"{script}\" {port} \"{root}\" \"{certFile ?? ""}\"");
         }
 
         /// <summary>
-        /// Dante as a SOCKS5 proxy without authentication.
+        /// Dante as a SOCKS5 proxy without authentication, which carries only connections to
+        /// 127.0.0.1 at that port.
         /// </summary>
-        public static LocalServer Socks5(int port)
+        public static LocalServer Socks5(int onlyPort)
         {
+            var port = FreePort();
             var conf = Write("danted.conf", $@"logoutput: /dev/null
 internal: 127.0.0.1 port = {port}
 external: 127.0.0.1
@@ -79,17 +82,18 @@ clientmethod: none
 socksmethod: none
 user.unprivileged: nobody
 client pass {{ from: 127.0.0.0/8 to: 0.0.0.0/0 }}
-socks pass {{ from: 127.0.0.0/8 to: 0.0.0.0/0 }}
+socks pass {{ from: 127.0.0.0/8 to: 127.0.0.1/32 port = {onlyPort} }}
 ");
             return new LocalServer(port, null, "/usr/sbin/danted", $"-f \"{conf}\" -p \"{conf}.pid\" -N 1");
         }
 
         /// <summary>
-        /// tinyproxy as an HTTP CONNECT proxy.
+        /// tinyproxy as an HTTP CONNECT proxy, which carries only connections to that port.
         /// </summary>
-        public static LocalServer Http(int port)
+        public static LocalServer Http(int onlyPort)
         {
-            var conf = Write("tinyproxy.conf", $"Port {port}\nListen 127.0.0.1\nTimeout 60\nAllow 127.0.0.1\nLogLevel Critical\n");
+            var port = FreePort();
+            var conf = Write("tinyproxy.conf", $"Port {port}\nListen 127.0.0.1\nTimeout 60\nAllow 127.0.0.1\nConnectPort {onlyPort}\nLogLevel Critical\n");
             return new LocalServer(port, null, "tinyproxy", $"-d -c \"{conf}\"");
         }
 
@@ -126,9 +130,39 @@ socks pass {{ from: 127.0.0.0/8 to: 0.0.0.0/0 }}
             return file;
         }
 
+        /// <summary>
+        /// A new path in the run's temporary folder, which is deleted when the run ends.
+        /// </summary>
         public static string TempPath(string suffix)
         {
-            return Path.Combine(Path.GetTempPath(), "ftprush-tests-" + Guid.NewGuid().ToString("N") + suffix);
+            return Path.Combine(RunFolder, Guid.NewGuid().ToString("N") + suffix);
+        }
+
+        private static readonly string RunFolder = MakeRunFolder();
+
+        private static string MakeRunFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "ftprush-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            EventHandler delete = (sender, e) =>
+            {
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            };
+            AppDomain.CurrentDomain.DomainUnload += delete;
+            AppDomain.CurrentDomain.ProcessExit += delete;
+            return folder;
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public void Dispose()

@@ -143,7 +143,7 @@ Println(""waited "" + ((System.DateTime.Now - start).TotalMilliseconds >= 250));
             Environment.SetEnvironmentVariable("XDG_OPEN_LOG", folder.Folder + "opened.txt");
             try
             {
-                using (var ftp = LocalServer.Ftp(12350))
+                using (var ftp = LocalServer.Ftp())
                 {
                     Directory.CreateDirectory(ftp.Root + "pub");
                     File.WriteAllText(ftp.Root + "pub/down.txt", "from server");

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using FTPRushCore;
@@ -16,7 +15,7 @@ namespace FTPRush.Tests
     /// </summary>
     public class TestFolder : IFileHelper
     {
-        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "ftprush-tests-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+        public string Folder { get; } = LocalServer.TempPath("/");
 
         public TestFolder()
         {

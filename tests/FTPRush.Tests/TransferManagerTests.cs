@@ -71,7 +71,7 @@ namespace FTPRush.Tests
             return manager;
         }
 
-        public static void WaitUntil(Func<bool> done)
+        internal static void WaitUntil(Func<bool> done)
         {
             var watch = Stopwatch.StartNew();
             while (!done())
@@ -84,7 +84,7 @@ namespace FTPRush.Tests
         /// <summary>
         /// Queues the items and processes the queue until it is empty.
         /// </summary>
-        public static void RunQueue(params TransferItem[] items)
+        internal static void RunQueue(params TransferItem[] items)
         {
             var manager = TransferManager.Instance();
             foreach (var item in items)
@@ -108,11 +108,11 @@ namespace FTPRush.Tests
             var manager = Reset(gui);
             var data = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
             using (var log = new LogRecorder())
-            using (var a = LocalServer.Ftp(12100))
-            using (var b = LocalServer.Ftp(12120))
+            using (var a = LocalServer.Ftp())
+            using (var b = LocalServer.Ftp())
             {
-                var siteA = ProtocolTests.Site(12100);
-                var siteB = ProtocolTests.Site(12120);
+                var siteA = ProtocolTests.Site(a.Port);
+                var siteB = ProtocolTests.Site(b.Port);
                 File.WriteAllBytes(a.Root + "big.bin", data);
                 File.WriteAllBytes(folder + "big.bin", data.Take(100000).ToArray());
                 File.WriteAllBytes(folder + "up.bin", data);

@@ -21,7 +21,7 @@ namespace FTPRush.Tests
 
         private readonly Process _process;
 
-        public string Root { get; } = Path.Combine(Path.GetTempPath(), "ftprush-web-" + Guid.NewGuid().ToString("N"));
+        public string Root { get; } = LocalServer.TempPath("");
         public int Port { get; }
 
         public WebServers()

@@ -545,9 +545,9 @@ namespace FTPRushCore.Protocol.FTP {
                     proxyInfo.Credentials = new NetworkCredential(proxy.Username, proxy.Password);
                     // Any proxy type other than HTTP is used as SOCKS5.
                     if (proxy.Type == ProxyType.HTTP) {
-                        _FTPCon = new FtpClientHttp11Proxy(proxyInfo);
+                        _FTPCon = new FtpClientHttp11DataProxy(proxyInfo) { DataConnectionProxy = Options.Setting.ProxyOnData };
                     } else {
-                        _FTPCon = new FtpClientSocks5Proxy(proxyInfo);
+                        _FTPCon = new FtpClientSocks5Proxy(proxyInfo) { DataConnectionProxy = Options.Setting.ProxyOnData };
                     }
                 }
             } else {
@@ -1018,6 +1018,31 @@ namespace FTPRushCore.Protocol.FTP {
                 throw new FtpCommandException(reply);
             }
             return reply;
+        }
+
+        /// <summary>
+        /// FluentFTP 33.0.3's HTTP proxy with the DataConnectionProxy switch that 33.0.3 lacks. The
+        /// proxy opens the control connection and the passive data connections through these two
+        /// overloads; with the switch off, those to another port than the server's go straight to
+        /// the server.
+        /// </summary>
+        private class FtpClientHttp11DataProxy : FtpClientHttp11Proxy {
+            public bool DataConnectionProxy { get; set; } = true;
+
+            public FtpClientHttp11DataProxy(ProxyInfo proxy) : base(proxy) {
+            }
+
+            protected override void Connect(FtpSocketStream stream, string host, int port, FtpIpVersion ipVersions) {
+                if (DataConnectionProxy || port == Port) {
+                    base.Connect(stream, host, port, ipVersions);
+                } else {
+                    stream.Connect(host, port, ipVersions);
+                }
+            }
+
+            protected override Task ConnectAsync(FtpSocketStream stream, string host, int port, FtpIpVersion ipVersions, CancellationToken token) {
+                return DataConnectionProxy || port == Port ? base.ConnectAsync(stream, host, port, ipVersions, token) : stream.ConnectAsync(host, port, ipVersions, token);
+            }
         }
 
         /// <summary>
