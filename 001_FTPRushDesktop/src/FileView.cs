@@ -531,7 +531,7 @@ namespace FTPRushDesktop
 				RushFileInfo fileInfo = item as RushFileInfo;
 				if (fileInfo != null)
 				{
-					Application.Instance.Open(GetViewModel().FormatFilePath(fileInfo.Name));
+					Rush.OpenFile(GetViewModel().FormatFilePath(fileInfo.Name));
 				}
 			}
 		}

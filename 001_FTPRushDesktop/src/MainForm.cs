@@ -1580,7 +1580,7 @@ namespace FTPRushDesktop
             var Command_Forum = new Command {MenuText = Options.Lang[L.Forum]};
             Command_Forum.Executed += (s, e) => { Eto.Forms.Application.Instance.Open("https://bbs.jalsabex.com/viewforum.php?f=18"); };
             var Command_HomePage = new Command {MenuText = Options.Lang[L.Feedback]};
-            Command_HomePage.Executed += (s, e) => { Eto.Forms.Application.Instance.Open("https://www.jalsabex.com/contacts.htm"); };
+            Command_HomePage.Executed += (s, e) => { Rush.OpenFile("https://www.jalsabex.com/contacts.htm"); };
 
             var Command_About = new Command {MenuText = Options.Lang[L.AboutUs]};
             Command_About.Executed += (sender, e) =>
