@@ -445,21 +445,7 @@ namespace FTPRushCore.Transfer
                 await Copy(item, src, dst, direction, stop);
             }
             item.Percent = 1;
-            lock (_counterLock)
-            {
-                if (direction == TargetType.ANOTHER_TO_THIS)
-                {
-                    Local_Server_File++;
-                }
-                else if (direction == TargetType.THIS_TO_ANOTHER)
-                {
-                    Server_Local_File++;
-                }
-                else
-                {
-                    Server_Server_File++;
-                }
-            }
+            Count(direction, 0, 1);
             return null;
         }
 
@@ -507,6 +493,32 @@ namespace FTPRushCore.Transfer
             }
             skipReason(Options.Lang[target.Size == source.Size ? L.SIZE_EQUAL_SKIP : L.SKIP_BY_FILE_EXIST_RULE]);
             return action;
+        }
+
+        /// <summary>
+        /// Adds to the direction's counters: downloads to Local_Server_*, uploads to
+        /// Server_Local_*, as the status bar labels them.
+        /// </summary>
+        private void Count(TargetType direction, long bytes, int files)
+        {
+            lock (_counterLock)
+            {
+                if (direction == TargetType.ANOTHER_TO_THIS)
+                {
+                    Local_Server_Size += bytes;
+                    Local_Server_File += files;
+                }
+                else if (direction == TargetType.THIS_TO_ANOTHER)
+                {
+                    Server_Local_Size += bytes;
+                    Server_Local_File += files;
+                }
+                else
+                {
+                    Server_Server_Size += bytes;
+                    Server_Server_File += files;
+                }
+            }
         }
 
         private TargetExist GetAction(TargetType direction)
@@ -559,21 +571,7 @@ namespace FTPRushCore.Transfer
                     await output.WriteAsync(buffer, 0, read, stop);
                     item.Transfered += read;
                     item.RealTransfered += read;
-                    lock (_counterLock)
-                    {
-                        if (direction == TargetType.ANOTHER_TO_THIS)
-                        {
-                            Local_Server_Size += read;
-                        }
-                        else if (direction == TargetType.THIS_TO_ANOTHER)
-                        {
-                            Server_Local_Size += read;
-                        }
-                        else
-                        {
-                            Server_Server_Size += read;
-                        }
-                    }
+                    Count(direction, read, 0);
                     item.Percent = item.Size > 0 ? (float)item.Transfered / item.Size : 1;
                     item.Speed = item.RealTransfered / Math.Max(watch.Elapsed.TotalSeconds, 0.001);
                     inPart += read;
