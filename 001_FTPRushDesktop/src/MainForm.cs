@@ -898,13 +898,17 @@ namespace FTPRushDesktop
 
             bool bNewItem = false;
             // Entries are matched by display text. On a match, the stored server receives the new
-            // password and proxy and is used from then on; bNewItem is set when a match is found.
+            // password, proxy, protocol and encryption and is used from then on; bNewItem is set
+            // when a match is found.
             foreach (var viewModelChild in SiteManager.SiteSetting.QuickConnectItem.Children)
             {
                 if (viewItem.DisplayText == viewModelChild.Name)
                 {
                     viewModelChild.Server.Password = viewItem.Password;
                     viewModelChild.Server.ProxyServerIndex = viewItem.ProxyServerIndex;
+                    viewModelChild.Server.Protocol = viewItem.Protocol;
+                    viewModelChild.Server.FTPEnryptMode = viewItem.FTPEnryptMode;
+                    viewModelChild.Server.UseHTTPS = viewItem.UseHTTPS;
                     viewItem = viewModelChild.Server;
 
                     bNewItem = true;

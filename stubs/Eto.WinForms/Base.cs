@@ -174,7 +174,7 @@ namespace Eto.WinForms
 
         public bool IsMouseCaptured => Control.Capture;
 
-        public Font Font
+        public virtual Font Font
         {
             get => font ?? (font = new Font(new FontHandler(Control.Font)));
             set

@@ -419,6 +419,25 @@ namespace Eto.WinForms
     {
         public ITextBuffer Buffer => this;
 
+        /// <summary>Mono's box, when its font is set, also paints all its text in its ForeColor (TextBoxBase's FontChanged handler); that handler is taken off.</summary>
+        protected override swf.RichTextBox CreateControl()
+        {
+            var box = base.CreateControl();
+            box.FontChanged -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), box, "TextBoxBase_FontOrColorChanged");
+            return box;
+        }
+
+        /// <summary>As on Eto's own platforms, a new font keeps the text's colours; setting it on the text also lays the lines out again.</summary>
+        public override Font Font
+        {
+            get => base.Font;
+            set
+            {
+                base.Font = value;
+                OnRange(new Range<int>(0, Control.TextLength - 1), () => Control.SelectionFont = Control.Font);
+            }
+        }
+
         /// <summary>Applies a change to a range (end inclusive) and puts the selection back.</summary>
         void OnRange(Range<int> range, Action apply)
         {

@@ -52,6 +52,9 @@ namespace FTPRush.Tests
             new TestFolder();
             using (var ftp = LocalServer.Ftp())
             {
+                // An entry seen before with explicit TLS takes the plain FTP the toolbar shows.
+                var seen = new Server { Protocol = ServerProtocol.FTP, Host = "127.0.0.1", Port = ftp.Port, Username = "user", FTPEnryptMode = FTPEnryptMode.Explicit };
+                SiteManager.SiteSetting.QuickConnectItem.Children.Add(new SiteItem { Name = seen.DisplayText, Server = seen });
                 var main = UI.Run(() => UI.MainForm());
                 var view = UI.Run(() =>
                 {
@@ -62,6 +65,7 @@ namespace FTPRush.Tests
                     UI.Find<Button>(main, b => b.ToolTip == Options.Lang[L.Quickconnect]).PerformClick();
                     return main.GetActiveMiddleView();
                 });
+                Assert.Equal(FTPEnryptMode.None, seen.FTPEnryptMode);
                 TransferManagerTests.WaitUntil(() => UI.Run(() => view.GetFirstView().GetRemoteViewModel().IsConnected));
                 UI.Run(() => UI.Find<Button>(main, b => b.ToolTip == Options.Lang[L.Quickconnect]).PerformClick());
                 TransferManagerTests.WaitUntil(() => UI.Run(() => view.GetSecondView().GetRemoteViewModel().IsConnected));

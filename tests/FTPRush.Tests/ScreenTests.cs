@@ -43,6 +43,28 @@ namespace FTPRush.Tests
             Assert.True(Options.Setting.ShowTimeLog);
             Assert.Contains("\"ConnectionTimeOut\": 42", File.ReadAllText(folder.Folder + "setting.json"));
             Assert.Equal(Colors.Yellow, UI.Run(() => log.BackgroundColor));
+
+            // Cancel leaves a bookmark edited on its page as it was.
+            var bookmark = Options.Setting.BookMarks[0].Name;
+            UI.Run(() =>
+            {
+                UI.After(() =>
+                {
+                    var dialog = UI.Dialog(Options.Lang[L.LE_PREFERENCES]);
+                    UI.Find<TreeGridView>(dialog).SelectedRow = 5;
+                    UI.Find<GridView>(dialog).SelectedRow = 0;
+                    UI.After(() =>
+                    {
+                        var edit = UI.Dialog(Options.Lang[L.Modify] + " " + Options.Lang[L.Bookmark]);
+                        UI.Find<TextBox>(edit).Text = "renamed";
+                        UI.Click(edit, Options.Lang[L.OK]);
+                    });
+                    UI.Find<Button>(dialog, b => b.ToolTip == Options.Lang[L.Edit]).PerformClick();
+                    UI.Click(dialog, Options.Lang[L.LE_CANCEL]);
+                });
+                UI.Menu(UI.MainForm(), Options.Lang[L.Option], Options.Lang[L.Option]);
+            });
+            Assert.Equal(bookmark, Options.Setting.BookMarks[0].Name);
         }
 
         [Fact]
@@ -67,14 +89,19 @@ namespace FTPRush.Tests
                     UI.Find<TextBox>(dialog).Text = "127.0.0.2";
                     tree.SelectedRow = 1;
                     UI.Find<Button>(dialog, b => b.ToolTip == Options.Lang[L.DeleteNode]).PerformClick();
+                    // A new folder is selected and takes the next server.
+                    UI.Find<Button>(dialog, b => b.ToolTip == Options.Lang[L.AddFolder]).PerformClick();
+                    addServer.PerformClick();
+                    UI.Find<TextBox>(dialog).Text = "127.0.0.3";
                     UI.Click(dialog, Options.Lang[L.BtSave]);
                 });
                 UI.Menu(main, Options.Lang[L.File], Options.Lang[L.SiteManager]);
             });
 
             var sites = SiteManager.SiteSetting.SitesItem.Children;
-            Assert.Equal(new[] { "Backup" }, sites.Select(s => s.Name));
+            Assert.Equal(new[] { "Backup", Options.Lang[L.AddFolder] }, sites.Select(s => s.Name));
             Assert.Equal("127.0.0.2", sites[0].Server.Host);
+            Assert.Equal("127.0.0.3", sites[1].Children.Single().Server.Host);
             Assert.Contains("\"Backup\"", File.ReadAllText(folder.Folder + "site.json"));
         }
     }

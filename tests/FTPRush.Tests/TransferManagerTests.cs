@@ -126,7 +126,8 @@ namespace FTPRush.Tests
                 RunQueue(Item(siteA, "/big.bin", Server.Local, folder + "big.bin"),
                     Item(Server.Local, folder + "up.bin", siteA, "/up/up.bin"),
                     Item(siteA, "/big.bin", siteB, "/fxp/big.bin"),
-                    Item(Server.Local, folder + "tree", siteA, "/tree", TransferType.SendDir));
+                    Item(Server.Local, folder + "tree", siteA, "/tree", TransferType.SendDir),
+                    Item(Server.Local, folder + "tree/sub/t.txt", siteA, "/files/sub/t.txt"));
 
                 // Partial targets are resumed by the default rules: only the rest is sent.
                 Assert.Equal(data, File.ReadAllBytes(folder + "big.bin"));
@@ -136,10 +137,12 @@ namespace FTPRush.Tests
                 Assert.Equal(data, File.ReadAllBytes(b.Root + "fxp/big.bin"));
                 Assert.Equal("tree", File.ReadAllText(a.Root + "tree/sub/t.txt"));
                 Assert.Equal(200000, manager.Local_Server_Size - downloaded);
-                Assert.Equal(2, manager.Server_Local_File - uploads);
+                Assert.Equal(3, manager.Server_Local_File - uploads);
                 Assert.Contains(log.Lines, l => l.LogLevel == LogLevel.Command && l.LogMsg.StartsWith("PORT"));
                 Assert.Contains(folder, gui.Relisted);
                 Assert.Contains("/up/", gui.Relisted);
+                // A folder's file, queued alone as the panes queue them, relists the folders above it.
+                Assert.Contains("/files/", gui.Relisted);
                 Assert.Empty(manager.GetFailedItems());
 
                 // Without direct FXP the file goes through this machine.

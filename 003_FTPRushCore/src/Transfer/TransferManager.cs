@@ -600,7 +600,8 @@ namespace FTPRushCore.Transfer
 
         /// <summary>
         /// Moves a finished item from the queue to its list, relists the panes that show its
-        /// target folder, and goes on with the queue.
+        /// target folder or a folder above it (where a new folder may have appeared), and goes on
+        /// with the queue.
         /// </summary>
         private void Finish(TransferItem item, TransferState state, string message)
         {
@@ -611,9 +612,9 @@ namespace FTPRushCore.Transfer
                 item.TransferState = state;
                 item.Message = message;
                 (state == TransferState.Succeed ? _successful : state == TransferState.Skipped ? _skipped : _failed).Add(item);
-                if (state == TransferState.Succeed)
+                for (var dir = Rush.GetPathPrefix(item.TargetName); state == TransferState.Succeed && dir != ""; dir = Rush.GetPathPrefix(dir))
                 {
-                    Rush.GuiHelperImplementation?.ResetFileList(Rush.GetPathPrefix(item.TargetName), item.TargetServer);
+                    Rush.GuiHelperImplementation?.ResetFileList(dir, item.TargetServer);
                 }
                 Pump();
             });

@@ -10,9 +10,8 @@ using static FTPRushCore.Settings.Options;
 namespace FTPRushDesktop.Settings.OptionDialog
 {
     /// <summary>
-    /// Options page for saved folder bookmarks. Edits go to the local _bookMarkList and reach the
-    /// settings only on Save, but the list holds the same BookMark objects as the settings, so
-    /// in-place edits of Name and Path change them right away.
+    /// Options page for saved folder bookmarks. Edits go to the local _bookMarkList, which holds
+    /// copies of the settings' BookMark objects, and reach the settings only on Save.
     /// </summary>
     class OptionBookmark : Section
     {
@@ -98,11 +97,11 @@ namespace FTPRushDesktop.Settings.OptionDialog
             _gridView.Columns[0].Width = 230;
             _gridView.Columns[1].Width = 230;
 
-            // Copies references, not BookMark objects, into the local list; it is not cleared
-            // first, so calling Generate twice would list every bookmark twice.
+            // Copies the BookMark objects into the local list; it is not cleared first, so
+            // calling Generate twice would list every bookmark twice.
             foreach (BookMark server in Options.Setting.BookMarks)
             {
-                _bookMarkList.Add(server);
+                _bookMarkList.Add(new BookMark { Name = server.Name, Path = server.Path });
             }
 
             _gridView.DataStore = _bookMarkList;

@@ -179,7 +179,6 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                 var ServerItem = new Server() { Protocol = ServerProtocol.SFTP };
                 var newSite = parent.AddSite(new SiteItem() { Server = ServerItem, Name = sName });
                 // ReloadData must run before selecting the new row so the row exists in the view.
-                // The folder button below does these two steps in the opposite order.
                 leftview.ReloadData();
                 leftview.SelectedItem = newSite;
             };
@@ -223,8 +222,9 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                     count++;
                     sName = string.Format("{0} {1}", Options.Lang[L.AddFolder], count);
                 }
-                leftview.SelectedItem = parent.AddSite(new SiteItem() { Name = sName });
+                var newFolder = parent.AddSite(new SiteItem() { Name = sName });
                 leftview.ReloadData();
+                leftview.SelectedItem = newFolder;
             };
 
             var buttonDelete = new Button()
