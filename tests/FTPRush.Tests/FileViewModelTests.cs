@@ -196,5 +196,52 @@ namespace FTPRush.Tests
                 Assert.Equal(new[] { true, false, true, false }, connected);
             }
         }
+
+        [Fact]
+        public async Task SftpPaneBrowsesTransfersBothWaysResumesAndRefusesAWrongPassword()
+        {
+            var folder = new TestFolder();
+            var manager = TransferManagerTests.Reset();
+            var local = await LocalPane(folder, "local");
+            var data = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
+            File.WriteAllBytes(local.CurrentDir + "up.bin", data);
+            File.WriteAllBytes(local.CurrentDir + "down.bin", data.Take(100000).ToArray());
+
+            using (var sftp = LocalServer.Sftp())
+            using (var log = new LogRecorder())
+            {
+                Directory.CreateDirectory(sftp.Root + "pub/sub");
+                File.WriteAllBytes(sftp.Root + "pub/down.bin", data);
+                File.WriteAllBytes(sftp.Root + "pub/up.bin", data.Take(120000).ToArray());
+                var server = new Server { Protocol = ServerProtocol.SFTP, Host = "127.0.0.1", Port = sftp.Port, Username = "user", Password = "wrong" };
+                var remote = new FileViewModel(false, false);
+
+                await remote.Login(server);
+                Assert.False(remote.IsConnected);
+                Assert.Contains(log.Lines, l => l.LogLevel == LogLevel.Error);
+
+                server.Password = "pass";
+                await remote.Login(server);
+                Assert.Equal("/", remote.CurrentDir);
+                await remote.ChangeDir("pub");
+                Assert.Equal(new[] { "..", "sub", "down.bin", "up.bin" }, Names(remote));
+                Assert.False(await remote.ChangeDir_CheckFirst("missing"));
+
+                // Partial targets are resumed: only the rest is sent.
+                remote.TransferFile("down.bin", local, null, false);
+                local.TransferFile("up.bin", remote, null, false);
+                TransferManagerTests.WaitUntil(() => manager.GetSuccessfulItems().Count == 2);
+                Assert.Equal(data, File.ReadAllBytes(local.CurrentDir + "down.bin"));
+                Assert.Equal(data, File.ReadAllBytes(sftp.Root + "pub/up.bin"));
+                Assert.Equal(new long[] { 180000, 200000 }, manager.GetSuccessfulItems().OrderBy(i => i.TargetName.Length).Select(i => i.RealTransfered));
+
+                await remote.CreateDirectory("new/deep/");
+                await remote.RenameFile("up.bin", "new/up2.bin");
+                await remote.DeleteDir("new");
+                Assert.Equal(new[] { "..", "sub", "down.bin" }, Names(remote));
+                await remote.Close();
+                Assert.False(remote.IsConnected);
+            }
+        }
     }
 }

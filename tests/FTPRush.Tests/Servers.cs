@@ -69,6 +69,31 @@ FTPServer(('127.0.0.1', port), handler).serve_forever()
         }
 
         /// <summary>
+        /// asyncssh as an SFTP server with user "user", password "pass" over a fresh folder, with a
+        /// new host key.
+        /// </summary>
+        public static LocalServer Sftp()
+        {
+            var port = FreePort();
+            var root = TempPath("/");
+            Directory.CreateDirectory(root);
+            var script = Write("sftp.py", @"import asyncio, asyncssh, functools, sys
+port, root = int(sys.argv[1]), sys.argv[2]
+class Server(asyncssh.SSHServer):
+    def password_auth_supported(self):
+        return True
+    def validate_password(self, username, password):
+        return username == 'user' and password == 'pass'
+async def main():
+    await asyncssh.listen('127.0.0.1', port, server_host_keys=[asyncssh.generate_private_key('ssh-ed25519')], server_factory=Server,
+                          sftp_factory=functools.partial(asyncssh.SFTPServer, chroot=root))
+    await asyncio.Future()
+asyncio.run(main())
+");
+            return new LocalServer(port, root, "/usr/bin/python3", $"-W ignore \"{script}\" {port} \"{root}\"");
+        }
+
+        /// <summary>
         /// Dante as a SOCKS5 proxy without authentication, which carries only connections to
         /// 127.0.0.1 at that port.
         /// </summary>

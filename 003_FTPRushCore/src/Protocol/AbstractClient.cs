@@ -294,6 +294,30 @@ namespace FTPRushCore.Protocol
         }
 
         /// <summary>
+        /// The user name and password for the server's login type: asked through Rush.AskPassWord,
+        /// anonymous, or the site's own.
+        /// </summary>
+        protected async Task<Tuple<string, string>> GetLogin()
+        {
+            if (Server.LoginType == LoginType.Ask)
+            {
+                var result = await Rush.AskPassWord(Server);
+                // A null user name or password means the prompt was dismissed, and it ends the
+                // login as a cancel.
+                if (result.Item1 == null || result.Item2 == null)
+                {
+                    throw new RushCancelException();
+                }
+                return result;
+            }
+            if (Server.LoginType == LoginType.Anonymous)
+            {
+                return Tuple.Create("anonymous", "anonymous");
+            }
+            return Tuple.Create(Server.Username, Server.Password);
+        }
+
+        /// <summary>
         /// True when the options bypass the proxy for local addresses and the server's host is on
         /// this machine or a private network.
         /// </summary>

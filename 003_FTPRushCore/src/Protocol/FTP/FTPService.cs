@@ -586,24 +586,8 @@ namespace FTPRushCore.Protocol.FTP {
                 _FTPCon.DataConnectionType = FtpDataConnectionType.PASV;
             }
 
-            string username, password;
-            if (Server.LoginType == LoginType.Ask) {
-                var result = await Rush.AskPassWord(Server);
-                // A null user name or password means the prompt was dismissed, and it ends the
-                // login as a cancel.
-                if (result.Item1 == null || result.Item2 == null) {
-                    throw new RushCancelException();
-                }
-                username = result.Item1;
-                password = result.Item2;
-            } else if (Server.LoginType == LoginType.Anonymous) {
-                username = "anonymous";
-                password = "anonymous";
-            } else {
-                username = Server.Username;
-                password = Server.Password;
-            }
-            _FTPCon.Credentials = new NetworkCredential(username, password);        
+            var login = await GetLogin();
+            _FTPCon.Credentials = new NetworkCredential(login.Item1, login.Item2);        
 
             FtpTrace.EnableTracing = false;
             var source = new CancellationTokenSource();

@@ -248,29 +248,9 @@ namespace FTPRushCore.Protocol.WingWeb
             else
                 serverAddress = String.Format("http://{0}:{1}", Server.Host, Server.Port);
 
-            string username;
-            string password;
-
-            if (Server.LoginType == LoginType.Ask)
-            {
-                Tuple<string, string> cred = await Rush.AskPassWord(Server);
-                if (cred.Item1 == null || cred.Item2 == null)
-                {
-                    throw new RushCancelException();
-                }
-                username = cred.Item1;
-                password = cred.Item2;
-            }
-            else if (Server.LoginType == LoginType.Anonymous)
-            {
-                username = "anonymous";
-                password = "anonymous";
-            }
-            else
-            {
-                username = Server.Username;
-                password = Server.Password;
-            }
+            var login = await GetLogin();
+            string username = login.Item1;
+            string password = login.Item2;
     
             HttpWebRequest request = await CreateWingWebRequest(serverAddress + "/loginok.html?username=" + Uri.EscapeDataString(username ?? "") + "&password=" + Uri.EscapeDataString(password ?? ""));
             LogRequest(request);
