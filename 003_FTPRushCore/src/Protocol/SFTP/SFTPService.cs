@@ -186,7 +186,7 @@ namespace FTPRushCore.Protocol.SFTP
         public override async Task<Stream> OnDownloadStart(TransferItem transferItem)
         {
             var file = await Call(() => _sftp.Open(transferItem.SourceName, FileMode.Open, FileAccess.Read));
-            return new BlockingReadStream(_sftp, file, transferItem.Transfered);
+            return new BlockingStream(_sftp, file, transferItem.Transfered);
         }
 
         /// <summary>
@@ -195,22 +195,24 @@ namespace FTPRushCore.Protocol.SFTP
         /// </summary>
         public override async Task<Stream> OnUploadStart(TransferItem transferItem)
         {
-            return await Call(() => _sftp.Open(transferItem.TargetName, transferItem.Transfered > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write));
+            var file = await Call(() => _sftp.Open(transferItem.TargetName, transferItem.Transfered > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write));
+            return new BlockingStream(_sftp, file, transferItem.Transfered);
         }
     
         /// <summary>
-        /// Reads a file opened for reading with the session's blocking read requests, from the
-        /// offset given. Under Mono the library's own file stream reads ahead through waits on the
-        /// thread pool that hold a pool thread each, which slows a download to a crawl.
+        /// A file of the server with blocking calls only: reads are the session's read requests,
+        /// from the offset given, and writes are the file stream's own. Under Mono the file stream's
+        /// asynchronous calls, and its reads, wait for the library through waits that hold a thread
+        /// of the pool each, which slows a transfer to a crawl.
         /// </summary>
-        private class BlockingReadStream : Stream
+        private class BlockingStream : Stream
         {
             private readonly object _session;
             private readonly MethodInfo _read;
             private readonly SftpFileStream _file;
             private long _position;
 
-            public BlockingReadStream(SftpClient client, SftpFileStream file, long offset)
+            public BlockingStream(SftpClient client, SftpFileStream file, long offset)
             {
                 _session = typeof(SftpClient).GetProperty("SftpSession", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
                 _read = _session.GetType().GetMethod("RequestRead", new[] { typeof(byte[]), typeof(ulong), typeof(uint) });
@@ -218,9 +220,9 @@ namespace FTPRushCore.Protocol.SFTP
                 _position = offset;
             }
 
-            public override bool CanRead => true;
+            public override bool CanRead => _file.CanRead;
             public override bool CanSeek => false;
-            public override bool CanWrite => false;
+            public override bool CanWrite => _file.CanWrite;
             public override long Length => throw new NotSupportedException();
             public override long Position { get => _position; set => throw new NotSupportedException(); }
 
@@ -232,13 +234,10 @@ namespace FTPRushCore.Protocol.SFTP
                 return data.Length;
             }
 
-            public override void Flush()
-            {
-            }
-
+            public override void Flush() => _file.Flush();
             public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
             public override void SetLength(long value) => throw new NotSupportedException();
-            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+            public override void Write(byte[] buffer, int offset, int count) => _file.Write(buffer, offset, count);
 
             protected override void Dispose(bool disposing)
             {
