@@ -7,6 +7,7 @@ using FTPRushCore;
 using FTPRushCore.Models;
 using FTPRushCore.Protocol;
 using FTPRushCore.Protocol.FTP;
+using FTPRushCore.Protocol.SFTP;
 using FTPRushCore.Settings;
 using FTPRushCore.Transfer;
 using Xunit;
@@ -155,6 +156,30 @@ namespace FTPRush.Tests
         public void HttpProxyCarriesTheControlConnectionAndTheDataConnectionsWhenSet()
         {
             DownloadThrough(ProxyType.HTTP, LocalServer.Http);
+        }
+
+        [Fact]
+        public async Task SftpGoesThroughTheSocks5AndTheHttpProxy()
+        {
+            using (var sftp = LocalServer.Sftp())
+            {
+                foreach (var type in new[] { ProxyType.SOCKS5, ProxyType.HTTP })
+                {
+                    using (var proxyServer = type == ProxyType.HTTP ? LocalServer.Http(sftp.Port) : LocalServer.Socks5(sftp.Port))
+                    using (var log = new LogRecorder())
+                    {
+                        new TestFolder();
+                        Options.Setting.ByPassLocalAddress = false;
+                        Options.Setting.ProxyServers.Add(new Proxy { Name = type.ToString(), Host = "127.0.0.1", Port = proxyServer.Port, Type = type });
+                        Options.Setting.ProxyServerIndex = 1;
+                        var client = new SFTPService();
+                        await client.Login(new Server { Protocol = ServerProtocol.SFTP, Host = "127.0.0.1", Port = sftp.Port, Username = "user", Password = "pass", ProxyServerIndex = 1 });
+                        Assert.Empty(await client.ListDir("/"));
+                        Assert.Contains(log.Lines, l => l.LogMsg.EndsWith(" : " + type));
+                        await client.Close();
+                    }
+                }
+            }
         }
 
         private class Probe : LocalService
