@@ -101,6 +101,8 @@ namespace FTPRush.Tests
             var sites = SiteManager.SiteSetting.SitesItem.Children;
             Assert.Equal(new[] { "Backup", Options.Lang[L.AddFolder] }, sites.Select(s => s.Name));
             Assert.Equal("127.0.0.2", sites[0].Server.Host);
+            // A new server is an SFTP site on port 22.
+            Assert.Equal(new object[] { ServerProtocol.SFTP, 22 }, new object[] { sites[0].Server.Protocol, sites[0].Server.Port });
             Assert.Equal("127.0.0.3", sites[1].Children.Single().Server.Host);
             Assert.Contains("\"Backup\"", File.ReadAllText(folder.Folder + "site.json"));
         }

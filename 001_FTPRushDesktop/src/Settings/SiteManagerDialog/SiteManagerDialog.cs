@@ -176,7 +176,7 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                     sName = string.Format("{0} {1}", Options.Lang[L.AddServer], count);
                 }
 
-                var ServerItem = new Server() { Protocol = ServerProtocol.SFTP };
+                var ServerItem = new Server() { Protocol = ServerProtocol.SFTP, Port = 22 };
                 var newSite = parent.AddSite(new SiteItem() { Server = ServerItem, Name = sName });
                 // ReloadData must run before selecting the new row so the row exists in the view.
                 leftview.ReloadData();

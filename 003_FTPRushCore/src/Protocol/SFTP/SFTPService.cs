@@ -101,11 +101,14 @@ namespace FTPRushCore.Protocol.SFTP
                 foreach (var entry in entries)
                 {
                     var isDir = entry.IsDirectory;
+                    var size = entry.Length;
                     if (entry.IsSymbolicLink)
                     {
                         try
                         {
-                            isDir = (await Call(() => _sftp.GetAttributes(entry.FullName))).IsDirectory;
+                            var target = await Call(() => _sftp.GetAttributes(entry.FullName));
+                            isDir = target.IsDirectory;
+                            size = target.Size;
                         }
                         catch (SftpPathNotFoundException)
                         {
@@ -116,7 +119,7 @@ namespace FTPRushCore.Protocol.SFTP
                     {
                         Name = entry.Name,
                         Dir = isDir,
-                        Size = isDir ? 0 : entry.Length,
+                        Size = isDir ? 0 : size,
                         LastWriteTime = entry.LastWriteTime,
                         LastAccessTime = entry.LastAccessTime,
                         ImageType = entry.IsSymbolicLink ? (isDir ? ImageType.DirShortCut : ImageType.FileShortCut) : ImageType.Normal
