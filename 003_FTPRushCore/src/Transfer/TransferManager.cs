@@ -357,6 +357,7 @@ namespace FTPRushCore.Transfer
         {
             var targetDir = item.TargetName.TrimEnd('/', '\\') + "/";
             await dst.CreateDirectory(targetDir);
+            RelistAbove(targetDir, item.TargetServer);
             if (item.TransferType == TransferType.TransferEmptyDir)
             {
                 return;
@@ -405,6 +406,7 @@ namespace FTPRushCore.Transfer
                     if (!await dst.DirectoryExist(dir))
                     {
                         await dst.CreateDirectory(dir);
+                        RelistAbove(dir, item.TargetServer);
                     }
                     break;
                 }
@@ -600,8 +602,7 @@ namespace FTPRushCore.Transfer
 
         /// <summary>
         /// Moves a finished item from the queue to its list, relists the panes that show its
-        /// target folder or a folder above it (where a new folder may have appeared), and goes on
-        /// with the queue.
+        /// target folder, and goes on with the queue.
         /// </summary>
         private void Finish(TransferItem item, TransferState state, string message)
         {
@@ -612,11 +613,26 @@ namespace FTPRushCore.Transfer
                 item.TransferState = state;
                 item.Message = message;
                 (state == TransferState.Succeed ? _successful : state == TransferState.Skipped ? _skipped : _failed).Add(item);
-                for (var dir = Rush.GetPathPrefix(item.TargetName); state == TransferState.Succeed && dir != ""; dir = Rush.GetPathPrefix(dir))
+                if (state == TransferState.Succeed)
                 {
-                    Rush.GuiHelperImplementation?.ResetFileList(dir, item.TargetServer);
+                    Rush.GuiHelperImplementation?.ResetFileList(Rush.GetPathPrefix(item.TargetName), item.TargetServer);
                 }
                 Pump();
+            });
+        }
+
+        /// <summary>
+        /// Relists the panes that show a folder above a folder just created, where it may now
+        /// appear.
+        /// </summary>
+        private void RelistAbove(string dir, Server server)
+        {
+            OnContext(() =>
+            {
+                for (dir = Rush.GetPathPrefix(dir); dir != ""; dir = Rush.GetPathPrefix(dir))
+                {
+                    Rush.GuiHelperImplementation?.ResetFileList(dir, server);
+                }
             });
         }
 
