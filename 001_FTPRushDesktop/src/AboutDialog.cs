@@ -128,6 +128,8 @@ namespace FTPRushDesktop
             Timer _updateTimer = new Timer(500.0);
             _updateTimer.Elapsed += OnUpdateTimerEvent;
             _updateTimer.Enabled = true;
+            // The timer would tick on after the dialog is gone.
+            Closed += (sender, e) => _updateTimer.Dispose();
 
             displayOkButton.Focus();
         }
@@ -141,10 +143,10 @@ namespace FTPRushDesktop
 
         private void SetStatisticsText()
         {
-            // The hh specifier holds only the hours part of the TimeSpan and drops days, so 26 h 5
-            // m reads 02:05:00.
+            // Whole seconds; a run of a day or more shows its days first, so 26 h 5 m reads
+            // 1.02:05:00.
             var siteManage = string.Format("{0}: {1}\t{2}: {3}", Options.Lang[L.SITE_COUNT],
-                FTPRushCore.Settings.SiteManager.SiteSetting.GetSiteCount(), Options.Lang[L.RUNNING_TIME], (DateTime.Now - MainForm._startTime).ToString(@"hh\:mm\:ss"));
+                FTPRushCore.Settings.SiteManager.SiteSetting.GetSiteCount(), Options.Lang[L.RUNNING_TIME], TimeSpan.FromSeconds((int)(DateTime.Now - MainForm._startTime).TotalSeconds));
             var localserver = string.Format("\n{0}\n{1}: {2}  {3}: {4}", Options.Lang[L.LOCAL_SERVER],
                 Options.Lang[L.FILE_NUMBER], FTPRushCore.Transfer.TransferManager.Instance().Server_Local_File,
                 Options.Lang[L.FILE_SIZE], FTPRushCore.Transfer.TransferManager.Instance().Server_Local_Size.FormatBytes());

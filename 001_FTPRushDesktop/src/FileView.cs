@@ -330,7 +330,7 @@ namespace FTPRushDesktop
 			if (_isFirst)
 				Options.Setting.FirstIsLocal = this._isLocal;
 			else
-				Option.Setting.SecondIsLocal = this._isLocal;
+				Options.Setting.SecondIsLocal = this._isLocal;
 			// ResetModel rebinds grid, path box and labels to the model now in use; without it the
 			// view keeps showing the previous mode's data.
 			ResetModel();

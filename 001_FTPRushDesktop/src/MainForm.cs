@@ -64,6 +64,9 @@ namespace FTPRushDesktop
             _deleteSelQueueCommand, _deleteAllQueueCommand, _resetSelQueueCommand, _resetAllQueueCommand, _importQueueCommand, _exportQueueCommand;
 
         private ContextMenu _reconnectMenu;
+        // What the menu last built hangs on the transfer manager, let go when it is rebuilt.
+        private CheckCommand _queueProcessCommand;
+        private System.ComponentModel.PropertyChangedEventHandler _transferActionChanged;
 
 
         public MainForm() : this(null) { }
@@ -135,10 +138,10 @@ namespace FTPRushDesktop
             // Arguments arrive as one string with one argument per CRLF-separated line; empty
             // lines are dropped by the split.
             string[] argArray = args.Split(new string[] {"\r\n"}, StringSplitOptions.RemoveEmptyEntries);
+            if (argArray.Length < 2) return;
             // The first line must be this marker, or the text is not treated as forwarded
             // arguments; every line after it is one argument.
             if (argArray[0] != "FTPRushPipeMessage") return;
-            if (argArray.Length < 2) return;
             var argsList = new List<string>();
             for (int i = 1; i < argArray.Length; i++)
             {
@@ -324,10 +327,10 @@ namespace FTPRushDesktop
                 _label_status_server_server.Text = String.Format("{0} : {1}: {2}  {3}: {4}  {5}: {6}      ",
                     Options.Lang[L.ServerToServer], Options.Lang[L.FileNumber], iDirNum3, Options.Lang[L.Size], lSize3.FormatBytes(), Options.Lang[L.Speed], sSpeed3);
 
-                // The uptime uses the hours field of the TimeSpan, which runs from 0 to 23; a run
-                // of 25 hours displays as 01:00:00.
+                // The uptime in whole seconds, with the days first from one day on: a run of 25
+                // hours displays as 1.01:00:00.
                 _label_status_info.Text =
-                    $"{Options.Lang[L.SiteTitle]}: {SiteManager.SiteSetting.GetSiteCount()}\t{Options.Lang[L.Running]}: {(DateTime.Now - _startTime):hh\\:mm\\:ss}";
+                    $"{Options.Lang[L.SiteTitle]}: {SiteManager.SiteSetting.GetSiteCount()}\t{Options.Lang[L.Running]}: {TimeSpan.FromSeconds((int)(DateTime.Now - _startTime).TotalSeconds)}";
             });
         }
 
@@ -1601,7 +1604,8 @@ namespace FTPRushDesktop
             };
             terminalCommand.Executed += OnTerminalClick;
 
-            var Command_QueueProcess = new CheckCommand() {MenuText = Options.Lang[L.ProcessQueue], Shortcut = Application.Instance.CommonModifier | Keys.P};
+            _queueProcessCommand?.Bindings.Unbind();
+            var Command_QueueProcess = _queueProcessCommand = new CheckCommand() {MenuText = Options.Lang[L.ProcessQueue], Shortcut = Application.Instance.CommonModifier | Keys.P};
             // Acts as a toggle: it stops processing while any transfer is active, and starts it
             // otherwise.
             Command_QueueProcess.Executed += (sender, e) =>
@@ -1757,7 +1761,8 @@ namespace FTPRushDesktop
             };
             // Keeps the radio marks in step when a target-exists action is changed anywhere, not
             // only from this menu.
-            TransferManager.Instance().PropertyChanged += (sender, e) =>
+            TransferManager.Instance().PropertyChanged -= _transferActionChanged;
+            TransferManager.Instance().PropertyChanged += _transferActionChanged = (sender, e) =>
             {
                 if (e.PropertyName == "ServerToLocalAction")
                 {

@@ -25,13 +25,17 @@ namespace FTPRushDesktop
         public string ReadString()
         {
             int len = 0;
-            // ReadByte returns -1 at end of stream, which would make len negative.
             len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
+            // ReadByte returns -1 at end of stream: a client that sent nothing sent an empty
+            // string.
+            if (len < 0)
+                return string.Empty;
             byte[] inBuffer = new byte[len];
-            // A single Read may return fewer bytes than len; the rest of the buffer then stays
-            // zero.
-            ioStream.Read(inBuffer, 0, len);
+            // A single Read may return fewer bytes than len, so it reads on until all have come
+            // or the stream ends.
+            for (int read = 0, got = 1; read < len && got > 0; read += got)
+                got = ioStream.Read(inBuffer, read, len - read);
 
             return streamEncoding.GetString(inBuffer);
         }
@@ -97,6 +101,7 @@ namespace FTPRushDesktop
                     }
                 }
             }
+            pipeServer.Dispose();
         }
 
         public static void StartServer()
@@ -113,7 +118,7 @@ namespace FTPRushDesktop
         {
             try
             {
-                NamedPipeClientStream pipeClient =
+                using NamedPipeClientStream pipeClient =
                         new NamedPipeClientStream(".", "FTPRushPipe",
                             PipeDirection.InOut, PipeOptions.None,
                             TokenImpersonationLevel.Impersonation);
@@ -134,11 +139,11 @@ namespace FTPRushDesktop
         {
             try
             {
-                NamedPipeClientStream test = new NamedPipeClientStream(".", "FTPRushPipe",
+                using NamedPipeClientStream test = new NamedPipeClientStream(".", "FTPRushPipe",
                                PipeDirection.InOut, PipeOptions.None,
                                TokenImpersonationLevel.Impersonation);
-                // A successful connect within 10 ms means another instance is listening; this
-                // connection also occupies the server's single slot until it is closed.
+                // A successful connect within 10 ms means another instance is listening; the
+                // connection is closed at once, so it frees the server's single slot.
                 test.Connect(10);
 
                 return true;

@@ -12,11 +12,11 @@ namespace FTPRushDesktop
             {
                 // Only acts when the main form overlaps this screen horizontally. It then centres
                 // the given size: on a 1920x1080 screen an 800x600 window goes to (560, 240).
-                if (mainForm.Location.X < window.Screen.Bounds.Width &&
-                    mainForm.Width + mainForm.Location.X > 100)
+                if (mainForm.Location.X < window.Screen.Bounds.Right &&
+                    mainForm.Width + mainForm.Location.X > window.Screen.Bounds.X + 100)
                 {
-                    var x = (window.Screen.Bounds.Width - width) / 2;
-                    var y = (window.Screen.Bounds.Height - height) / 2;
+                    var x = window.Screen.Bounds.X + (window.Screen.Bounds.Width - width) / 2;
+                    var y = window.Screen.Bounds.Y + (window.Screen.Bounds.Height - height) / 2;
                     window.Location = new Point((int)x, (int)y);
                 }
             }

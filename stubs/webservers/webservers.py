@@ -11,8 +11,8 @@ http://127.0.0.1:PORT; the web client uses the site's own host and port.
 Sign-in is a plain stand-in: the two OAuth authorize addresses redirect at once to redirect_uri with a
 code (and the state), the token addresses issue tokens for any non-empty code or refresh token, and the
 API endpoints take only those tokens (401 otherwise). The web client login takes only --user/--password.
-GET /_stub/expire makes every token and web session stale (add ?uploads=1 to drop upload sessions too),
-so that tests can drive the re-login paths.
+GET /_stub/expire makes every token and web session stale (add ?uploads=1 to drop upload sessions too,
+?refresh=R to refuse the refresh token R from then on), so that tests can drive the re-login paths.
 
     python3 webservers.py ROOT [--port N] [--user U] [--password P] [--email E] [--quota BYTES] [--life S]
 """
@@ -21,7 +21,7 @@ import urllib.parse as up
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 BLOCK = 1 << 18
-PAGE = 200                    # Graph children per page; more are reached through @odata.nextLink
+PAGE = 200                    # entries per page; more are reached through @odata.nextLink or DropBox's cursor
 EXPIRED = "<script>top.location='login.html';</script>"
 OK = "Operation successful!"
 
@@ -33,7 +33,7 @@ class S:
     umask = os.umask(0o22)
     os.umask(umask)
     key = secrets.token_hex(8)    # part of the pre-authenticated Graph download addresses
-    tokens, cookies, uploads = {}, {}, {}
+    tokens, cookies, uploads, refused = {}, {}, {}, set()
     lock = threading.Lock()
 
 
@@ -231,6 +231,8 @@ class Handler(BaseHTTPRequestHandler):
             raise Fail(400, {"error": "unsupported_grant_type", "error_description": "grant_type: %s" % grant})
         if not form.get("code" if grant == "authorization_code" else "refresh_token"):
             raise Fail(400, {"error": "invalid_grant", "error_description": "code or refresh_token is empty"})
+        if grant == "refresh_token" and form["refresh_token"] in S.refused:
+            raise Fail(400, {"error": "invalid_grant", "error_description": "refresh_token has expired"})
         reply = {"access_token": "%s.%s" % (api, secrets.token_urlsafe(24)), "token_type": "bearer",
                  "expires_in": S.life}
         if grant == "authorization_code":
@@ -256,14 +258,17 @@ class Handler(BaseHTTPRequestHandler):
             S.tokens = {t: (a, 0) for t, (a, _) in S.tokens.items()}
             S.cookies.clear()
             sids = list(S.uploads) if self.q.get("uploads") else []
+            S.refused.add(self.q.get("refresh"))
         for sid in sids:
             drop_upload(sid)
         self.send(200, "expired", "text/plain")
 
     # ~ DropBox: api.dropboxapi.com ~
-    def db_list_folder(self):
+    def db_list_folder(self, more=None):
+        """list_folder, or with more list_folder/continue, whose cursor is 'SKIP/path'."""
         self.bearer("db")
-        p = self.json_body().get("path")
+        a = self.json_body()
+        skip, p = (a.get("cursor") or "").split("/", 1) if more else (0, a.get("path"))
         if p is None or p == "/":
             raise Fail(400, 'Error in call to API function "files/list_folder": request body: path: '
                             'the root folder is given as "", not as %s' % json.dumps(p), "text/plain")
@@ -272,8 +277,9 @@ class Handler(BaseHTTPRequestHandler):
             db_fail("path/not_found")
         if not os.path.isdir(full):
             db_fail("path/not_folder")
-        entries = [db_meta(os.path.join(full, n), (rel + "/" + n).lstrip("/")) for n in sorted(os.listdir(full))]
-        self.send(200, {"entries": entries, "cursor": secrets.token_hex(8), "has_more": False})
+        names, skip = sorted(os.listdir(full)), int(skip)
+        entries = [db_meta(os.path.join(full, n), (rel + "/" + n).lstrip("/")) for n in names[skip:skip + PAGE]]
+        self.send(200, {"entries": entries, "cursor": "%d/%s" % (skip + PAGE, rel), "has_more": skip + PAGE < len(names)})
 
     def db_create_folder(self):
         self.bearer("db")
@@ -655,7 +661,7 @@ ROUTES = [
     ("POST", r"/oauth2/token", lambda h: h.token("db")),                    # api.dropboxapi.com
     ("GET", r"/common/oauth2/v2\.0/authorize", Handler.authorize),          # login.microsoftonline.com
     ("POST", r"/common/oauth2/v2\.0/token", lambda h: h.token("od")),
-    ("POST", r"/2/files/list_folder", Handler.db_list_folder),              # api.dropboxapi.com
+    ("POST", r"/2/files/list_folder(/continue)?", Handler.db_list_folder),  # api.dropboxapi.com
     ("POST", r"/2/files/create_folder_v2", Handler.db_create_folder),
     ("POST", r"/2/files/delete_v2", Handler.db_delete),
     ("POST", r"/2/files/move_v2", Handler.db_move),

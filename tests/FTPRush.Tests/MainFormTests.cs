@@ -281,6 +281,7 @@ namespace FTPRush.Tests
             var path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", folder.Folder + ":" + path);
             string statistics = null;
+            Panel area = null;
             try
             {
                 UI.Run(() =>
@@ -291,6 +292,7 @@ namespace FTPRush.Tests
                     {
                         var about = UI.Dialog(Options.Lang[L.ABOUT] + " FTP Rush");
                         statistics = string.Join("\n", about.Children.OfType<Label>().Select(l => l.Text));
+                        area = (Panel)about.GetType().GetField("_statisticsArea", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(about);
                         about.Close();
                     });
                     UI.Menu(main, Options.Lang[L.Help], Options.Lang[L.AboutUs]);
@@ -306,6 +308,10 @@ namespace FTPRush.Tests
             }
             Assert.Contains("contacts", File.ReadAllText(opener + ".txt"));
             Assert.Contains(Options.Lang[L.RUNNING_TIME], statistics);
+            // A closed About no longer refreshes its statistics every half second.
+            var shown = UI.Run(() => area.Content);
+            System.Threading.Thread.Sleep(700);
+            Assert.Same(shown, UI.Run(() => area.Content));
         }
 
         [Fact]

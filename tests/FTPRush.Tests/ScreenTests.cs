@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
+using System.Reflection;
 using Eto.Drawing;
 using Eto.Forms;
 using FTPRushCore.Models;
@@ -65,6 +67,32 @@ namespace FTPRush.Tests
                 UI.Menu(UI.MainForm(), Options.Lang[L.Option], Options.Lang[L.Option]);
             });
             Assert.Equal(bookmark, Options.Setting.BookMarks[0].Name);
+
+            // The Proxy page keeps the chosen default proxy and bypass box across an added proxy.
+            Options.Setting.ProxyServers.Add(new Proxy { Name = "first", Host = "127.0.0.1" });
+            UI.Run(() =>
+            {
+                UI.After(() =>
+                {
+                    var dialog = UI.Dialog(Options.Lang[L.LE_PREFERENCES]);
+                    UI.Find<TreeGridView>(dialog).SelectedRow = 1;
+                    UI.Find<DropDown>(dialog).SelectedIndex = 1;
+                    UI.Find<CheckBox>(dialog, c => c.Text == Options.Lang[L.Text103_DefaultForAllProtocols]).Checked = false;
+                    UI.After(() =>
+                    {
+                        var add = UI.Dialog(Options.Lang[L.Text201_New] + " " + Options.Lang[L.Text094_Proxy]);
+                        UI.Find<TextBox>(add).Text = "second";
+                        UI.Find<TextBox>(add, t => t.Text == "").Text = "127.0.0.2";
+                        UI.Click(add, Options.Lang[L.OK]);
+                    });
+                    UI.Find<Button>(dialog, b => b.ToolTip == Options.Lang[L.Text073_Add]).PerformClick();
+                    UI.Click(dialog, Options.Lang[L.LE_OK]);
+                });
+                UI.Menu(UI.MainForm(), Options.Lang[L.Option], Options.Lang[L.Option]);
+            });
+            Assert.Equal(new[] { "first", "second" }, Options.Setting.ProxyServers.Select(p => p.Name));
+            Assert.Equal(1, Options.Setting.ProxyServerIndex);
+            Assert.False(Options.Setting.ByPassLocalAddress);
         }
 
         [Fact]
@@ -105,6 +133,38 @@ namespace FTPRush.Tests
             Assert.Equal(new object[] { ServerProtocol.SFTP, 22 }, new object[] { sites[0].Server.Protocol, sites[0].Server.Port });
             Assert.Equal("127.0.0.3", sites[1].Children.Single().Server.Host);
             Assert.Contains("\"Backup\"", File.ReadAllText(folder.Folder + "site.json"));
+
+            // A bookmark edited and then cancelled stays as it was, and a drag from outside the
+            // tree (a file, say) is refused.
+            var mark = new BookMark { Name = "home", Path = "/home/" };
+            sites[0].Server.BookMarks.Add(mark);
+            DragEffects effects = DragEffects.All;
+            UI.Run(() =>
+            {
+                UI.After(() =>
+                {
+                    var dialog = UI.Dialog(Options.Lang[L.SiteManagerTitle]);
+                    var tree = UI.Find<TreeGridView>(dialog);
+                    tree.SelectedRow = 1;
+                    var grid = UI.Find<GridView>(dialog, g => g.DataStore is List<BookMark>);
+                    grid.SelectedRow = 0;
+                    UI.After(() =>
+                    {
+                        var edit = UI.Dialog(Options.Lang[L.编辑_1] + " " + Options.Lang[L.书签]);
+                        UI.Find<TextBox>(edit).Text = "renamed";
+                        UI.Click(edit, Options.Lang[L.OK]);
+                    });
+                    UI.Find<Button>(grid.FindParent<TabPage>(), b => b.ToolTip == Options.Lang[L.编辑]).PerformClick();
+
+                    var drag = new DragEventArgs(null, new DataObject(), DragEffects.Copy, new PointF(20, 15), Keys.None, MouseButtons.None);
+                    typeof(Control).GetMethod("OnDragOver", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tree, new object[] { drag });
+                    effects = drag.Effects;
+                    UI.Click(dialog, Options.Lang[L.BtCancel]);
+                });
+                UI.Menu(UI.MainForm(), Options.Lang[L.File], Options.Lang[L.SiteManager]);
+            });
+            Assert.Equal("home", mark.Name);
+            Assert.Equal(DragEffects.None, effects);
         }
     }
 }

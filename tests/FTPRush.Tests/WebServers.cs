@@ -40,13 +40,14 @@ namespace FTPRush.Tests
         }
 
         /// <summary>
-        /// Makes every token and web session stale; with uploads, drops the upload sessions too.
+        /// Makes every token and web session stale; with uploads, drops the upload sessions too, and
+        /// the refresh token given is refused from then on.
         /// </summary>
-        public void Expire(bool uploads = false)
+        public void Expire(bool uploads = false, string refreshToken = "")
         {
             using (var client = new WebClient { Proxy = null })
             {
-                client.DownloadString(Options.Setting.WebApiAddress + "/_stub/expire" + (uploads ? "?uploads=1" : ""));
+                client.DownloadString(Options.Setting.WebApiAddress + "/_stub/expire?refresh=" + refreshToken + (uploads ? "&uploads=1" : ""));
             }
         }
 

@@ -92,6 +92,12 @@ namespace FTPRush.Tests
                 Assert.False(string.IsNullOrEmpty(server.RefreshToken));
                 Assert.Equal("test@example.com", client.UserName);
                 await DoEveryJob(client, 5 * 1048576 + 200000);
+                // A folder longer than a page of the listing is read to its end.
+                for (int i = 0; i < 250; i++)
+                {
+                    File.WriteAllText(_server.OnDisk("/" + i), "");
+                }
+                Assert.Equal(250, (await client.ListDir("/")).Count);
             }
             finally
             {
@@ -110,6 +116,20 @@ namespace FTPRush.Tests
             server.SaveToken = true;
             Assert.Contains("stored", JsonConvert.SerializeObject(server));
             await DoEveryJob(client, 2 * 1048576);
+
+            // Once the refresh token is refused too, the sign-in goes through the browser.
+            _server.Expire(refreshToken: "stored");
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", WebServers.Stubs + "webservers/browser:" + path);
+            try
+            {
+                Assert.Empty(await client.ListDir("/"));
+                Assert.NotEqual("stored", server.RefreshToken);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
 
         [Fact]

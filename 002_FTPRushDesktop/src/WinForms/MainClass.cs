@@ -10,8 +10,7 @@ namespace FTPRushDesktop.WinForms
         {
             Rush.FileHelper = new FileHelper();
             Rush.Initialize(DeviceOS.Linux, ProgramType.FreeMobile);
-            // One instance runs: a later start hands its arguments to it and ends. A message, unlike
-            // the probe of PipeExist, leaves the listener nothing unread to report. The script file
+            // One instance runs: a later start hands its arguments to it and ends. The script file
             // (the first argument but -hide) is made absolute here, as that instance's working
             // folder may be another.
             int file = Array.FindIndex(args, arg => arg != "-hide");

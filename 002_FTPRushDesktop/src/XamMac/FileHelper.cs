@@ -147,7 +147,7 @@ namespace FTPRushDesktop.XamMac
 
 		public string GetBaseUrl()
 		{
-			return "file:///android_asset/help/help.html";
+			return "file://" + NSBundle.MainBundle.ResourcePath + "/help/help.html";
 		}
 
 		public bool CheckVLCPlayerInstall()

@@ -36,7 +36,8 @@ namespace FTPRushCore.Protocol
         protected abstract Task<bool> GetTokenFromUri(Uri redirectUri);
 
         /// <summary>
-        /// A new access token for Server.RefreshToken; false for an unexpected failure.
+        /// A new access token for Server.RefreshToken; false when the server refuses it, or for an
+        /// unexpected failure.
         /// </summary>
         protected abstract Task<bool> RefreshToken();
 
@@ -70,8 +71,8 @@ namespace FTPRushCore.Protocol
         }
 
         /// <summary>
-        /// Gets a new Token: with the refresh token when the site has one, else through the
-        /// browser. Errors of the network and the server are thrown.
+        /// Gets a new Token: with the refresh token when the site has one and the server takes it,
+        /// else through the browser. Errors of the network are thrown.
         /// </summary>
         protected async Task OAuthLogin()
         {

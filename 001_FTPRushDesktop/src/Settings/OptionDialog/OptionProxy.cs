@@ -77,7 +77,6 @@ namespace FTPRushDesktop.Settings.OptionDialog
             // Restores the remembered selection after Clear. It is reset to 0 after a delete so it
             // cannot point past the shortened list.
             comboxProxy.SelectedIndex = _selectedIndex;
-            checkBox.Checked = Options.Setting.ByPassLocalAddress;
             // Rebinding the grid to the same list refreshes its rows after a change.
             gridView.DataStore = _proxyServers;
         }
@@ -94,6 +93,14 @@ namespace FTPRushDesktop.Settings.OptionDialog
                 _proxyServers.Add(p);
             }
             _selectedIndex = Options.Setting.ProxyServerIndex;
+            checkBox.Checked = Options.Setting.ByPassLocalAddress;
+            // Remembers the user's choice, so the rebuild after an add or edit keeps it; the
+            // empty list of a Clear is no choice.
+            comboxProxy.SelectedIndexChanged += (sender, e) =>
+            {
+                if (comboxProxy.SelectedIndex != -1)
+                    _selectedIndex = comboxProxy.SelectedIndex;
+            };
 
             //all
             DynamicLayout layout = new DynamicLayout()

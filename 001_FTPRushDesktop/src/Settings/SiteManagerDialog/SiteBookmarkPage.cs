@@ -21,9 +21,9 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
             {
                 foreach (var item in server.BookMarks)
                 {
-                    // The list is new, but the BookMark objects are shared with the server. Edits
-                    // to Name and Path change the server's items before Save.
-                    _bookMarkList.Add(item);
+                    // Copies of the server's bookmarks, so edits reach the server only through
+                    // Save.
+                    _bookMarkList.Add(new BookMark { Name = item.Name, Path = item.Path });
                 }
             }
             GridView grid = new GridView();            

@@ -487,7 +487,9 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
             }
 
 
-            if (item != null && _sourceSiteTreeItem.CanMoveTo(item, info.Position))
+            // Only a drag that this tree started moves _sourceSiteTreeItem; one from outside
+            // (a file, say) is refused.
+            if (item != null && e.Source == leftview && _sourceSiteTreeItem.CanMoveTo(item, info.Position))
             {
                 e.Effects = DragEffects.Move;
                 e.SetDropDescription("Move", null);

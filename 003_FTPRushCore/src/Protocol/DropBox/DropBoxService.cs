@@ -132,8 +132,9 @@ namespace FTPRushCore.Protocol.DropBox
         }
 
         /// <summary>
-        /// Returns false for unexpected failures so the caller can fall back to a full login.
-        /// Cancellation, timeouts and network or HTTP failures are rethrown instead.
+        /// Returns false for unexpected failures and for an HTTP error (a refused refresh token), so
+        /// the caller can fall back to a full login. Cancellation, timeouts and network failures
+        /// are rethrown instead.
         /// </summary>
         protected override async Task<bool> RefreshToken()
         {
@@ -176,7 +177,6 @@ namespace FTPRushCore.Protocol.DropBox
                        ex.Status == WebExceptionStatus.ConnectFailure ||
                        ex.Status == WebExceptionStatus.ReceiveFailure ||
                        ex.Status == WebExceptionStatus.SendFailure ||
-                       ex.Status == WebExceptionStatus.ProtocolError ||
                        ex.Status == WebExceptionStatus.ConnectionClosed)
                 {
                     throw ex;
@@ -417,24 +417,31 @@ namespace FTPRushCore.Protocol.DropBox
                 if (dir != "/") listFolder.path = dir;
                 string postJsonData = JsonConvert.SerializeObject(listFolder, jsonSerializerSettings);
                 byte[] bodyBytes = System.Text.Encoding.UTF8.GetBytes(postJsonData);
-                using (HttpWebResponse response = await GetDropBoxWebResponse(url, bodyBytes))
+                // A long folder comes in pages; each page's cursor asks for the next while the
+                // server has more.
+                for (bool more = true; more; )
                 {
-                    postJsonData = await ReadResponseBody(response);
-                    ListResultResponse result = JsonConvert.DeserializeObject<ListResultResponse>(postJsonData, jsonSerializerSettings);
-                    // Only the first page of entries is read, and no cursor is followed.
-                    foreach (FileMetadata metadata in result.entries)
+                    using (HttpWebResponse response = await GetDropBoxWebResponse(url, bodyBytes))
                     {
-                        RushFileInfo entry = new RushFileInfo();
-                        entry.Name = metadata.name;
-                        entry.Size = metadata.size;
-                        entry.LastWriteTime = metadata.server_modified;
-                        entry.LastAccessTime = metadata.server_modified;
-                        entry.CreationTime = metadata.server_modified;
-                        if (metadata.tag == "folder")
+                        postJsonData = await ReadResponseBody(response);
+                        ListResultResponse result = JsonConvert.DeserializeObject<ListResultResponse>(postJsonData, jsonSerializerSettings);
+                        foreach (FileMetadata metadata in result.entries)
                         {
-                            entry.Dir = true;
+                            RushFileInfo entry = new RushFileInfo();
+                            entry.Name = metadata.name;
+                            entry.Size = metadata.size;
+                            entry.LastWriteTime = metadata.server_modified;
+                            entry.LastAccessTime = metadata.server_modified;
+                            entry.CreationTime = metadata.server_modified;
+                            if (metadata.tag == "folder")
+                            {
+                                entry.Dir = true;
+                            }
+                            myObjFolderItems.Add(entry);
                         }
-                        myObjFolderItems.Add(entry);
+                        more = result.has_more;
+                        url = "https://api.dropboxapi.com/2/files/list_folder/continue";
+                        bodyBytes = System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { result.cursor }));
                     }
                 }
                 return myObjFolderItems;
@@ -620,7 +627,7 @@ namespace FTPRushCore.Protocol.DropBox
             try
             {
                 HttpWebRequest httpWebRequest = (HttpWebRequest)transferItem.ExtraData;
-                HttpWebResponse httpWebResponse = await GetWebResponse(httpWebRequest);
+                using HttpWebResponse httpWebResponse = await GetWebResponse(httpWebRequest);
                 string returnJson = await ReadResponseBody(httpWebResponse);
                 // A session is recorded only after the start call succeeds, so its ID exists
                 // before any append or finish uses it.

@@ -770,7 +770,7 @@ namespace FTPRushCore.Protocol.FTP {
                 // never leaves the session inside the file's parent folder.
                 await RestorePendingWorkingDirectory(false, source.Token);
             }
-            base.OnDownloadFinish(transferItem);
+            await base.OnDownloadFinish(transferItem);
         }
 
         public override async Task OnUploadFinish(TransferItem transferItem) {

@@ -65,9 +65,9 @@ namespace FTPRushCore.Protocol.OneDrive
             {
                 return;
             }
-            var client = new System.Net.Http.HttpClient();
+            using var client = new System.Net.Http.HttpClient();
             string url = string.Format(RequestLogOut, Rush.OneDriveClientID, RedirectUrl);
-            await client.GetAsync(url);
+            (await client.GetAsync(url)).Dispose();
             // The token is cleared only after the logout request completes. If that request
             // throws, the token stays set.
             Token = string.Empty;
@@ -490,7 +490,6 @@ namespace FTPRushCore.Protocol.OneDrive
                     webEx.Status == WebExceptionStatus.ConnectFailure ||
                     webEx.Status == WebExceptionStatus.ReceiveFailure ||
                     webEx.Status == WebExceptionStatus.SendFailure ||
-                    webEx.Status == WebExceptionStatus.ProtocolError ||
                     webEx.Status == WebExceptionStatus.ConnectionClosed)
                 {
                     throw;

@@ -437,7 +437,9 @@ namespace FTPRushCore.Protocol.WingWeb
             await EnsureUploadAllowed(transferItem.TargetName);
 
             string pathName = Uri.EscapeDataString(Rush.GetPathPrefix(transferItem.TargetName));
-            string fileName = Rush.GetPathLastPart(transferItem.TargetName);
+            // A quote or line break would end the header's quoted name; they go as a browser
+            // sends them.
+            string fileName = Rush.GetPathLastPart(transferItem.TargetName).Replace("\"", "%22").Replace("\r", "%0D").Replace("\n", "%0A");
 
             string strUri =serverAddress + "/uploadok.html?nowpath=" + pathName;
             HttpWebRequest request = await CreateAuthenticatedWingWebRequest(strUri);

@@ -7,7 +7,7 @@ namespace FTPRushCore.Protocol.DropBox.Response
     {
         public string Token_type
         { get; set; }
-        public string Expire_in
+        public string Expires_in
         { get; set; }
 
         public string Scope
