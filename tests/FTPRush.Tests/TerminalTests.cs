@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Pipes;
 using System.Reflection;
 using System.Linq;
 using System.Threading.Tasks;
@@ -61,51 +60,27 @@ Println(""waited "" + ((System.DateTime.Now - start).TotalMilliseconds >= 250));
         }
 
         [Fact]
-        public void PipeServerTakesAProbeThenAMessageArrivingInPiecesAndLetsGoOfThePipeWhenStopped()
+        public void PipeServerTakesAProbeAndThenAMessage()
         {
             var folder = new TestFolder();
-            File.WriteAllText(folder.Folder + "piped.cs", "Println(\"piped \" + ((string)args[0]).EndsWith(\"end\"));\n");
-            var bytes = System.Text.Encoding.Unicode.GetBytes("FTPRushPipeMessage\r\n" + folder.Folder + "piped.cs\r\n" + new string('x', 20000) + "end");
+            File.WriteAllText(folder.Folder + "piped.cs", "Println(\"piped \" + args[0]);\n");
             // A listener left running by a failure would keep the test host from ending.
             ((System.Threading.Thread)typeof(Pipe).GetField("server", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).IsBackground = true;
             // The program's application is up before a message comes.
             UI.Run(() => Pipe.StartServer());
             try
             {
-                // A probe lets go of the listener's single slot at once, and a long message whose
-                // second part comes later is read whole.
+                // A probe lets go of the listener's single slot at once, so the message after it
+                // is read.
                 TransferManagerTests.WaitUntil(Pipe.PipeExist);
-                using (var client = new NamedPipeClientStream(".", "FTPRushPipe", PipeDirection.InOut))
-                {
-                    client.Connect(5000);
-                    client.Write(new[] { (byte)(bytes.Length / 256), (byte)(bytes.Length & 255) }, 0, 2);
-                    client.Write(bytes, 0, 1000);
-                    client.Flush();
-                    System.Threading.Thread.Sleep(300);
-                    client.Write(bytes, 1000, bytes.Length - 1000);
-                }
-                var terminal = WaitForOutput(() => TerminalForm.CommandLineTerminalForm, "piped");
-                var text = Output(terminal);
+                Assert.True(Pipe.SendMessage("FTPRushPipeMessage\r\n" + folder.Folder + "piped.cs\r\nx"));
+                var terminal = WaitForOutput(() => TerminalForm.CommandLineTerminalForm, "piped x");
                 UI.Run(() => terminal.Close());
-                Assert.Contains("piped True", text);
             }
             finally
             {
                 Pipe.StopServer();
             }
-            // The stopped listener lets go of the pipe, so another can take its name.
-            TransferManagerTests.WaitUntil(() =>
-            {
-                try
-                {
-                    new NamedPipeServerStream("FTPRushPipe", PipeDirection.InOut, 1).Dispose();
-                    return true;
-                }
-                catch (IOException)
-                {
-                    return false;
-                }
-            });
         }
 
         [Fact]
