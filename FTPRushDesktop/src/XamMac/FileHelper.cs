@@ -57,11 +57,11 @@ namespace FTPRushDesktop.XamMac
 			var arrayForArchiving = new NSMutableArray();
             foreach (var bookmark in bookMarks)
 			{
-				var array = bookmark as NSUrl;
+				var url = bookmark as NSUrl;
 				NSError error;
 				// A security-scoped bookmark lets the app reopen a user-approved folder after
 				// relaunch; items that are not NSUrl fail here.
-				var data = array.CreateBookmarkData(NSUrlBookmarkCreationOptions.WithSecurityScope, null, null, out error);
+				var data = url.CreateBookmarkData(NSUrlBookmarkCreationOptions.WithSecurityScope, null, null, out error);
 				// A folder whose bookmark cannot be made is logged and left out, so it is lost on
 				// the next save.
 				if (data == null)
@@ -126,9 +126,9 @@ namespace FTPRushDesktop.XamMac
 
 		public string ConvertBookMark(object obj)
 		{
-			var array = obj as NSUrl;
+			var url = obj as NSUrl;
 			// Anything other than an NSUrl gives an empty path.
-			return array == null ? string.Empty : array.Path;
+			return url == null ? string.Empty : url.Path;
 		}
 
 		public bool RenameFile(string oldname, string newname)
