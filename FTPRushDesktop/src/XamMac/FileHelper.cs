@@ -169,14 +169,12 @@ namespace FTPRushDesktop.XamMac
 
 		public async Task<List<string>> PickImageAsync()
 		{
-			var ret = new List<string>();
-			return ret;
+			return new List<string>();
 		}
 
 		public async Task<List<string>> PickFileAsync()
 		{
-			var ret = new List<string>();
-			return ret;
+			return new List<string>();
 		}
 
 		public void OpenUrl(string url) 
