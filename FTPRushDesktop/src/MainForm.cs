@@ -1510,10 +1510,10 @@ namespace FTPRushDesktop
             _reconnectCommand.Click += (s, e) => { ReConnect(); };
             // Validation refreshes the command states whenever the menu is about to show.
             _reconnectCommand.Validate += Menu_Command_Validate;
-            var importSiteCommand = new Command() {MenuText = Options.Lang[L.Import]};
-            importSiteCommand.Executed += (sender, e) => { _bottomView.GetQueuedFileView().ImportQueue(); };
-            var importCommand = new Command() {MenuText = Options.Lang[L.ImportSite], Shortcut = Application.Instance.CommonModifier | Keys.I};
-            importCommand.Executed += (sender, e) =>
+            var importQueueCommand = new Command() {MenuText = Options.Lang[L.Import]};
+            importQueueCommand.Executed += (sender, e) => { _bottomView.GetQueuedFileView().ImportQueue(); };
+            var importSiteCommand = new Command() {MenuText = Options.Lang[L.ImportSite], Shortcut = Application.Instance.CommonModifier | Keys.I};
+            importSiteCommand.Executed += (sender, e) =>
             {
                 OpenFileDialog openFileDialog = new OpenFileDialog();
                 openFileDialog.Filters.Add(new FileFilter("JSON files", "json"));
@@ -1551,20 +1551,20 @@ namespace FTPRushDesktop
             _deleteCommand.Click += (s, e) => { GetActiveView().DeleteSelected(); };
             _commandCommand.Text = Options.Lang[L.Command];
             _commandCommand.Click += (s, e) => { GetActiveView().EnterCommand(); };
-            var exportSiteCommand = new Command() {MenuText = Options.Lang[L.Export]};
-            exportSiteCommand.Executed += (sender, e) => { _bottomView.GetQueuedFileView().ExportQueue(); };
-            var exportQueueCommand = new Command() {MenuText = Options.Lang[L.ExportSite], Shortcut = Application.Instance.CommonModifier | Keys.E};
-            exportQueueCommand.Executed += (sender, e) =>
+            var exportQueueCommand = new Command() {MenuText = Options.Lang[L.Export]};
+            exportQueueCommand.Executed += (sender, e) => { _bottomView.GetQueuedFileView().ExportQueue(); };
+            var exportSiteCommand = new Command() {MenuText = Options.Lang[L.ExportSite], Shortcut = Application.Instance.CommonModifier | Keys.E};
+            exportSiteCommand.Executed += (sender, e) =>
             {
-                SaveFileDialog openFileDialog = new SaveFileDialog();
-                openFileDialog.Filters.Add(new FileFilter("JSON files", "json"));
-                openFileDialog.FileName = "site.json";
-                if (openFileDialog.ShowDialog(this) == DialogResult.Ok)
+                SaveFileDialog saveFileDialog = new SaveFileDialog();
+                saveFileDialog.Filters.Add(new FileFilter("JSON files", "json"));
+                saveFileDialog.FileName = "site.json";
+                if (saveFileDialog.ShowDialog(this) == DialogResult.Ok)
                 {
                     // The current site tree is placed into the export settings before writing, so
                     // the file holds every saved site.
                     SiteManager.SiteSettingExport.RootItem = SiteManager.SiteSetting.RootItem;
-                    SiteManager.Export(openFileDialog.FileName);
+                    SiteManager.Export(saveFileDialog.FileName);
                 }
             };
 
@@ -1929,7 +1929,7 @@ namespace FTPRushDesktop
                         Text = Options.Lang[L.File],
                         Items =
                         {
-                             siteMangerCommand,newTabCommand,_closeTabCommand,importCommand,exportQueueCommand,Command_Quit
+                             siteMangerCommand,newTabCommand,_closeTabCommand,importSiteCommand,exportSiteCommand,Command_Quit
                           
                         }
                     },
@@ -1978,8 +1978,8 @@ namespace FTPRushDesktop
                         {
                            Command_QueueProcess,
                             menu_server_local, menu_local_server, menu_server_server,
-                            importSiteCommand,
-                            exportSiteCommand
+                            importQueueCommand,
+                            exportQueueCommand
                         }
                     },
                     new ButtonMenuItem
