@@ -899,9 +899,9 @@ namespace FTPRushDesktop
                 viewItem.UseHTTPS = _comboFTPEncrypt.SelectedIndex != 0;
             }
 
-            bool bNewItem = false;
+            bool bFound = false;
             // Entries are matched by display text. On a match, the stored server receives the new
-            // password, proxy, protocol and encryption and is used from then on; bNewItem is set
+            // password, proxy, protocol and encryption and is used from then on; bFound is set
             // when a match is found.
             foreach (var viewModelChild in SiteManager.SiteSetting.QuickConnectItem.Children)
             {
@@ -914,12 +914,12 @@ namespace FTPRushDesktop
                     viewModelChild.Server.UseHTTPS = viewItem.UseHTTPS;
                     viewItem = viewModelChild.Server;
 
-                    bNewItem = true;
+                    bFound = true;
                     break;
                 }
             }
 
-            if (!bNewItem)
+            if (!bFound)
             {
                 // New entries go to the front, so the quick-connect list stays in
                 // most-recent-first order.
