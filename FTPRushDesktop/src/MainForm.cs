@@ -280,15 +280,15 @@ namespace FTPRushDesktop
                 TransferManager.Instance().RefreshSpeed();
 
                 var lSize1 = TransferManager.Instance().Server_Local_Size;
-                var iDirNum1 = TransferManager.Instance().Server_Local_File;
+                var iFileNum1 = TransferManager.Instance().Server_Local_File;
                 string sSpeed1 = String.Format("{0}/s", TransferManager.Instance().Server_Local_Speed.FormatSpeed());
 
                 var lSize2 = TransferManager.Instance().Local_Server_Size;
-                var iDirNum2 = TransferManager.Instance().Local_Server_File;
+                var iFileNum2 = TransferManager.Instance().Local_Server_File;
                 string sSpeed2 = String.Format("{0}/s", TransferManager.Instance().Local_Server_Speed.FormatSpeed());
 
                 var lSize3 = TransferManager.Instance().Server_Server_Size;
-                var iDirNum3 = TransferManager.Instance().Server_Server_File;
+                var iFileNum3 = TransferManager.Instance().Server_Server_File;
                 string sSpeed3 = String.Format("{0}/s", TransferManager.Instance().Server_Server_Speed.FormatSpeed());
                 // The icon for each direction shows whether that direction currently has a
                 // non-zero speed.
@@ -321,11 +321,11 @@ namespace FTPRushDesktop
 
 
                 _label_status_server_local.Text = String.Format("{0} : {1}: {2}  {3}: {4}  {5}: {6}      ",
-                    Options.Lang[L.Upload], Options.Lang[L.FileNumber], iDirNum1, Options.Lang[L.Size], lSize1.FormatBytes(), Options.Lang[L.Speed], sSpeed1);
+                    Options.Lang[L.Upload], Options.Lang[L.FileNumber], iFileNum1, Options.Lang[L.Size], lSize1.FormatBytes(), Options.Lang[L.Speed], sSpeed1);
                 _label_status_local_server.Text = String.Format("{0} : {1}: {2}  {3}: {4}  {5}: {6}      ",
-                    Options.Lang[L.Download], Options.Lang[L.FileNumber], iDirNum2, Options.Lang[L.Size], lSize2.FormatBytes(), Options.Lang[L.Speed], sSpeed2);
+                    Options.Lang[L.Download], Options.Lang[L.FileNumber], iFileNum2, Options.Lang[L.Size], lSize2.FormatBytes(), Options.Lang[L.Speed], sSpeed2);
                 _label_status_server_server.Text = String.Format("{0} : {1}: {2}  {3}: {4}  {5}: {6}      ",
-                    Options.Lang[L.ServerToServer], Options.Lang[L.FileNumber], iDirNum3, Options.Lang[L.Size], lSize3.FormatBytes(), Options.Lang[L.Speed], sSpeed3);
+                    Options.Lang[L.ServerToServer], Options.Lang[L.FileNumber], iFileNum3, Options.Lang[L.Size], lSize3.FormatBytes(), Options.Lang[L.Speed], sSpeed3);
 
                 // The uptime in whole seconds, with the days first from one day on: a run of 25
                 // hours displays as 1.01:00:00.
