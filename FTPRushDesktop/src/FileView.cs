@@ -90,7 +90,7 @@ namespace FTPRushDesktop
 		}
 
 		//连接 linux
-		public void ConnectAndDisconnect()
+		public void ConnectAndDisconnectLinux()
 		{
 			SetCurrentActive();
 
@@ -133,7 +133,7 @@ namespace FTPRushDesktop
 		}
 
 		//连接 windows
-		public void ConnectAndDisconnectLinux()
+		public void ConnectAndDisconnect()
 		{
 			SetCurrentActive();
 
@@ -845,9 +845,9 @@ namespace FTPRushDesktop
 			// site tree and the quick-connect submenu.
 			this._connectButton.Click += delegate (object sender, EventArgs obj) {
 				if (Rush.DeviceOS == DeviceOS.Linux)
-					ConnectAndDisconnect();
-				else
 					ConnectAndDisconnectLinux();
+				else
+					ConnectAndDisconnect();
 			};
 			this._cancelButton.Click += delegate (object sender, EventArgs obj) {
 				Cancel();
