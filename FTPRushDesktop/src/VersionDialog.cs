@@ -16,7 +16,7 @@ namespace FTPRushDesktop
             this.Width = 500;
             this.Title = Options.Lang[L.VersionReleaseNotes];
 
-            var labelLine = new Label
+            var labelCurrentVersion = new Label
             {
                 Text = Options.Lang[L.CurrentVersion] + ": " + Rush.GetFTPRushVersion()
             };
@@ -66,7 +66,7 @@ namespace FTPRushDesktop
                 DefaultPadding = new Padding(10)
             };
             layout.AddRow(labelVersion);
-            layout.AddRow(labelLine);
+            layout.AddRow(labelCurrentVersion);
             layout.AddRow(txtReleaseNotes);
 
             var checkCheckUpdateStartup = new CheckBox
