@@ -21,7 +21,7 @@ namespace FTPRushDesktop
             _nameBox = new TextBox { Width = 300 };
             _pathBox = new TextBox();
             AddRow(L.L209_Name, _nameBox);
-            AddRow(L.Path, !isLocal ? (Control)_pathBox : WithBrowseButton(_pathBox, () =>
+            AddRow(L.Path, !isLocal ? _pathBox : WithBrowseButton(_pathBox, () =>
             {
                 var dialog = new SelectFolderDialog { Directory = Path };
                 if (dialog.ShowDialog(this) == DialogResult.Ok)

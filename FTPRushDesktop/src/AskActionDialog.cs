@@ -31,14 +31,14 @@ namespace FTPRushDesktop
                 Padding = new Padding(20)
             };
 
-            layout.AddRow(new Label() { Text = Options.Lang[L.Ask_file_exists].ToString() + "," + Options.Lang[L.Action], Width = 400 });
+            layout.AddRow(new Label() { Text = Options.Lang[L.Ask_file_exists] + "," + Options.Lang[L.Action], Width = 400 });
 
-            layout.AddRow(new Label() { Text = Options.Lang[L.Source_file].ToString() });
+            layout.AddRow(new Label() { Text = Options.Lang[L.Source_file] });
             layout.AddSeparateRow(ImageManager.GetImage(source), new Label() { Text = source.Name });
             layout.AddSeparateRow(new Label() { Text = source.Size.FormatBytes() }, new Label() { Text = source.Date });
             layout.AddRow(null);
 
-            layout.AddRow(new Label() { Text = Options.Lang[L.Target_file].ToString() });
+            layout.AddRow(new Label() { Text = Options.Lang[L.Target_file] });
             layout.AddSeparateRow(ImageManager.GetImage(target), new Label() { Text = target.Name });
             layout.AddSeparateRow(new Label() { Text = target.Size.FormatBytes() }, new Label() { Text = target.Date });
             layout.AddRow(null);
