@@ -363,9 +363,9 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                     }
                     this.ServerItemConnect = ((SiteTreeItem)leftview.SelectedItem).Server;
                 }
-                var item2 = new SiteItem();
-                root.Save(item2);
-                SiteManager.SiteSetting.RootItem = item2;
+                var item = new SiteItem();
+                root.Save(item);
+                SiteManager.SiteSetting.RootItem = item;
                 // Stores a row index, not an item. Reopening the dialog reselects by index, which
                 // can point at a different item if the tree's expansion or ordering changes.
                 DesktopOptions.DesktopSettings.LastSelectedServer = leftview.SelectedRow;
@@ -381,9 +381,9 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                 {
                     return;
                 }
-                var item2 = new SiteItem();
-                root.Save(item2);
-                SiteManager.SiteSetting.RootItem = item2;
+                var item = new SiteItem();
+                root.Save(item);
+                SiteManager.SiteSetting.RootItem = item;
                 DesktopOptions.DesktopSettings.LastSelectedServer = leftview.SelectedRow;
                 DesktopOptions.SaveOption();
                 SiteManager.Save();
@@ -456,13 +456,13 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
             }
             else
             {
-                var rowCount2 = 0;
+                var row = 0;
                 // Converts the hovered item into its visible row index by walking the tree from
                 // the root. rowIndex stays -1 when the item is not found.
-                if (root.GetSubItemRow(item, ref rowCount2))
+                if (root.GetSubItemRow(item, ref row))
                 {
 
-                    rowIndex = rowCount2;
+                    rowIndex = row;
                 }
             }
 
@@ -580,13 +580,13 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                     return;
                 }
             }
-            var item2 = leftview.SelectedItem as SiteTreeItem;
-            if (item2 != null)
+            var item = leftview.SelectedItem as SiteTreeItem;
+            if (item != null)
             {
-                spliterLayout.Panel2 = item2.Panel;
+                spliterLayout.Panel2 = item.Panel;
                 _lastSelectedItem = leftview.SelectedItem;
                 // Folders have no Server, so Connect is disabled for them.
-                if (item2.Server == null)
+                if (item.Server == null)
                 {
                     buttonConnect.Image = Bitmap.FromResource("FTPRushDesktop.Images.reconnect_disable.png").WithSize(24, 24);
                     buttonConnect.Enabled = false;
