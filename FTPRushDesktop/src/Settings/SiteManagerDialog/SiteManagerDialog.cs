@@ -170,7 +170,7 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                 var count = 0;
                 // Picks the first unused name among the siblings. Example: with "Add Server" and
                 // "Add Server 1" already present, the result is "Add Server 2".
-                while (parent.Children.Any(s => ((SiteTreeItem)s).Text == sName))
+                while (parent.Children.Any(s => s.Text == sName))
                 {
                     count++;
                     sName = string.Format("{0} {1}", Options.Lang[L.AddServer], count);
@@ -217,7 +217,7 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
 
                 var sName = Options.Lang[L.AddFolder];
                 var count = 0;
-                while (parent.Children.Any(s => ((SiteTreeItem)s).Text == sName))
+                while (parent.Children.Any(s => s.Text == sName))
                 {
                     count++;
                     sName = string.Format("{0} {1}", Options.Lang[L.AddFolder], count);
@@ -620,9 +620,8 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                 section.Text = _oldSiteName;
                 return;
             }
-            var server = section.Server;
             //Not allow conflict name
-            if (section.Text != _oldSiteName && (section.Parent as SiteTreeItem).Children.Any(s => ((SiteTreeItem)s).Text == section.Text && s != section))
+            if (section.Text != _oldSiteName && (section.Parent as SiteTreeItem).Children.Any(s => s.Text == section.Text && s != section))
             {
                 MessageBox.Show(this, Options.Lang[L.NameHasExistError], Options.Lang[L.SiteRename], MessageBoxType.Warning);
                 section.Text = _oldSiteName;
