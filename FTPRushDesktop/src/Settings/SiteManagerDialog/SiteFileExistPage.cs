@@ -198,17 +198,17 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                 this.checkBox.Checked = this.ServerItem.OverwriteGlobalFileExistRules;
                 // A stored value outside the dropdown's item range would give an index with no
                 // matching item.
-                this.smallDrop_fromlocal.SelectedIndex = (int)this.ServerItem.TargetExistRules[1].TargetIsSmaller;
-                this.sameDrop_fromlocal.SelectedIndex = (int)this.ServerItem.TargetExistRules[1].TargetIsSame;
-                this.largeDrop_fromlocal.SelectedIndex = (int)this.ServerItem.TargetExistRules[1].TargetIsLarger;
+                this.smallDrop_fromlocal.SelectedIndex = (int)this.ServerItem.TargetExistRules[(int)TargetType.THIS_TO_ANOTHER].TargetIsSmaller;
+                this.sameDrop_fromlocal.SelectedIndex = (int)this.ServerItem.TargetExistRules[(int)TargetType.THIS_TO_ANOTHER].TargetIsSame;
+                this.largeDrop_fromlocal.SelectedIndex = (int)this.ServerItem.TargetExistRules[(int)TargetType.THIS_TO_ANOTHER].TargetIsLarger;
 
-                this.smallDrop_tolocal.SelectedIndex = (int)this.ServerItem.TargetExistRules[0].TargetIsSmaller;
-                this.sameDrop_tolocal.SelectedIndex = (int)this.ServerItem.TargetExistRules[0].TargetIsSame;
-                this.largeDrop_tolocal.SelectedIndex = (int)this.ServerItem.TargetExistRules[0].TargetIsLarger;
+                this.smallDrop_tolocal.SelectedIndex = (int)this.ServerItem.TargetExistRules[(int)TargetType.ANOTHER_TO_THIS].TargetIsSmaller;
+                this.sameDrop_tolocal.SelectedIndex = (int)this.ServerItem.TargetExistRules[(int)TargetType.ANOTHER_TO_THIS].TargetIsSame;
+                this.largeDrop_tolocal.SelectedIndex = (int)this.ServerItem.TargetExistRules[(int)TargetType.ANOTHER_TO_THIS].TargetIsLarger;
 
-                this.smallDrop_fromServer.SelectedIndex = (int)this.ServerItem.TargetExistRules[2].TargetIsSmaller;
-                this.sameDrop_fromServer.SelectedIndex = (int)this.ServerItem.TargetExistRules[2].TargetIsSame;
-                this.largeDrop_fromServer.SelectedIndex = (int)this.ServerItem.TargetExistRules[2].TargetIsLarger;
+                this.smallDrop_fromServer.SelectedIndex = (int)this.ServerItem.TargetExistRules[(int)TargetType.ANOTHER_TO_ANOTHER].TargetIsSmaller;
+                this.sameDrop_fromServer.SelectedIndex = (int)this.ServerItem.TargetExistRules[(int)TargetType.ANOTHER_TO_ANOTHER].TargetIsSame;
+                this.largeDrop_fromServer.SelectedIndex = (int)this.ServerItem.TargetExistRules[(int)TargetType.ANOTHER_TO_ANOTHER].TargetIsLarger;
             }
 
             // Runs whether or not a server was loaded, so the group state always matches the
@@ -234,17 +234,17 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
 
                 // SelectedIndex is -1 when nothing is selected, and that casts to a TargetExist
                 // value with no matching item.
-                this.ServerItem.TargetExistRules[1].TargetIsSmaller = (TargetExist)this.smallDrop_fromlocal.SelectedIndex;
-                this.ServerItem.TargetExistRules[1].TargetIsSame = (TargetExist)this.sameDrop_fromlocal.SelectedIndex;
-                this.ServerItem.TargetExistRules[1].TargetIsLarger = (TargetExist)this.largeDrop_fromlocal.SelectedIndex;
+                this.ServerItem.TargetExistRules[(int)TargetType.THIS_TO_ANOTHER].TargetIsSmaller = (TargetExist)this.smallDrop_fromlocal.SelectedIndex;
+                this.ServerItem.TargetExistRules[(int)TargetType.THIS_TO_ANOTHER].TargetIsSame = (TargetExist)this.sameDrop_fromlocal.SelectedIndex;
+                this.ServerItem.TargetExistRules[(int)TargetType.THIS_TO_ANOTHER].TargetIsLarger = (TargetExist)this.largeDrop_fromlocal.SelectedIndex;
 
-                this.ServerItem.TargetExistRules[0].TargetIsSmaller = (TargetExist)this.smallDrop_tolocal.SelectedIndex;
-                this.ServerItem.TargetExistRules[0].TargetIsSame = (TargetExist)this.sameDrop_tolocal.SelectedIndex;
-                this.ServerItem.TargetExistRules[0].TargetIsLarger = (TargetExist)this.largeDrop_tolocal.SelectedIndex;
+                this.ServerItem.TargetExistRules[(int)TargetType.ANOTHER_TO_THIS].TargetIsSmaller = (TargetExist)this.smallDrop_tolocal.SelectedIndex;
+                this.ServerItem.TargetExistRules[(int)TargetType.ANOTHER_TO_THIS].TargetIsSame = (TargetExist)this.sameDrop_tolocal.SelectedIndex;
+                this.ServerItem.TargetExistRules[(int)TargetType.ANOTHER_TO_THIS].TargetIsLarger = (TargetExist)this.largeDrop_tolocal.SelectedIndex;
 
-                this.ServerItem.TargetExistRules[2].TargetIsSmaller = (TargetExist)this.smallDrop_fromServer.SelectedIndex;
-                this.ServerItem.TargetExistRules[2].TargetIsSame = (TargetExist)this.sameDrop_fromServer.SelectedIndex;
-                this.ServerItem.TargetExistRules[2].TargetIsLarger = (TargetExist)this.largeDrop_fromServer.SelectedIndex;
+                this.ServerItem.TargetExistRules[(int)TargetType.ANOTHER_TO_ANOTHER].TargetIsSmaller = (TargetExist)this.smallDrop_fromServer.SelectedIndex;
+                this.ServerItem.TargetExistRules[(int)TargetType.ANOTHER_TO_ANOTHER].TargetIsSame = (TargetExist)this.sameDrop_fromServer.SelectedIndex;
+                this.ServerItem.TargetExistRules[(int)TargetType.ANOTHER_TO_ANOTHER].TargetIsLarger = (TargetExist)this.largeDrop_fromServer.SelectedIndex;
             }
         }
     }
