@@ -99,9 +99,9 @@ namespace FTPRushDesktop.Settings.OptionDialog
 
             // Copies the BookMark objects into the local list; it is not cleared first, so
             // calling Generate twice would list every bookmark twice.
-            foreach (BookMark server in Options.Setting.BookMarks)
+            foreach (BookMark bookmark in Options.Setting.BookMarks)
             {
-                _bookMarkList.Add(new BookMark { Name = server.Name, Path = server.Path });
+                _bookMarkList.Add(new BookMark { Name = bookmark.Name, Path = bookmark.Path });
             }
 
             _gridView.DataStore = _bookMarkList;
