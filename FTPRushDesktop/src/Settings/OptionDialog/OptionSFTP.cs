@@ -87,9 +87,9 @@ namespace FTPRushDesktop.Settings.OptionDialog
                     bool hasExists = false;
                     // Paths are compared exactly, so the same file written with a different case
                     // or separator counts as a new entry.
-                    foreach (var cookie in _sftpFileList)
+                    foreach (var keyFile in _sftpFileList)
                     {
-                        if (cookie.Path == addDialog.Path)
+                        if (keyFile.Path == addDialog.Path)
                         {
                             hasExists = true;
                             break;
@@ -144,12 +144,12 @@ namespace FTPRushDesktop.Settings.OptionDialog
             toobarButtons.Items.Add(btnAdd);
             toobarButtons.Items.Add(toolbuttonDelete);
 
-            DynamicLayout layoutCookie = new DynamicLayout
+            DynamicLayout layoutKeyFile = new DynamicLayout
             {
                 Padding = new Padding(10)
             };
 
-            layoutCookie.AddSeparateRow(new Label
+            layoutKeyFile.AddSeparateRow(new Label
             {
                 Text = Options.Lang[L.SSHPrivateKeyFile] + ":",
                 VerticalAlignment = VerticalAlignment.Center
@@ -157,14 +157,14 @@ namespace FTPRushDesktop.Settings.OptionDialog
               null,
               toobarButtons);
 
-            layoutCookie.AddRow(_gridView);
+            layoutKeyFile.AddRow(_gridView);
 
             return new DynamicLayout
             {
                 Rows =
                 {
                     new Caption("SFTP " + Options.Lang[L.Setting], 25),
-                    new Frame(layoutCookie, 500)
+                    new Frame(layoutKeyFile, 500)
                 }
             };
         }
