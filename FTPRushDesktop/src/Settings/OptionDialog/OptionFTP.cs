@@ -227,7 +227,7 @@ namespace FTPRushDesktop.Settings.OptionDialog
 
             // The trailing null row takes up the spare height so the rows above keep their natural
             // size.
-            content.Add((Control)null);
+            content.Add(null);
 
             return new DynamicLayout
             {
