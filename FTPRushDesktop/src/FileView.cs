@@ -212,7 +212,7 @@ namespace FTPRushDesktop
 				bookmarkMenu_Settings.Click += async (s, e) =>
 				{
 					OptionsDialog dlg = new OptionsDialog();
-					dlg.SelectShortPage();
+					dlg.SelectBookmarkPage();
 					dlg.ShowModal();
 				};
 				_bookmarkMenu.Items.Add(bookmarkMenu_Add);

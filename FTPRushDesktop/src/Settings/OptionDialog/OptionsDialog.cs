@@ -59,7 +59,7 @@ namespace FTPRushDesktop.Settings.OptionDialog
             base.OnClosed(e);
         }
 
-        public void SelectShortPage()
+        public void SelectBookmarkPage()
         {
             // Selects the sixth row (index 5) of the tree; this depends on the order in which
             // RootSection lists its sections.
