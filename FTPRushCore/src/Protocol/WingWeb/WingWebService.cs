@@ -124,12 +124,12 @@ namespace FTPRushCore.Protocol.WingWeb
                     items = xmldirdata.Elements("rowdata").Select(element => new RushFileInfo
                     {
                         Name = Uri.UnescapeDataString(element.Element("name").Value),
-                        LastWriteTime = DateTime.Parse((string)element.Element("date").Value),
-                        LastAccessTime = DateTime.Parse((string)element.Element("date").Value),
-                        CreationTime = DateTime.Parse((string)element.Element("date").Value),
-                        MD5 = (string)(element.Element("md5").Value),
-                        Dir = (string)(element.Element("dir").Value) == "1" ? true : false,
-                        Size = (long)(long.Parse((string)element.Element("size").Value)),
+                        LastWriteTime = DateTime.Parse(element.Element("date").Value),
+                        LastAccessTime = DateTime.Parse(element.Element("date").Value),
+                        CreationTime = DateTime.Parse(element.Element("date").Value),
+                        MD5 = element.Element("md5").Value,
+                        Dir = element.Element("dir").Value == "1" ? true : false,
+                        Size = long.Parse(element.Element("size").Value),
                     }).ToList();
                 });
             }
@@ -337,7 +337,7 @@ namespace FTPRushCore.Protocol.WingWeb
             LogRequest(request);
             try
             {
-                using (var response = (HttpWebResponse)await GetWebResponse(request))
+                using (var response = await GetWebResponse(request))
                 {
                     if (CanInspectSessionExpiredBody(response))
                     {
@@ -394,7 +394,7 @@ namespace FTPRushCore.Protocol.WingWeb
             request.AddRange(transferItem.Transfered);
             LogRequest(request);
 
-            var response = (HttpWebResponse)await GetWebResponse(request);
+            var response = await GetWebResponse(request);
             if (CanInspectSessionExpiredBody(response))
             {
                 string body = await ReadResponseBody(response);
