@@ -801,8 +801,7 @@ namespace FTPRushCore.Protocol.FTP {
                 if (ShouldUseLongRemotePathWorkaround(filename)) {
                     return await RunInRemoteParentDirectory(filename, source.Token, async name => await WaitTask(() => _FTPCon.GetFileSizeAsync(name, source.Token)));
                 }
-                var size = await WaitTask(() => _FTPCon.GetFileSizeAsync(filename, source.Token));
-                return size;
+                return await WaitTask(() => _FTPCon.GetFileSizeAsync(filename, source.Token));
             }
             catch (RushCancelException) {
                 source.Cancel();

@@ -87,8 +87,7 @@ namespace FTPRushCore.Protocol.OneDrive
                     {
                         using (var sr = new StreamReader(webResponse.GetResponseStream()))
                         {
-                            string response = await sr.ReadToEndAsync();
-                            return response;
+                            return await sr.ReadToEndAsync();
                         }
                     }
                 }
@@ -117,8 +116,7 @@ namespace FTPRushCore.Protocol.OneDrive
                             {
                                 using (var sr = new StreamReader(webResponse.GetResponseStream()))
                                 {
-                                    string response = await sr.ReadToEndAsync();
-                                    return response;
+                                    return await sr.ReadToEndAsync();
                                 }
                             }
                         }

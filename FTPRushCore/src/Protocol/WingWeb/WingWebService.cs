@@ -102,8 +102,7 @@ namespace FTPRushCore.Protocol.WingWeb
         {
             List<RushFileInfo> items = new List<RushFileInfo>();
             string strResponse = await GetWingWebResponseText(serverAddress + "/dir.html?nowpath=" + Uri.EscapeDataString(dir));
-            string resp = strResponse;
-            if (resp == null)
+            if (strResponse == null)
                 throw new Exception(string.Format(Options.Lang[L.LIST_DIRECTORY] + " {0} " + Options.Lang[L.FAILED], dir));
             try
             {
@@ -113,11 +112,11 @@ namespace FTPRushCore.Protocol.WingWeb
                     XDocument doc = null;
                     try
                     {
-                        doc = XDocument.Parse(resp);
+                        doc = XDocument.Parse(strResponse);
                     }
                     catch (XmlException)
                     {
-                        doc = XDocument.Parse(System.Text.RegularExpressions.Regex.Replace(resp, "&(?!(?:[A-Za-z]+|#\\d+|#x[0-9A-Fa-f]+);)", "&amp;"));
+                        doc = XDocument.Parse(System.Text.RegularExpressions.Regex.Replace(strResponse, "&(?!(?:[A-Za-z]+|#\\d+|#x[0-9A-Fa-f]+);)", "&amp;"));
                     }
                     var xmldirdata = doc.Element("alldata").Element("dirdata");
 
@@ -513,8 +512,7 @@ namespace FTPRushCore.Protocol.WingWeb
             if (bLoggedIn)
             {
                 string strUrl = serverAddress + "/logout.html";
-                var req = await CreateWingWebRequest(strUrl);
-                HttpWebRequest request = req;
+                HttpWebRequest request = await CreateWingWebRequest(strUrl);
                 request.CookieContainer = new CookieContainer();
                 request.CookieContainer.Add(new Uri(strUrl), this.cookies);
 
