@@ -57,13 +57,13 @@ namespace FTPRushCore.Protocol.WingWeb
 
         public async override Task CreateDirectory(string dirname)
         {
-            var tPath = await GetExistPath(dirname);
-            if (tPath == dirname)
+            var existPath = await GetExistPath(dirname);
+            if (existPath == dirname)
                 return;
             else
             {
-                var dirNames = dirname.Substring(tPath.Length).TrimEnd('/').Split('/');
-                var pathName = tPath;
+                var dirNames = dirname.Substring(existPath.Length).TrimEnd('/').Split('/');
+                var pathName = existPath;
                 foreach (var name in dirNames)
                 {
                     pathName = pathName + name + "/";
@@ -474,10 +474,9 @@ namespace FTPRushCore.Protocol.WingWeb
             transferItem.ExtraData = request;
         
             LogRequest(request);
-            // reuse this variable, but it's a request stream
-            Stream responseStream = await GetWebRequestStream(request);
-             await WriteAsync(responseStream, boundaryArr, boundaryArr.Length);
-            return responseStream;
+            Stream requestStream = await GetWebRequestStream(request);
+             await WriteAsync(requestStream, boundaryArr, boundaryArr.Length);
+            return requestStream;
         }
 
         public async override Task OnUploadFinish(TransferItem transferItem)
