@@ -311,18 +311,18 @@ namespace FTPRushCore.Protocol.OneDrive
             try
             {
                 // Parse query params for code parameter (?code=...)
-                string redirectUri = uri.Query;
+                string query = uri.Query;
                 string code = "";
                 // Query keeps its leading '?', so the first parameter name is stripped of it
                 // further down.
-                int queryStart = redirectUri.IndexOf('?');
+                int queryStart = query.IndexOf('?');
                 if (queryStart == -1)
                 {
                     return false;
                 }
 
-                redirectUri = redirectUri.Substring(queryStart);
-                string[] parameters = redirectUri.Split(new char[] { '&' });
+                query = query.Substring(queryStart);
+                string[] parameters = query.Split(new char[] { '&' });
                 for (int i = 0; i < parameters.Length; ++i)
                 {
                     string param = parameters[i];
@@ -356,9 +356,9 @@ namespace FTPRushCore.Protocol.OneDrive
                 }
 
                 // Get token
-                var client = await CreateWebRequest("https://login.microsoftonline.com/common/oauth2/v2.0/token");
-                client.Method = "POST";
-                client.ContentType = "application/x-www-form-urlencoded";
+                var httpWebRequest = await CreateWebRequest("https://login.microsoftonline.com/common/oauth2/v2.0/token");
+                httpWebRequest.Method = "POST";
+                httpWebRequest.ContentType = "application/x-www-form-urlencoded";
 
                 var postData = new List<string>();
                 postData.Add($"client_id={WebUtility.UrlEncode(Rush.OneDriveClientID)}");
@@ -369,15 +369,15 @@ namespace FTPRushCore.Protocol.OneDrive
 
                 string any_content = string.Join("&", postData);
                 byte[] buffer = System.Text.Encoding.UTF8.GetBytes(any_content);
-                client.ContentLength = buffer.Length;
-                LogRequest(client);
+                httpWebRequest.ContentLength = buffer.Length;
+                LogRequest(httpWebRequest);
 
-                using (Stream requestStream = await GetWebRequestStream(client))
+                using (Stream requestStream = await GetWebRequestStream(httpWebRequest))
                 {
                     await WriteAsync(requestStream, buffer, buffer.Length);
                 }
 
-                using (HttpWebResponse response = await GetWebResponse(client))
+                using (HttpWebResponse response = await GetWebResponse(httpWebRequest))
                 {
                     string body = await ReadResponseBody(response);
                     TokenInfo tokenInfo = JsonConvert.DeserializeObject<TokenInfo>(body);
@@ -443,9 +443,9 @@ namespace FTPRushCore.Protocol.OneDrive
             try
             {
                 // Prepare token-refresh request
-                var client = await CreateWebRequest("https://login.microsoftonline.com/common/oauth2/v2.0/token");
-                client.Method = "POST";
-                client.ContentType = "application/x-www-form-urlencoded";
+                var httpWebRequest = await CreateWebRequest("https://login.microsoftonline.com/common/oauth2/v2.0/token");
+                httpWebRequest.Method = "POST";
+                httpWebRequest.ContentType = "application/x-www-form-urlencoded";
 
                 var postData = new List<string>();
                 postData.Add($"client_id={WebUtility.UrlEncode(Rush.OneDriveClientID)}");
@@ -456,14 +456,14 @@ namespace FTPRushCore.Protocol.OneDrive
 
                 string any_content = string.Join("&", postData);
                 byte[] buffer = System.Text.Encoding.UTF8.GetBytes(any_content);
-                client.ContentLength = buffer.Length;
-                LogRequest(client);
+                httpWebRequest.ContentLength = buffer.Length;
+                LogRequest(httpWebRequest);
 
-                using (Stream requestStream = await GetWebRequestStream(client))
+                using (Stream requestStream = await GetWebRequestStream(httpWebRequest))
                 {
                     await WriteAsync(requestStream, buffer, buffer.Length);
                 }
-                using (HttpWebResponse response = await GetWebResponse(client))
+                using (HttpWebResponse response = await GetWebResponse(httpWebRequest))
                 {
                     string body = await ReadResponseBody(response);
                     TokenInfo tokenInfo = JsonConvert.DeserializeObject<TokenInfo>(body);
@@ -756,10 +756,10 @@ namespace FTPRushCore.Protocol.OneDrive
             int pos = log.IndexOf("Authorization", StringComparison.Ordinal);
             if (pos != -1)
             {
-                var addStr = log.Substring(pos);
+                var authorization = log.Substring(pos);
                 // Everything from the first "Authorization" to the end of the log line is masked.
                 // Any text after the header is hidden too.
-                return log.Replace(addStr, "Authorization: ************************");
+                return log.Replace(authorization, "Authorization: ************************");
             }
             return log;
         }
@@ -768,8 +768,8 @@ namespace FTPRushCore.Protocol.OneDrive
         {
             // Get user data (actually just diskspace, no user infos)
             //获取用户信息，但是onedrive的api只获得磁盘信息，没用户信息
-            string path = "https://graph.microsoft.com/v1.0/me/drive/quota";
-            string response = await GetOneDriveResponseString(path, Token);
+            string url = "https://graph.microsoft.com/v1.0/me/drive/quota";
+            string response = await GetOneDriveResponseString(url, Token);
             QuotaResponse quotaResponse = JsonConvert.DeserializeObject<QuotaResponse>(response);
             if (quotaResponse.context != null)
             {
