@@ -777,8 +777,8 @@ namespace FTPRushCore.Protocol.DropBox
             var index = log.IndexOf("Authorization");
             if (index != -1)
             {
-                var urlString = log.Substring(index);
-                return log.Replace(urlString, "Authorization: ************************");
+                var authorization = log.Substring(index);
+                return log.Replace(authorization, "Authorization: ************************");
             }
             return log;
         }
@@ -788,15 +788,15 @@ namespace FTPRushCore.Protocol.DropBox
             string url = "https://api.dropboxapi.com/2/users/get_current_account";
             using (HttpWebResponse response = await GetDropBoxWebResponse(url))
             {
-                string postJsonData = await ReadResponseBody(response);
-                AccountResponse result = JsonConvert.DeserializeObject<AccountResponse>(postJsonData, jsonSerializerSettings);
+                string responseBody = await ReadResponseBody(response);
+                AccountResponse result = JsonConvert.DeserializeObject<AccountResponse>(responseBody, jsonSerializerSettings);
                 _username = result.email;
             }
             url = "https://api.dropboxapi.com/2/users/get_space_usage";
             using (HttpWebResponse response = await GetDropBoxWebResponse(url))
             {
-                string postJsonData = await ReadResponseBody(response);
-                UsageResponse result = JsonConvert.DeserializeObject<UsageResponse>(postJsonData, jsonSerializerSettings);
+                string responseBody = await ReadResponseBody(response);
+                UsageResponse result = JsonConvert.DeserializeObject<UsageResponse>(responseBody, jsonSerializerSettings);
                 _diskSize = result.allocation.allocated;
                 // Free space is taken as the allocation minus the space used.
                 _availableSize = result.allocation.allocated - result.used;
