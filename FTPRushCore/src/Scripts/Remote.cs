@@ -58,7 +58,6 @@ namespace FTPRushCore.Scripts
         /// <param name="dir">the path to a dir in the remote server</param>
         public async static Task CreateDir(string dir)
         {
-            // The view model method here is CreateDirectory, unlike CreateDir on the local side.
             await Rush.MainWindowHelperImplementation.GetActiveRemoteFileViewModel().CreateDirectory(dir);
         }
 
