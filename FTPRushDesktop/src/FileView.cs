@@ -1781,7 +1781,7 @@ namespace FTPRushDesktop
 			{
 				// Clicking the column already sorted on flips the order; a new column keeps the
 				// current order.
-				sortOrder = GetViewModel().SortType.sortOder == SortOrder.Desc ? SortOrder.Asc : SortOrder.Desc;
+				sortOrder = GetViewModel().SortType.sortOder == SortOrder.Descending ? SortOrder.Ascending : SortOrder.Descending;
 			}
 			else
 			{
@@ -1789,7 +1789,7 @@ namespace FTPRushDesktop
 			}
 
 			// The arrow drawn is the opposite of the order name: Desc shows ▲ and Asc shows ▼.
-			if (sortOrder == SortOrder.Desc)
+			if (sortOrder == SortOrder.Descending)
 			{
 				this.gridview.Columns[index].HeaderText += " ▲";
 			}

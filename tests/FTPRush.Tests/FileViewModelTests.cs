@@ -107,11 +107,11 @@ namespace FTPRush.Tests
             Assert.Equal(new[] { "..", "b", "y", "a.txt", "z.txt" }, Names(pane));
 
             pane.ReSortFileList(SortBy.FileSize);
-            Assert.Equal(SortOrder.Asc, pane.SortType.sortOder);
+            Assert.Equal(SortOrder.Ascending, pane.SortType.sortOder);
             Assert.Equal(new[] { "..", "b", "y", "z.txt", "a.txt" }, Names(pane));
 
             pane.ReSortFileList(SortBy.FileSize);
-            Assert.Equal(SortOrder.Desc, pane.SortType.sortOder);
+            Assert.Equal(SortOrder.Descending, pane.SortType.sortOder);
             Assert.Equal(new[] { "..", "y", "b", "a.txt", "z.txt" }, Names(pane));
 
             // Another column keeps the order; a new listing keeps the sort.

@@ -427,7 +427,7 @@ namespace FTPRushCore.ViewModels
         {
             if (SortType.sortBy == column)
             {
-                SortType.sortOder = SortType.sortOder == SortOrder.Desc ? SortOrder.Asc : SortOrder.Desc;
+                SortType.sortOder = SortType.sortOder == SortOrder.Descending ? SortOrder.Ascending : SortOrder.Descending;
             }
             SortType.sortBy = column;
             ((FileList)Items).Reset(Items.OrderBy(item => item, Comparer<RushFileInfo>.Create(Compare)).ToList());
@@ -456,7 +456,7 @@ namespace FTPRushCore.ViewModels
             {
                 result = string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase);
             }
-            return SortType.sortOder == SortOrder.Desc ? -result : result;
+            return SortType.sortOder == SortOrder.Descending ? -result : result;
         }
 
         /// <summary>

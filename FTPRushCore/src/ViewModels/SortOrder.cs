@@ -8,8 +8,6 @@ namespace FTPRushCore.ViewModels
     public enum SortOrder
     {
         Ascending,
-        Descending,
-        Asc = Ascending,
-        Desc = Descending
+        Descending
     }
 }

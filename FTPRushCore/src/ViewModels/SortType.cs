@@ -7,6 +7,6 @@ namespace FTPRushCore.ViewModels
     public class SortType
     {
         public SortBy sortBy = SortBy.FileName;
-        public SortOrder sortOder = SortOrder.Asc;
+        public SortOrder sortOder = SortOrder.Ascending;
     }
 }
