@@ -1766,11 +1766,11 @@ namespace FTPRushDesktop
 			SortBy column;
 			var index = this.gridview.Columns.IndexOf(e.Column);
 			if (index == 0)
-				column = SortBy.FileName;
+				column = SortBy.ByName;
 			else if (index == 1)
-				column = SortBy.FileSize;
+				column = SortBy.BySize;
 			else
-				column = SortBy.FileDate;
+				column = SortBy.ByDate;
 
 			this.gridview.Columns[0].HeaderText = Options.Lang[L.L209_Name];
 			this.gridview.Columns[1].HeaderText = Options.Lang[L.L208_Size];

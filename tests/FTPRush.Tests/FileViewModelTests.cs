@@ -106,16 +106,16 @@ namespace FTPRush.Tests
             await pane.Refresh();
             Assert.Equal(new[] { "..", "b", "y", "a.txt", "z.txt" }, Names(pane));
 
-            pane.ReSortFileList(SortBy.FileSize);
+            pane.ReSortFileList(SortBy.BySize);
             Assert.Equal(SortOrder.Ascending, pane.SortType.sortOder);
             Assert.Equal(new[] { "..", "b", "y", "z.txt", "a.txt" }, Names(pane));
 
-            pane.ReSortFileList(SortBy.FileSize);
+            pane.ReSortFileList(SortBy.BySize);
             Assert.Equal(SortOrder.Descending, pane.SortType.sortOder);
             Assert.Equal(new[] { "..", "y", "b", "a.txt", "z.txt" }, Names(pane));
 
             // Another column keeps the order; a new listing keeps the sort.
-            pane.ReSortFileList(SortBy.FileName);
+            pane.ReSortFileList(SortBy.ByName);
             await pane.Refresh();
             Assert.Equal(new[] { "..", "y", "b", "z.txt", "a.txt" }, Names(pane));
         }

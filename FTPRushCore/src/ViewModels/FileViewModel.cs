@@ -444,11 +444,11 @@ namespace FTPRushCore.ViewModels
                 return a.Dir ? -1 : 1;
             }
             int result = 0;
-            if (SortType.sortBy == SortBy.FileSize)
+            if (SortType.sortBy == SortBy.BySize)
             {
                 result = a.Size.CompareTo(b.Size);
             }
-            else if (SortType.sortBy == SortBy.FileDate)
+            else if (SortType.sortBy == SortBy.ByDate)
             {
                 result = a.LastWriteTime.CompareTo(b.LastWriteTime);
             }

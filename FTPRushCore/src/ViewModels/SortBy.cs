@@ -11,9 +11,6 @@ namespace FTPRushCore.ViewModels
         ByName,
         BySize,
         ByDate,
-        ByType,
-        FileName = ByName,
-        FileSize = BySize,
-        FileDate = ByDate
+        ByType
     }
 }

@@ -6,7 +6,7 @@ namespace FTPRushCore.ViewModels
     /// </summary>
     public class SortType
     {
-        public SortBy sortBy = SortBy.FileName;
+        public SortBy sortBy = SortBy.ByName;
         public SortOrder sortOder = SortOrder.Ascending;
     }
 }
