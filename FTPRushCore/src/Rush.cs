@@ -233,11 +233,11 @@ namespace FTPRushCore
         public static string FormatBytes(this long bytes)
         {
             var sizeType = Options.Setting.SizeType;
-            if (sizeType == SizeType.Bytes)
+            if (sizeType == SizeType.Byte)
             {
                 return bytes.ToString("N0");
             }
-            bool binary = sizeType == SizeType.SpacedBinary;
+            bool binary = sizeType == SizeType.Binary;
             string[] units = binary ? new[] { "B", "KiB", "MiB", "GiB", "TiB" } : new[] { "B", "KB", "MB", "GB", "TB" };
             double step = binary ? 1024 : 1000;
             double value = bytes;

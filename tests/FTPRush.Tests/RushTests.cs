@@ -62,11 +62,11 @@ namespace FTPRush.Tests
         public void FormatBytesFollowsTheSizeSetting()
         {
             new TestFolder();
-            Options.Setting.SizeType = SizeType.Bytes;
+            Options.Setting.SizeType = SizeType.Byte;
             Assert.Equal(1536L.ToString("N0"), 1536L.FormatBytes());
-            Options.Setting.SizeType = SizeType.SpacedBinary;
+            Options.Setting.SizeType = SizeType.Binary;
             Assert.Equal(1.5.ToString("0.##") + " KiB", 1536L.FormatBytes());
-            Options.Setting.SizeType = SizeType.SpacedDecimal;
+            Options.Setting.SizeType = SizeType.Decimal;
             Assert.Equal("999 B", 999L.FormatBytes());
         }
     }

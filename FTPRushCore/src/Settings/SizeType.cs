@@ -8,9 +8,6 @@ namespace FTPRushCore.Settings
     {
         Byte,
         Decimal,
-        Binary,
-        Bytes = Byte,
-        SpacedDecimal = Decimal,
-        SpacedBinary = Binary
+        Binary
     }
 }

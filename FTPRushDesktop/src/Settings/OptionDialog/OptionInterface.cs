@@ -29,18 +29,18 @@ namespace FTPRushDesktop.Settings.OptionDialog
         public override void Save()
         {
             // Checked is a nullable bool, so comparing with true treats null as unchecked; if no
-            // radio is checked the final else saves SpacedDecimal.
+            // radio is checked the final else saves Decimal.
             if (_byteRadio.Checked == true)
             {
-                Setting.SizeType = SizeType.Bytes;
+                Setting.SizeType = SizeType.Byte;
             }
             else if (_binaryRadio.Checked == true)
             {
-                Setting.SizeType = SizeType.SpacedBinary;
+                Setting.SizeType = SizeType.Binary;
             }
             else
             {
-                Setting.SizeType = SizeType.SpacedDecimal;
+                Setting.SizeType = SizeType.Decimal;
             }
 
             DesktopOptions.DesktopSettings.CommandColor = _commandColorPicker.Value;
@@ -121,7 +121,7 @@ namespace FTPRushDesktop.Settings.OptionDialog
             _byteRadio = new RadioButton
             {
                 Text = Options.Lang[L.Byte],
-                Checked = (Setting.SizeType == SizeType.Bytes)
+                Checked = (Setting.SizeType == SizeType.Byte)
             };
 
             // Passing _byteRadio as the controller puts all three buttons in one group, so
@@ -129,13 +129,13 @@ namespace FTPRushDesktop.Settings.OptionDialog
             _binaryRadio = new RadioButton(_byteRadio)
             {
                 Text = Options.Lang[L.SpacedBinary],
-                Checked = (Setting.SizeType == SizeType.SpacedBinary)
+                Checked = (Setting.SizeType == SizeType.Binary)
             };
 
             _decimalRadio = new RadioButton(_byteRadio)
             {
                 Text = Options.Lang[L.SpacedDecimal],
-                Checked = (Setting.SizeType == SizeType.SpacedDecimal)
+                Checked = (Setting.SizeType == SizeType.Decimal)
             };
 
             layout2.AddRow(_byteRadio);
