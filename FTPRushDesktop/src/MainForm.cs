@@ -261,7 +261,7 @@ namespace FTPRushDesktop
             base.OnClosed(e);
             // On Mac, closing the main window does not end the application by itself, so it is
             // quit explicitly.
-            if (Rush.DeviceOS == DeviceOS.Mac)
+            if (Rush.DeviceOS == DeviceOS.MacOS)
             {
                 Eto.Forms.Application.Instance.Quit();
             }
@@ -2172,7 +2172,7 @@ namespace FTPRushDesktop
         private void Menu_Command_Validate(object sender, EventArgs e)
         {
             SetCommandState();
-            if (Rush.DeviceOS == DeviceOS.Mac && _reconnectCommand.Enabled)
+            if (Rush.DeviceOS == DeviceOS.MacOS && _reconnectCommand.Enabled)
             {
                 _reconnectCommand.Items.Clear();
                 foreach (var siteNameFull in Options.Setting.LastConnectServerNameList.AsEnumerable().Reverse())

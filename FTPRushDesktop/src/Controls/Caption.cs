@@ -34,7 +34,7 @@ namespace FTPRushDesktop.Controls
         {
             set
             {
-                if (Rush.DeviceOS != DeviceOS.OSX)
+                if (Rush.DeviceOS != DeviceOS.MacOS)
                 {
                     c1 = value;
                 }
@@ -99,7 +99,7 @@ namespace FTPRushDesktop.Controls
                 Content = label
             };
             
-            if (Rush.DeviceOS != DeviceOS.OSX)
+            if (Rush.DeviceOS != DeviceOS.MacOS)
             {
                 groupbox.Paint += (object s, PaintEventArgs pe) =>
                 {

@@ -10,7 +10,7 @@ namespace FTPRushDesktop.XamMac
 		static void Main(string[] args)
 		{
 			// Core setup must run before the Eto application and main form are created.
-			Rush.Initialize(DeviceOS.Mac, ProgramType.FreeMobile);
+			Rush.Initialize(DeviceOS.MacOS, ProgramType.FreeMobile);
 			var app = new RushApplication(Eto.Platforms.XamMac2);
 			app.Run(new MainForm());
 		}

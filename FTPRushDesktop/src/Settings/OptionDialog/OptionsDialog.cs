@@ -43,7 +43,7 @@ namespace FTPRushDesktop.Settings.OptionDialog
         public OptionsDialog()
         {
             // Must run before the sections are built so their controls pick up the lowered height.
-            if (Rush.DeviceOS != DeviceOS.OSX)
+            if (Rush.DeviceOS != DeviceOS.MacOS)
             {
                 CONTROL_HEIGHT = 25;
             }
