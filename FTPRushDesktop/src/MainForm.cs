@@ -764,7 +764,7 @@ namespace FTPRushDesktop
                 {
                     _portText.Value = _comboFTPEncrypt.SelectedIndex == 1 ? 990 : 21;
                 }
-                else if (ProtocolHelper.GetProtocolFromDescription(_comboBoxProtocol.SelectedKey) == ServerProtocol.HTTP)
+                else if (ProtocolHelper.GetProtocolFromDescription(_comboBoxProtocol.SelectedKey) == ServerProtocol.WingWeb)
                 {
                     _portText.Value = _comboFTPEncrypt.SelectedIndex == 1 ? 443 : 80;
                 }
@@ -893,7 +893,7 @@ namespace FTPRushDesktop
                 // SelectProtocol (normal, implicit, explicit) must match the FTPEnryptMode values.
                 viewItem.FTPEnryptMode = (FTPEnryptMode) _comboFTPEncrypt.SelectedIndex;
             }
-            else if (viewItem.Protocol == ServerProtocol.HTTP)
+            else if (viewItem.Protocol == ServerProtocol.WingWeb)
             {
                 // For HTTP, any index other than 0 means HTTPS.
                 viewItem.UseHTTPS = _comboFTPEncrypt.SelectedIndex != 0;
@@ -960,7 +960,7 @@ namespace FTPRushDesktop
                 _comboFTPEncrypt.SelectedIndex = 0;
                 _portText.Value = 21;
             }
-            else if (protocol == ServerProtocol.HTTP)
+            else if (protocol == ServerProtocol.WingWeb)
             {
                 _enctyptLabel.Visible = true;
                 _comboFTPEncrypt.Visible = true;

@@ -86,7 +86,7 @@ namespace FTPRush.Tests
             Environment.SetEnvironmentVariable("PATH", WebServers.Stubs + "webservers/browser:" + path);
             try
             {
-                var server = new Server { Protocol = ServerProtocol.Dropbox };
+                var server = new Server { Protocol = ServerProtocol.DropBox };
                 var client = await SignIn(server);
                 Assert.True(client.IsConnected());
                 Assert.False(string.IsNullOrEmpty(server.RefreshToken));
@@ -135,8 +135,7 @@ namespace FTPRush.Tests
         [Fact]
         public async Task WingWebSignsInWithTheSitePasswordAndDoesEveryJob()
         {
-            // HTTP, the protocol the quick-connect and site pages offer, is the web client.
-            var server = new Server { Protocol = ServerProtocol.HTTP, Host = "127.0.0.1", Port = _server.Port, Username = "test", Password = "test" };
+            var server = new Server { Protocol = ServerProtocol.WingWeb, Host = "127.0.0.1", Port = _server.Port, Username = "test", Password = "test" };
             await DoEveryJob(await SignIn(server), 2 * 1048576);
         }
 

@@ -147,7 +147,7 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                         textboxPort.Value = comboFTPEncrypt.SelectedIndex == 1 ? 990 : 21;
                     }
                 }
-                else if (ProtocolHelper.GetProtocolFromDescription(comboBoxProtocol.SelectedKey) == ServerProtocol.HTTP)
+                else if (ProtocolHelper.GetProtocolFromDescription(comboBoxProtocol.SelectedKey) == ServerProtocol.WingWeb)
                 {
                     if (!_portChanged)
                     {
@@ -222,7 +222,7 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
         }
 
         /// <summary>
-        /// Copies every field back to the server; encryption is saved only for FTP and HTTP, so
+        /// Copies every field back to the server; encryption is saved only for FTP and WingWeb, so
         /// other protocols keep their stored values.
         /// </summary>
         public override void Save()
@@ -247,7 +247,7 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                     // selection of -1 would be cast as is.
                     ServerItem.FTPEnryptMode = (FTPEnryptMode)comboFTPEncrypt.SelectedIndex;
                 }
-                else if (ServerItem.Protocol == ServerProtocol.HTTP)
+                else if (ServerItem.Protocol == ServerProtocol.WingWeb)
                 {
                     ServerItem.UseHTTPS = comboFTPEncrypt.SelectedIndex != 0;
                 }
@@ -283,7 +283,7 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
                     textboxPort.Value = ServerItem.FTPEnryptMode == FTPEnryptMode.FtpOverTLS ? 990 : 21;
                 }
             }
-            else if (protocol == ServerProtocol.HTTP)
+            else if (protocol == ServerProtocol.WingWeb)
             {
                 labelFTPEncrypt.Visible = true;
                 comboFTPEncrypt.Visible = true;
@@ -327,7 +327,7 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
             }
             else if (protocol == ServerProtocol.OneDrive ||
                 protocol == ServerProtocol.Yandex ||
-                protocol == ServerProtocol.Dropbox)
+                protocol == ServerProtocol.DropBox)
             {
                 labelHost.Visible = false;
                 textboxHost.Visible = false;
@@ -357,7 +357,7 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
         }
 
         /// <summary>
-        /// Host is required only for FTP, SFTP and HTTP; whitespace alone passes because only the
+        /// Host is required only for FTP, SFTP and WingWeb; whitespace alone passes because only the
         /// empty string is rejected.
         /// </summary>
         public bool Check()
@@ -365,7 +365,7 @@ namespace FTPRushDesktop.Settings.SiteManagerDialog
             var protcol = ProtocolHelper.GetProtocolFromDescription(comboBoxProtocol.SelectedKey);
             if (protcol == ServerProtocol.FTP ||
                 protcol == ServerProtocol.SFTP ||
-                protcol == ServerProtocol.HTTP)
+                protcol == ServerProtocol.WingWeb)
             {
                 if (textboxHost.Text == string.Empty)
                 {
