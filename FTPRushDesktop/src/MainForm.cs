@@ -1682,7 +1682,7 @@ namespace FTPRushDesktop
             var menu_server_local_overwrite = new RadioMenuItem(menu_server_local_setting)
             {
                 Text = Options.Lang[L.Overwrite],
-                Checked = TransferManager.Instance().ServerToLocalAction == TargetExist.Replace
+                Checked = TransferManager.Instance().ServerToLocalAction == TargetExist.Overwrite
             };
             var menu_server_local_resume = new RadioMenuItem(menu_server_local_setting)
             {
@@ -1712,7 +1712,7 @@ namespace FTPRushDesktop
             var menu_local_server_overwrite = new RadioMenuItem(menu_local_server_setting)
             {
                 Text = Options.Lang[L.Overwrite],
-                Checked = TransferManager.Instance().LocalToServerAction == TargetExist.Replace
+                Checked = TransferManager.Instance().LocalToServerAction == TargetExist.Overwrite
             };
             var menu_local_server_resume = new RadioMenuItem(menu_local_server_setting)
             {
@@ -1742,7 +1742,7 @@ namespace FTPRushDesktop
             var menu_server_server_overwrite = new RadioMenuItem(menu_server_server_setting)
             {
                 Text = Options.Lang[L.Overwrite],
-                Checked = TransferManager.Instance().ServerToServerAction == TargetExist.Replace
+                Checked = TransferManager.Instance().ServerToServerAction == TargetExist.Overwrite
             };
             var menu_server_server_resume = new RadioMenuItem(menu_server_server_setting)
             {
@@ -1768,7 +1768,7 @@ namespace FTPRushDesktop
                 {
                     menu_server_local_setting.Checked = TransferManager.Instance().ServerToLocalAction == TargetExist.Setting;
                     menu_server_local_ask.Checked = TransferManager.Instance().ServerToLocalAction == TargetExist.Ask;
-                    menu_server_local_overwrite.Checked = TransferManager.Instance().ServerToLocalAction == TargetExist.Replace;
+                    menu_server_local_overwrite.Checked = TransferManager.Instance().ServerToLocalAction == TargetExist.Overwrite;
                     menu_server_local_resume.Checked = TransferManager.Instance().ServerToLocalAction == TargetExist.Resume;
                     menu_server_local_rename.Checked = TransferManager.Instance().ServerToLocalAction == TargetExist.Rename;
                     menu_server_local_skip.Checked = TransferManager.Instance().ServerToLocalAction == TargetExist.Skip;
@@ -1778,7 +1778,7 @@ namespace FTPRushDesktop
                 {
                     menu_local_server_setting.Checked = TransferManager.Instance().LocalToServerAction == TargetExist.Setting;
                     menu_local_server_ask.Checked = TransferManager.Instance().LocalToServerAction == TargetExist.Ask;
-                    menu_local_server_overwrite.Checked = TransferManager.Instance().LocalToServerAction == TargetExist.Replace;
+                    menu_local_server_overwrite.Checked = TransferManager.Instance().LocalToServerAction == TargetExist.Overwrite;
                     menu_local_server_resume.Checked = TransferManager.Instance().LocalToServerAction == TargetExist.Resume;
                     menu_local_server_rename.Checked = TransferManager.Instance().LocalToServerAction == TargetExist.Rename;
                     menu_local_server_skip.Checked = TransferManager.Instance().LocalToServerAction == TargetExist.Skip;
@@ -1788,7 +1788,7 @@ namespace FTPRushDesktop
                 {
                     menu_server_server_setting.Checked = TransferManager.Instance().ServerToServerAction == TargetExist.Setting;
                     menu_server_server_ask.Checked = TransferManager.Instance().ServerToServerAction == TargetExist.Ask;
-                    menu_server_server_overwrite.Checked = TransferManager.Instance().ServerToServerAction == TargetExist.Replace;
+                    menu_server_server_overwrite.Checked = TransferManager.Instance().ServerToServerAction == TargetExist.Overwrite;
                     menu_server_server_resume.Checked = TransferManager.Instance().ServerToServerAction == TargetExist.Resume;
                     menu_server_server_rename.Checked = TransferManager.Instance().ServerToServerAction == TargetExist.Rename;
                     menu_server_server_skip.Checked = TransferManager.Instance().ServerToServerAction == TargetExist.Skip;
@@ -1804,7 +1804,7 @@ namespace FTPRushDesktop
             };
             menu_server_local_overwrite.Click += (sender, e) =>
             {
-                TransferManager.Instance().ServerToLocalAction = TargetExist.Replace;
+                TransferManager.Instance().ServerToLocalAction = TargetExist.Overwrite;
             };
             menu_server_local_resume.Click += (sender, e) =>
             {
@@ -1829,7 +1829,7 @@ namespace FTPRushDesktop
             };
             menu_local_server_overwrite.Click += (sender, e) =>
             {
-                TransferManager.Instance().LocalToServerAction = TargetExist.Replace;
+                TransferManager.Instance().LocalToServerAction = TargetExist.Overwrite;
             };
             menu_local_server_resume.Click += (sender, e) =>
             {
@@ -1853,7 +1853,7 @@ namespace FTPRushDesktop
             };
             menu_server_server_overwrite.Click += (sender, e) =>
             {
-                TransferManager.Instance().ServerToServerAction = TargetExist.Replace;
+                TransferManager.Instance().ServerToServerAction = TargetExist.Overwrite;
             };
             menu_server_server_resume.Click += (sender, e) =>
             {
