@@ -566,7 +566,7 @@ namespace FTPRushDesktop
 						TargetServer = GetViewModel().Server,
 						SourceName = uri.LocalPath,
 						TargetName = GetViewModel().CurrentDir+Rush.GetPathLastPart(uri.LocalPath),
-						TransferType = fileInfo.Dir? TransferType.SendDir: TransferType.SendFile,
+						TransferType = fileInfo.Dir? TransferType.TransferDir: TransferType.TransferFile,
 						TransferState = TransferState.Queue,
 						Size = fileInfo.Size
 					};

@@ -321,7 +321,7 @@ namespace FTPRush.Tests
             var manager = TransferManagerTests.Reset();
             Options.Setting.ServerToLocalSpeedLimit = 100;
             File.WriteAllBytes(folder + "src", new byte[1000000]);
-            var item = new TransferItem { SourceServer = Server.Local, SourceName = folder + "src", TargetServer = Server.Local, TargetName = folder + "dst", TransferType = TransferType.SendFile };
+            var item = new TransferItem { SourceServer = Server.Local, SourceName = folder + "src", TargetServer = Server.Local, TargetName = folder + "dst", TransferType = TransferType.TransferFile };
             manager.AddItem(item);
             long downloaded = manager.Local_Server_Size;
             var main = UI.Run(() => UI.MainForm());

@@ -87,7 +87,7 @@ namespace FTPRush.Tests
             Directory.CreateDirectory(folder);
             File.WriteAllBytes(root + "d.bin", new byte[100000]);
             TransferManagerTests.Reset();
-            TransferManagerTests.RunQueue(new TransferItem { SourceServer = site, TargetServer = Server.Local, SourceName = "/d.bin", TargetName = folder + "d.bin", TransferType = TransferType.SendFile });
+            TransferManagerTests.RunQueue(new TransferItem { SourceServer = site, TargetServer = Server.Local, SourceName = "/d.bin", TargetName = folder + "d.bin", TransferType = TransferType.TransferFile });
             Assert.Single(TransferManager.Instance().GetSuccessfulItems());
             Assert.Equal(100000, new FileInfo(folder + "d.bin").Length);
         }
@@ -107,7 +107,7 @@ namespace FTPRush.Tests
                     Download(site, server.Root);
                     // Without SSL on FXP the two servers copy in clear.
                     Options.Setting.SSLOnFXP = false;
-                    TransferManagerTests.RunQueue(new TransferItem { SourceServer = site, TargetServer = Site(other.Port, mode: FTPEnryptMode.Explicit), SourceName = "/d.bin", TargetName = "/d.bin", TransferType = TransferType.SendFile });
+                    TransferManagerTests.RunQueue(new TransferItem { SourceServer = site, TargetServer = Site(other.Port, mode: FTPEnryptMode.Explicit), SourceName = "/d.bin", TargetName = "/d.bin", TransferType = TransferType.TransferFile });
                     Assert.Equal(100000, new FileInfo(other.Root + "d.bin").Length);
                 }
             }
@@ -141,7 +141,7 @@ namespace FTPRush.Tests
                 Assert.Contains(log.Lines, l => l.LogMsg.EndsWith(" : " + proxy.Name));
 
                 Options.Setting.ProxyOnData = true;
-                TransferManagerTests.RunQueue(new TransferItem { SourceServer = site, TargetServer = Server.Local, SourceName = "/d.bin", TargetName = LocalServer.TempPath(""), TransferType = TransferType.SendFile });
+                TransferManagerTests.RunQueue(new TransferItem { SourceServer = site, TargetServer = Server.Local, SourceName = "/d.bin", TargetName = LocalServer.TempPath(""), TransferType = TransferType.TransferFile });
                 Assert.Single(TransferManager.Instance().GetFailedItems());
             }
         }

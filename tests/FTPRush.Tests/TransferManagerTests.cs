@@ -95,7 +95,7 @@ namespace FTPRush.Tests
             WaitUntil(() => !manager.IsActive && !manager.HasQueueItem);
         }
 
-        private static TransferItem Item(Server source, string sourceName, Server target, string targetName, TransferType type = TransferType.SendFile)
+        private static TransferItem Item(Server source, string sourceName, Server target, string targetName, TransferType type = TransferType.TransferFile)
         {
             return new TransferItem { SourceServer = source, SourceName = sourceName, TargetServer = target, TargetName = targetName, TransferType = type };
         }
@@ -126,7 +126,7 @@ namespace FTPRush.Tests
                 RunQueue(Item(siteA, "/big.bin", Server.Local, folder + "big.bin"),
                     Item(Server.Local, folder + "up.bin", siteA, "/up/up.bin"),
                     Item(siteA, "/big.bin", siteB, "/fxp/big.bin"),
-                    Item(Server.Local, folder + "tree", siteA, "/tree", TransferType.SendDir),
+                    Item(Server.Local, folder + "tree", siteA, "/tree", TransferType.TransferDir),
                     Item(Server.Local, folder + "tree/sub/t.txt", siteA, "/files/sub/t.txt"));
 
                 // Partial targets are resumed by the default rules: only the rest is sent.

@@ -1,16 +1,13 @@
 namespace FTPRushCore.Models
 {
     /// <summary>
-    /// Kinds of work a transfer task carries out. Stored as a number; SendFile and SendDir are the
-    /// names the panes use for TransferFile and TransferDir.
+    /// Kinds of work a transfer task carries out. Stored as a number.
     /// </summary>
     public enum TransferType
     {
         Load, 
         TransferFile, 
         TransferEmptyDir, 
-        TransferDir,
-        SendFile = TransferFile,
-        SendDir = TransferDir
+        TransferDir
     }
 }

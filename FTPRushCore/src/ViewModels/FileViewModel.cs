@@ -262,7 +262,7 @@ namespace FTPRushCore.ViewModels
         {
             var source = FullPath(name);
             var item = Items.FirstOrDefault(file => !file.Dir && FullPath(file.Name) == source);
-            AddTransfer(source, (targetDirName ?? target.CurrentDir) + Rush.GetPathLastPart(source), target.Server, TransferType.SendFile, item?.Size ?? 0);
+            AddTransfer(source, (targetDirName ?? target.CurrentDir) + Rush.GetPathLastPart(source), target.Server, TransferType.TransferFile, item?.Size ?? 0);
             if (!bqueue)
             {
                 TransferManager.Instance().StartProcess();
@@ -295,7 +295,7 @@ namespace FTPRushCore.ViewModels
             }
             foreach (var file in list.Where(file => !file.Dir))
             {
-                AddTransfer(source + file.Name, targetDir + file.Name, targetServer, TransferType.SendFile, file.Size);
+                AddTransfer(source + file.Name, targetDir + file.Name, targetServer, TransferType.TransferFile, file.Size);
             }
             foreach (var dir in list.Where(dir => dir.Dir && dir.ImageType != ImageType.DirShortCut))
             {
