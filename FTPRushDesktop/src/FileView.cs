@@ -205,7 +205,7 @@ namespace FTPRushDesktop
 					dlg.ShowModal(this);
 					if (dlg.ResultOK)
 					{
-						Options.Setting.BookMarks.Add(new BookMark() {Name=dlg.Name,Path=dlg.Path });
+						Options.Setting.LocalBookMark.Add(new BookMark() {Name=dlg.Name,Path=dlg.Path });
 					}
 				};
 				var bookmarkMenu_Settings = new ButtonMenuItem { Text = Options.Lang[L.L254_OpenBookmarksSettings] };
@@ -218,7 +218,7 @@ namespace FTPRushDesktop
 				_bookmarkMenu.Items.Add(bookmarkMenu_Add);
 				_bookmarkMenu.Items.Add(bookmarkMenu_Settings);
 				_bookmarkMenu.Items.AddSeparator();
-				foreach (var item in Options.Setting.BookMarks)
+				foreach (var item in Options.Setting.LocalBookMark)
 				{
 					var menuItem_subCommand = new ButtonMenuItem { Text = item.Name };
 					menuItem_subCommand.Click += async (s, e) =>

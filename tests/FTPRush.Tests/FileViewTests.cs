@@ -35,7 +35,7 @@ namespace FTPRush.Tests
             Directory.CreateDirectory(dir + "sub");
             File.WriteAllText(dir + "a.txt", "12345");
             File.WriteAllText(dir + "b.log", "1");
-            Options.Setting.BookMarks.Add(new BookMark { Name = "pane", Path = dir });
+            Options.Setting.LocalBookMark.Add(new BookMark { Name = "pane", Path = dir });
             var pane = UI.Run(() => UI.MainForm().GetActiveMiddleView().GetSecondView());
             var grid = UI.Run(() => UI.Find<GridView>(pane));
             UI.Run(() =>

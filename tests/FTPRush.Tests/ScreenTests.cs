@@ -47,7 +47,7 @@ namespace FTPRush.Tests
             Assert.Equal(Colors.Yellow, UI.Run(() => log.BackgroundColor));
 
             // Cancel leaves a bookmark edited on its page as it was.
-            var bookmark = Options.Setting.BookMarks[0].Name;
+            var bookmark = Options.Setting.LocalBookMark[0].Name;
             UI.Run(() =>
             {
                 UI.After(() =>
@@ -66,7 +66,7 @@ namespace FTPRush.Tests
                 });
                 UI.Menu(UI.MainForm(), Options.Lang[L.Option], Options.Lang[L.Option]);
             });
-            Assert.Equal(bookmark, Options.Setting.BookMarks[0].Name);
+            Assert.Equal(bookmark, Options.Setting.LocalBookMark[0].Name);
 
             // The Proxy page keeps the chosen default proxy and bypass box across an added proxy.
             Options.Setting.ProxyServers.Add(new Proxy { Name = "first", Host = "127.0.0.1" });

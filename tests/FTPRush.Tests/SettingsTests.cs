@@ -22,7 +22,7 @@ namespace FTPRush.Tests
             new TestFolder();
             var site = AddSite("Work", "Backup", new Server { Host = "127.0.0.1" });
             Options.Setting.ConnectionTimeOut = 42;
-            Options.Setting.TargetExistRules[(int)TargetType.THIS_TO_ANOTHER].TargetIsSame = TargetExist.Rename;
+            Options.Setting.TransferRules[(int)TargetType.THIS_TO_ANOTHER].TargetIsSame = TargetExist.Rename;
             Options.Setting.LastConnectServerNameList.Add(SiteManager.SiteSetting.GetFullName(site));
             Options.Setting.LastConnectServerNameList.Add("Sites/Work/Deleted");
 
@@ -30,7 +30,7 @@ namespace FTPRush.Tests
             Options.Load();
 
             Assert.Equal(42, Options.Setting.ConnectionTimeOut);
-            Assert.Equal(TargetExist.Rename, Options.Setting.TargetExistRules[1].TargetIsSame);
+            Assert.Equal(TargetExist.Rename, Options.Setting.TransferRules[1].TargetIsSame);
             Assert.Equal(new[] { "Sites/Work/Backup" }, Options.Setting.LastConnectServerNameList);
             Assert.Same(Options.Setting, FTPRushCore.Scripts.Option.Setting);
         }

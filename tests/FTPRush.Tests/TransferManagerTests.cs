@@ -171,7 +171,7 @@ namespace FTPRush.Tests
             // A server with no host is the local disk; this one brings its own rules.
             var site = new Server { OverwriteGlobalFileExistRules = true };
             site.TargetExistRules[0].TargetIsSame = TargetExist.Skip;
-            Options.Setting.TargetExistRules[0].TargetIsSame = TargetExist.Overwrite;
+            Options.Setting.TransferRules[0].TargetIsSame = TargetExist.Overwrite;
 
             RunQueue(Item(site, folder + "a", Server.Local, folder + "t/a"), Item(site, folder + "b", Server.Local, folder + "t/b"));
             Assert.Equal("AAAA", File.ReadAllText(folder + "t/a"));

@@ -83,17 +83,6 @@ namespace FTPRushCore.Settings
         /// port (the path is kept), to use a replacement server.
         /// </summary>
         public string WebApiAddress { get; set; } = "";
-        /// <summary>
-        /// The local bookmarks under the name the option pages use; stored as LocalBookMark.
-        /// </summary>
-        [JsonIgnore]
-        public List<BookMark> BookMarks => LocalBookMark;
-        /// <summary>
-        /// The file-exists rules under the name the option pages use, indexed by TargetType;
-        /// stored as TransferRules.
-        /// </summary>
-        [JsonIgnore]
-        public TargetExistRule[] TargetExistRules => TransferRules;
 
         /// <summary>
         /// Only fills what is missing, so running it again keeps loaded values and adds no

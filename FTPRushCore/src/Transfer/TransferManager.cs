@@ -486,7 +486,7 @@ namespace FTPRushCore.Transfer
             if (action == TargetExist.Setting)
             {
                 var site = direction == TargetType.ANOTHER_TO_THIS ? item.SourceServer : item.TargetServer;
-                var rule = (site.OverwriteGlobalFileExistRules ? site.TargetExistRules : Options.Setting.TargetExistRules)[(int)direction];
+                var rule = (site.OverwriteGlobalFileExistRules ? site.TargetExistRules : Options.Setting.TransferRules)[(int)direction];
                 action = target.Size < source.Size ? rule.TargetIsSmaller : target.Size == source.Size ? rule.TargetIsSame : rule.TargetIsLarger;
             }
             if (action == TargetExist.UntilDateIsSame)

@@ -24,11 +24,11 @@ namespace FTPRushDesktop.Settings.OptionDialog
         {
             // Clear-then-add copies the local order into the settings, so moves made with up and
             // down are saved.
-            Options.Setting.BookMarks.Clear();
+            Options.Setting.LocalBookMark.Clear();
 
             foreach (BookMark s in _bookMarkList)
             {
-                Options.Setting.BookMarks.Add(s);
+                Options.Setting.LocalBookMark.Add(s);
             }         
 
             base.Save();
@@ -99,7 +99,7 @@ namespace FTPRushDesktop.Settings.OptionDialog
 
             // Copies the BookMark objects into the local list; it is not cleared first, so
             // calling Generate twice would list every bookmark twice.
-            foreach (BookMark bookmark in Options.Setting.BookMarks)
+            foreach (BookMark bookmark in Options.Setting.LocalBookMark)
             {
                 _bookMarkList.Add(new BookMark { Name = bookmark.Name, Path = bookmark.Path });
             }

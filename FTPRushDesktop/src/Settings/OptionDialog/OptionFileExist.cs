@@ -29,15 +29,15 @@ namespace FTPRushDesktop.Settings.OptionDialog
             // added in Generate (skip, resume, rewrite, rename, until the date is the same) must
             // match the enum's numeric order. Reordering either one silently saves the wrong
             // action.
-            Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.THIS_TO_ANOTHER].TargetIsSmaller = (FTPRushCore.Models.TargetExist)smallDrop_fromlocal.SelectedIndex;
-            Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.THIS_TO_ANOTHER].TargetIsSame = (FTPRushCore.Models.TargetExist)sameDrop_fromlocal.SelectedIndex;
-            Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.THIS_TO_ANOTHER].TargetIsLarger = (FTPRushCore.Models.TargetExist)largeDrop_fromlocal.SelectedIndex;
-            Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_THIS].TargetIsSmaller = (FTPRushCore.Models.TargetExist)smallDrop_tolocal.SelectedIndex;
-            Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_THIS].TargetIsSame = (FTPRushCore.Models.TargetExist)sameDrop_tolocal.SelectedIndex;
-            Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_THIS].TargetIsLarger = (FTPRushCore.Models.TargetExist)largeDrop_tolocal.SelectedIndex;
-            Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_ANOTHER].TargetIsSmaller = (FTPRushCore.Models.TargetExist)smallDrop_serverToserver.SelectedIndex;
-            Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_ANOTHER].TargetIsSame = (FTPRushCore.Models.TargetExist)sameDrop_serverToserver.SelectedIndex;
-            Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_ANOTHER].TargetIsLarger = (FTPRushCore.Models.TargetExist)largeDrop_serverToserver.SelectedIndex;
+            Setting.TransferRules[(int)FTPRushCore.Models.TargetType.THIS_TO_ANOTHER].TargetIsSmaller = (FTPRushCore.Models.TargetExist)smallDrop_fromlocal.SelectedIndex;
+            Setting.TransferRules[(int)FTPRushCore.Models.TargetType.THIS_TO_ANOTHER].TargetIsSame = (FTPRushCore.Models.TargetExist)sameDrop_fromlocal.SelectedIndex;
+            Setting.TransferRules[(int)FTPRushCore.Models.TargetType.THIS_TO_ANOTHER].TargetIsLarger = (FTPRushCore.Models.TargetExist)largeDrop_fromlocal.SelectedIndex;
+            Setting.TransferRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_THIS].TargetIsSmaller = (FTPRushCore.Models.TargetExist)smallDrop_tolocal.SelectedIndex;
+            Setting.TransferRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_THIS].TargetIsSame = (FTPRushCore.Models.TargetExist)sameDrop_tolocal.SelectedIndex;
+            Setting.TransferRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_THIS].TargetIsLarger = (FTPRushCore.Models.TargetExist)largeDrop_tolocal.SelectedIndex;
+            Setting.TransferRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_ANOTHER].TargetIsSmaller = (FTPRushCore.Models.TargetExist)smallDrop_serverToserver.SelectedIndex;
+            Setting.TransferRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_ANOTHER].TargetIsSame = (FTPRushCore.Models.TargetExist)sameDrop_serverToserver.SelectedIndex;
+            Setting.TransferRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_ANOTHER].TargetIsLarger = (FTPRushCore.Models.TargetExist)largeDrop_serverToserver.SelectedIndex;
             // The base Save is called after all nine rules are copied into Setting, so whatever it
             // does sees the updated values.
             base.Save();
@@ -90,9 +90,9 @@ namespace FTPRushDesktop.Settings.OptionDialog
                 // Loading is the reverse cast of Save: the stored enum value becomes the item
                 // index, so an enum value of 5 or more would have no item to select with only five
                 // items present.
-                smallDrop_fromlocal.SelectedIndex = (int)Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.THIS_TO_ANOTHER].TargetIsSmaller;
-                sameDrop_fromlocal.SelectedIndex = (int)Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.THIS_TO_ANOTHER].TargetIsSame;
-                largeDrop_fromlocal.SelectedIndex = (int)Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.THIS_TO_ANOTHER].TargetIsLarger;
+                smallDrop_fromlocal.SelectedIndex = (int)Setting.TransferRules[(int)FTPRushCore.Models.TargetType.THIS_TO_ANOTHER].TargetIsSmaller;
+                sameDrop_fromlocal.SelectedIndex = (int)Setting.TransferRules[(int)FTPRushCore.Models.TargetType.THIS_TO_ANOTHER].TargetIsSame;
+                largeDrop_fromlocal.SelectedIndex = (int)Setting.TransferRules[(int)FTPRushCore.Models.TargetType.THIS_TO_ANOTHER].TargetIsLarger;
 
                 _layout.AddRow(label1, smallDrop_fromlocal);
                 _layout.AddRow(label2, sameDrop_fromlocal);
@@ -126,9 +126,9 @@ namespace FTPRushDesktop.Settings.OptionDialog
                 largeDrop_tolocal.Items.Add(Options.Lang[L.RENAME]);
                 largeDrop_tolocal.Items.Add(Options.Lang[L.UNTIL_DATE_IS_SAME]);
 
-                smallDrop_tolocal.SelectedIndex = (int)Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_THIS].TargetIsSmaller;
-                sameDrop_tolocal.SelectedIndex = (int)Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_THIS].TargetIsSame;
-                largeDrop_tolocal.SelectedIndex = (int)Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_THIS].TargetIsLarger;
+                smallDrop_tolocal.SelectedIndex = (int)Setting.TransferRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_THIS].TargetIsSmaller;
+                sameDrop_tolocal.SelectedIndex = (int)Setting.TransferRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_THIS].TargetIsSame;
+                largeDrop_tolocal.SelectedIndex = (int)Setting.TransferRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_THIS].TargetIsLarger;
 
                 _layout.AddRow(label4, smallDrop_tolocal);
                 _layout.AddRow(label5, sameDrop_tolocal);
@@ -160,9 +160,9 @@ namespace FTPRushDesktop.Settings.OptionDialog
                 largeDrop_serverToserver.Items.Add(Options.Lang[L.RENAME]);
                 largeDrop_serverToserver.Items.Add(Options.Lang[L.UNTIL_DATE_IS_SAME]);
 
-                smallDrop_serverToserver.SelectedIndex = (int)Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_ANOTHER].TargetIsSmaller;
-                sameDrop_serverToserver.SelectedIndex = (int)Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_ANOTHER].TargetIsSame;
-                largeDrop_serverToserver.SelectedIndex = (int)Setting.TargetExistRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_ANOTHER].TargetIsLarger;
+                smallDrop_serverToserver.SelectedIndex = (int)Setting.TransferRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_ANOTHER].TargetIsSmaller;
+                sameDrop_serverToserver.SelectedIndex = (int)Setting.TransferRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_ANOTHER].TargetIsSame;
+                largeDrop_serverToserver.SelectedIndex = (int)Setting.TransferRules[(int)FTPRushCore.Models.TargetType.ANOTHER_TO_ANOTHER].TargetIsLarger;
 
                 _layout.AddRow(label7, smallDrop_serverToserver);
                 _layout.AddRow(label8, sameDrop_serverToserver);
