@@ -475,9 +475,9 @@ namespace FTPRushDesktop
 
             // A saved index that is no longer in range, for example after proxies were removed,
             // falls back to the first entry.
-            if (FTPRushCore.Scripts.Option.Setting.LastQuickConnectProxyServerIndex < _comboxProxy.Items.Count)
+            if (Options.Setting.LastQuickConnectProxyServerIndex < _comboxProxy.Items.Count)
             {
-                _comboxProxy.SelectedIndex = FTPRushCore.Scripts.Option.Setting.LastQuickConnectProxyServerIndex;
+                _comboxProxy.SelectedIndex = Options.Setting.LastQuickConnectProxyServerIndex;
             }
             else
             {
@@ -737,14 +737,14 @@ namespace FTPRushDesktop
 
             // This assignment happens before the change handler below is attached, so loading the
             // saved index does not write it back.
-            _comboxProxy.SelectedIndex = FTPRushCore.Scripts.Option.Setting.LastQuickConnectProxyServerIndex;
+            _comboxProxy.SelectedIndex = Options.Setting.LastQuickConnectProxyServerIndex;
             _comboxProxy.SelectedIndexChanged += (s, e) =>
             {
                 // Index -1 occurs while the list is cleared or rebuilt; it is ignored so the saved
                 // choice is kept.
                 if (_comboxProxy.SelectedIndex != -1)
                 {
-                    FTPRushCore.Scripts.Option.Setting.LastQuickConnectProxyServerIndex = _comboxProxy.SelectedIndex;
+                    Options.Setting.LastQuickConnectProxyServerIndex = _comboxProxy.SelectedIndex;
                 }
             };
 
